@@ -1,0 +1,808 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using SoltaLor.Resources.Localization;
+using SoltaLor.Services;
+using SoltaLor.Views;
+using CheckBox = Avalonia.Controls.CheckBox;
+using MenuItem = SoltaLor.Services.MenuItem;
+using Avalonia.Threading;
+
+namespace SoltaLor.ViewModels
+{
+    public partial class MainViewModel : ViewModelBase, IDisposable
+    {
+        public static async Task<InstallChoiceDialogResult?> RequestInstallChoiceDialogAsync(string title, string message, string primaryButtonText, string secondaryButtonText)
+        {
+            var handler = InstallChoiceDialogRequested;
+            if (handler == null)
+            {
+                return null;
+            }
+
+            if (Dispatcher.UIThread.CheckAccess())
+            {
+                return await handler(title, message, primaryButtonText, secondaryButtonText);
+            }
+
+            return await Dispatcher.UIThread.InvokeAsync(() => handler(title, message, primaryButtonText, secondaryButtonText));
+        }
+        public static event Func<string, string, Task<bool>>? ShowConfirmationDialogRequested;
+        public static event Func<string, string, string, Task<(bool Confirmed, bool OptionChecked)>>? ShowConfirmationDialogWithOptionRequested;
+
+        public static async Task<bool> RequestShowConfirmationDialog(string message, string title)
+        {
+            if (Dispatcher.UIThread.CheckAccess())
+            {
+                return await ShowConfirmationDialogRequested!(message, title);
+            }
+
+            return await Dispatcher.UIThread.InvokeAsync(() => ShowConfirmationDialogRequested!(message, title));
+        }
+
+        public double WindowWidth
+        {
+            get => _windowWidth;
+            set => SetProperty(ref _windowWidth, value);
+        }
+
+        public double WindowHeight
+        {
+            get => _windowHeight;
+            set => SetProperty(ref _windowHeight, value);
+        }
+
+        public string ServerStatusColor
+        {
+            get => _serverStatusColor;
+            set
+            {
+                if (_serverStatusColor != value)
+                {
+                    _serverStatusColor = value;
+                    OnPropertyChanged(nameof(ServerStatusColor));
+                }
+            }
+        }
+
+        public string GameVersion
+        {
+            get => _gameVersion;
+            set
+            {
+                if (_gameVersion != value)
+                {
+                    _gameVersion = value;
+
+                    // Extract raw version (strip "Game Version: " and ".en")
+                    if (value.Contains(":"))
+                    {
+                        var parts = value.Split(':');
+                        if (parts.Length > 1)
+                            _rawGameVersion = parts[1].Trim().Replace(".en", "");
+                    }
+                    else
+                    {
+                        _rawGameVersion = value.Replace(".en", "");
+                    }
+
+                    OnPropertyChanged(nameof(GameVersion));
+                }
+            }
+        }
+
+        private string GetCleanVersion()
+        {
+            if (string.IsNullOrEmpty(_rawGameVersion))
+            {
+                System.Console.WriteLine("[GetCleanVersion] Raw game version is null or empty");
+                return "0.0.0.0"; // Return default version if null or empty
+            }
+
+            try
+            {
+                // Only keep digits and dots (e.g., "11.1.1.5002")
+                var cleanVersion = string.Join("", _rawGameVersion.Where(c => char.IsDigit(c) || c == '.'));
+
+                // Validate the version format
+                if (string.IsNullOrEmpty(cleanVersion) || cleanVersion == "...")
+                {
+                    System.Console.WriteLine($"[GetCleanVersion] Invalid version format from '{_rawGameVersion}', returning default");
+                    return "0.0.0.0"; // Default version if parsing fails
+                }
+                
+                // Handle incomplete version numbers (like "11.")
+                var parts = cleanVersion.Split('.');
+                if (parts.Length < 4)
+                {
+                    System.Console.WriteLine($"[GetCleanVersion] Incomplete version '{cleanVersion}', returning default");
+                    return "0.0.0.0"; // Default version if format is incomplete
+                }
+
+                return cleanVersion;
+            }
+            catch (System.Exception ex)
+            {
+                System.Console.WriteLine($"[GetCleanVersion] Error processing version '{_rawGameVersion}': {ex.Message}");
+                return "0.0.0.0"; // Default version on error
+            }
+        }
+
+        public string ServerStatus
+        {
+            get => _serverStatus;
+            set
+            {
+                if (_serverStatus != value)
+                {
+                    _serverStatus = value;
+                    OnPropertyChanged(nameof(ServerStatus));
+                }
+            }
+        }
+
+        public object CurrentView
+        {
+            get => _currentView;
+            set
+            {
+                if (_currentView == value)
+                {
+                    return;
+                }
+
+                DisposeCurrentView();
+                _currentView = value;
+                UpdateGameInstallViewState();
+                PublishCurrentViewState();
+            }
+        }
+       
+        public bool IsSettingsViewActive => _currentView is Views.UserControl1 || _currentView is Views.SettingsLoadingView;
+        public bool IsLanguageViewActive => _currentView is Views.LanguageView;
+
+        private void PublishCurrentViewState()
+        {
+            SynchronizeMenuSelectionWithCurrentView();
+            OnPropertyChanged(nameof(CurrentView));
+            OnPropertyChanged(nameof(IsSettingsViewActive));
+            OnPropertyChanged(nameof(IsLanguageViewActive));
+        }
+
+        private void SynchronizeMenuSelectionWithCurrentView()
+        {
+            if (MenuItems == null)
+            {
+                return;
+            }
+
+            Type currentViewType = _currentView?.GetType();
+            foreach (MenuItem item in MenuItems)
+            {
+                item.IsSelected = currentViewType != null && item.ViewType == currentViewType;
+                if (item.SubItems != null)
+                {
+                    foreach (MenuItem subItem in item.SubItems)
+                    {
+                        subItem.IsSelected = currentViewType != null && subItem.ViewType == currentViewType;
+                    }
+                }
+            }
+        }
+
+        public bool IsGameInstallViewActive
+        {
+            get => _isGameInstallViewActive;
+            private set
+            {
+                if (_isGameInstallViewActive != value)
+                {
+                    _isGameInstallViewActive = value;
+                    OnPropertyChanged(nameof(IsGameInstallViewActive));
+                    OnSidebarPlayButtonStateChanged();
+                }
+            }
+        }
+
+        public bool IsGameInstallProcessActive
+        {
+            get => _isGameInstallProcessActive;
+            private set
+            {
+                if (_isGameInstallProcessActive != value)
+                {
+                    _isGameInstallProcessActive = value;
+                    OnPropertyChanged(nameof(IsGameInstallProcessActive));
+                    OnSidebarPlayButtonStateChanged();
+                }
+            }
+        }
+
+        public bool CanSidebarPlayButtonNavigate => IsGameInstallProcessActive && !IsGameInstallViewActive;
+
+        public string SidebarPlayButtonTooltipText
+        {
+            get
+            {
+                if (!CanSidebarPlayButtonNavigate)
+                {
+                    if (_playButtonManager?.IsMaintenanceOverride == true)
+                    {
+                        return GetLauncherResourceString(
+                            "PlayMaintenanceOverrideTooltip",
+                            "Server maintenance is in progress. Play is available only because this client is allowed to start the game during maintenance.");
+                    }
+
+                    if (ShouldReportUpdateServicesUnreachable())
+                    {
+                        return _updateServicesLocalBlockMessage
+                            ?? GetLauncherResourceString(
+                                "UpdateServiceUnreachableDetails",
+                                "The game server is online, but the launcher cannot reach the update service. Check your internet connection, VPN or antivirus and try again.");
+                    }
+
+                    if (_gameHostDnsFailed)
+                    {
+                        return GetLauncherResourceString(
+                            "GameHostDnsFailedTooltip",
+                            "Your internet connection's DNS cannot find the game server. The game will try a backup address; if logging in still fails, set your DNS to 1.1.1.1 or 8.8.8.8 or use a VPN.");
+                    }
+
+                    return null;
+                }
+
+                return GetLauncherResourceString(
+                    "GameInstallSidebarReturnTooltip",
+                    "Click to return to the installation");
+            }
+        }
+
+        private void UpdateGameInstallViewState()
+        {
+            IsGameInstallViewActive = _currentView is Views.GameInstallView;
+        }
+
+        private void OnSidebarPlayButtonStateChanged()
+        {
+            _playButtonManager?.SetGameInstallProgressPresentation(IsGameInstallProcessActive);
+            OnPropertyChanged(nameof(CanSidebarPlayButtonNavigate));
+            OnPropertyChanged(nameof(SidebarPlayButtonTooltipText));
+        }
+
+        internal static bool ShouldAutoNavigateToInstallView(bool hasUserSelectedContentView, bool isGameInstallViewActive)
+        {
+            return !hasUserSelectedContentView || isGameInstallViewActive;
+        }
+
+        private void DisposeCurrentView()
+        {
+            try
+            {
+                if (_currentView != null)
+                {
+                    Console.WriteLine($"Disposing view: {_currentView.GetType().Name}");
+
+                    // Check if we're trying to dispose the previous view that we saved for a modal view
+                    if (_previousViewForModal != null && _currentView == _previousViewForModal)
+                    {
+                        Console.WriteLine("Skipping disposal of modal previous view");
+                        _currentView = null; // Just clear the reference without disposing
+                        return;
+                    }
+
+                    // Dispose the view if it implements IDisposable
+                    if (_currentView is IDisposable disposableView)
+                    {
+                        disposableView.Dispose();
+                    }
+
+                    // If the view has a DataContext, dispose it too if it's disposable
+                    if (_currentView is Avalonia.Controls.Control control)
+                    {
+                        if (control.DataContext is IDisposable disposableDataContext &&
+                            ShouldDisposeViewDataContext(disposableDataContext, this, _addonsViewModel))
+                        {
+                            disposableDataContext.Dispose();
+                        }
+
+                        // Clear the DataContext to release references
+                        control.DataContext = null;
+                    }
+
+                    _currentView = null;
+                    Console.WriteLine("View disposed and references released");
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Error disposing view: {ex.Message}");
+            }
+        }
+
+        internal static bool ShouldDisposeViewDataContext(object dataContext, object mainViewModel, object? sharedAddonsViewModel)
+        {
+            return !ReferenceEquals(dataContext, mainViewModel)
+                && !ReferenceEquals(dataContext, sharedAddonsViewModel);
+        }
+
+        public RelayCommand OpenSettingsCommand => _openSettingsCommand ??= new RelayCommand(
+            execute: _ =>
+            {
+                _ = OpenSettingsAsync();
+            },
+            canExecute: _ => true);
+
+        private async Task OpenSettingsAsync()
+        {
+            // Check if current view is already settings.
+            if (CurrentView is UserControl1 existingSettingsView)
+            {
+                UserControl1ViewModel settingsViewModel = existingSettingsView.DataContext as UserControl1ViewModel;
+                if (settingsViewModel != null && !await settingsViewModel.TryConfirmCloseAsync())
+                {
+                    return;
+                }
+
+                bool isReleaseChannelInstallInProgress = IntegrityReport.IsBusy || IntegrityReport.ShowSuccess;
+                if (isReleaseChannelInstallInProgress)
+                {
+                    _cachedSettingsView = existingSettingsView;
+                }
+
+                // If we have a stored previous view for modal navigation, use it.
+                if (_previousViewForModal != null)
+                {
+                    object temp = _previousViewForModal;
+                    _previousViewForModal = null;
+                    if (isReleaseChannelInstallInProgress)
+                    {
+                        SetCurrentViewWithoutDispose(temp);
+                    }
+                    else
+                    {
+                        CurrentView = temp;
+                    }
+                }
+                else if (viewHistory.Any())
+                {
+                    // Otherwise, navigate back using history.
+                    Type previousViewType = viewHistory.Pop();
+                    CurrentView = CreateViewInstance(previousViewType);
+                }
+            }
+            else
+            {
+                if (CurrentView is Views.SettingsLoadingView)
+                {
+                    return;
+                }
+
+                // Capture the current view and save it for potential back navigation.
+                object previousView = CurrentView;
+                Type previousViewType = previousView?.GetType();
+                _previousViewForModal = previousView;
+
+                // Also push the current view onto the history stack
+                if (previousViewType != null && !(previousView is Views.LanguageView))
+                {
+                    // Add the current view to history for back navigation
+                    PushToViewHistory(previousViewType);
+                }
+
+                Views.SettingsLoadingView loadingView = new Views.SettingsLoadingView
+                {
+                    DataContext = this
+                };
+                CurrentView = loadingView;
+                Console.WriteLine("[SETTINGS] Loading transition view shown.");
+
+                Dispatcher.UIThread.Post(async () =>
+                {
+                    if (!ReferenceEquals(CurrentView, loadingView))
+                    {
+                        return;
+                    }
+
+                    try
+                    {
+                        await UserControl1ViewModel.EnsureGameTranslationsLoadedAsync();
+                        if (!ReferenceEquals(CurrentView, loadingView))
+                        {
+                            return;
+                        }
+
+                        Console.WriteLine("[SETTINGS] Creating full settings view after loader render.");
+                        CurrentView = ShouldReuseSettingsView()
+                            ? _cachedSettingsView!
+                            : new Views.UserControl1(this, previousViewType);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"[Settings] Failed to create settings view: {ex.Message}");
+                        _previousViewForModal = null;
+                        CurrentView = previousView;
+                    }
+                }, DispatcherPriority.Background);
+            }
+        }
+
+        internal async Task<bool> TryConfirmSettingsNavigationAsync()
+        {
+            if (CurrentView is Views.UserControl1 settingsView &&
+                settingsView.DataContext is UserControl1ViewModel settingsViewModel)
+            {
+                return await settingsViewModel.TryConfirmCloseAsync();
+            }
+
+            return true;
+        }
+
+        private bool ShouldReuseSettingsView()
+        {
+            return _cachedSettingsView != null && (IntegrityReport.IsBusy || IntegrityReport.ShowSuccess);
+        }
+
+        /// <summary>
+        /// Pushes a view type to the history stack for back navigation, limiting the stack size to prevent memory leaks
+        /// </summary>
+        /// <param name="viewType">The view type to push to history</param>
+        private void PushToViewHistory(Type viewType)
+        {
+            viewHistory.Push(viewType);
+            // Limit the view history to prevent memory leaks
+            if (viewHistory.Count > 5)
+            {
+                // Remove oldest items from the stack if it's too large
+                var tempStack = new Stack<Type>();
+                // Copy the first few items we want to keep
+                for (int i = 0; i < 4; i++)
+                {
+                    if (viewHistory.Count > 0)
+                    {
+                        tempStack.Push(viewHistory.Pop());
+                    }
+                }
+                
+                // Clear original stack
+                viewHistory.Clear();
+                
+                // Push the saved items back in reverse order to maintain order
+                while (tempStack.Count > 0)
+                {
+                    viewHistory.Push(tempStack.Pop());
+                }
+            }
+        }
+
+        // Method for ViewModel to call when its view is no longer needed
+        public void RestorePreviousView()
+        {
+            if (_previousViewForModal != null)
+            {
+                object temp = _previousViewForModal;
+                _previousViewForModal = null;
+                if (CurrentView is Views.UserControl1 settingsView &&
+                    (IntegrityReport.IsBusy || IntegrityReport.ShowSuccess))
+                {
+                    _cachedSettingsView = settingsView;
+                    SetCurrentViewWithoutDispose(temp);
+                    return;
+                }
+
+                CurrentView = temp;
+            }
+            else if (viewHistory.Any())
+            {
+                // Otherwise, navigate back using history.
+                Type previousViewType = viewHistory.Pop();
+                CurrentView = CreateViewInstance(previousViewType);
+            }
+        }
+
+        private void SetCurrentViewWithoutDispose(object view)
+        {
+            _currentView = view;
+            UpdateGameInstallViewState();
+            PublishCurrentViewState();
+        }
+
+        public RelayCommand OpenLanguageCommand => _openLanguageCommand ??= new RelayCommand(
+            execute: _ =>
+            {
+                _ = OpenLanguageAsync();
+            },
+            canExecute: _ => true);
+
+        internal async Task OpenLanguageAsync()
+        {
+            if (CurrentView is Views.SettingsLoadingView)
+            {
+                return;
+            }
+
+            if (CurrentView is Views.LanguageView)
+            {
+                // Navigate back using saved view or history
+                if (_previousViewForModal != null)
+                {
+                    CurrentView = _previousViewForModal;
+                    _previousViewForModal = null;
+                }
+                else if (viewHistory.Any())
+                {
+                    Type previousViewType = viewHistory.Pop();
+                    CurrentView = CreateViewInstance(previousViewType);
+                }
+            }
+            else
+            {
+                if (!await TryConfirmSettingsNavigationAsync())
+                {
+                    return;
+                }
+
+                StopGameLanguageNudge();
+                // Push current view to stack, except for SettingsPage (which is reused)
+                _previousViewForModal = CurrentView;
+                if (CurrentView != null && !(CurrentView is Views.UserControl1))
+                {
+                    PushToViewHistory(CurrentView.GetType());
+                }
+                CurrentView = new Views.LanguageView(this, CurrentView?.GetType());
+            }
+        }
+
+        public async Task<string?> CalculateFileChecksumAsync(string filePath, Func<Stream, byte[]> hashFunction)
+        {
+            if (!File.Exists(filePath))
+            {
+                Console.WriteLine($"File {filePath} does not exist.");
+                return null;
+            }
+            
+            await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
+            var hash = await Task.Run(() => hashFunction(stream)).ConfigureAwait(false);
+            return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+        }
+
+        public Task<string?> CalculateFileCrc32Async(string filePath) => 
+            CalculateFileChecksumAsync(filePath, stream => new Crc32().ComputeHash(stream));
+
+        public async Task<string?> CheckTexture0FdbCrc32()
+        {
+            await _semaphore.WaitAsync();
+            try
+            {
+                var replaceTextureTaskPath = Path.Combine(_cacheDirectory, "replace_texture0.task");
+                if (File.Exists(replaceTextureTaskPath))
+                {
+                    Console.WriteLine("Replacement task exists. Skipping CRC32 check.");
+                    return null; 
+                }
+
+                if (File.Exists(_verificationFilePath))
+                {
+                    Console.WriteLine("Verification already performed. Skipping CRC32 check.");
+                    return null; 
+                }
+
+                ProgressWindow? progressWindow = null;
+                try
+                {
+                    await Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        progressWindow = new ProgressWindow();
+                        progressWindow.Show();
+                    });
+
+                    Console.WriteLine("CheckTexture0FdbCrc32 method called.");
+                    var gameBasePath = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+                    var filePath = Path.Combine(gameBasePath, "fdb", "texture0.fdb");
+                    
+                    // Report initial step
+                    await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_CheckingTextureFile", Assets.Resources.Resources.Culture));
+
+                    _cachedCrc32 = await CalculateFileCrc32Async(filePath);
+                    var expectedCrc32 = await GetExpectedCrc32Async();
+
+                    Console.WriteLine($"Cached CRC32: {_cachedCrc32}, Expected CRC32: {expectedCrc32}");
+
+                    if (_cachedCrc32 != expectedCrc32)
+                    {
+                        await DownloadCorrectFileAsync(filePath, progressWindow, expectedCrc32);
+                        
+                        if (!progressWindow.IsClosed)
+                        {
+                            await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_CheckingFileConsistency", Assets.Resources.Resources.Culture));
+                            _cachedCrc32 = await CalculateFileCrc32Async(filePath);
+                        }
+                    }
+
+                    File.WriteAllText(_verificationFilePath, DateTime.Now.ToString("o"));
+
+                    if (_cachedCrc32 == expectedCrc32)
+                    {
+                        await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_VerificationCompleted", Assets.Resources.Resources.Culture)!);
+                    }
+                    else
+                    {
+                        await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_VerificationFailedRestartLauncher", Assets.Resources.Resources.Culture)!);
+                    }
+
+                    Console.WriteLine($"Final CRC32 for texture0.fdb: {_cachedCrc32}");
+                    return _cachedCrc32;
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"An error occurred: {ex.Message}");
+                    await UserFacingErrorService.Default.ReportAsync(new UserFacingErrorRequest(
+                        "TextureVerificationFailed",
+                        Assets.Resources.Resources.ErrorText,
+                        GetLocalizedString("TextureUpdateVerificationFailedUserMessage", "The launcher could not verify an optional texture file. Restart the launcher and try again."),
+                        ex,
+                        "texture_update"));
+                    if (progressWindow is not null && !progressWindow.IsClosed)
+                    {
+                        await progressWindow.UpdateProgressAsync(
+                            0,
+                            GetLocalizedString("TextureUpdateVerificationFailedUserMessage", "The launcher could not verify an optional texture file. Restart the launcher and try again."));
+                    }
+                    throw;
+                }
+                finally
+                {
+                    if (progressWindow is not null && !progressWindow.IsClosed)
+                    {
+                        await Task.Delay(2000); 
+                        Console.WriteLine("Attempting to close ProgressWindow...");
+                        await Dispatcher.UIThread.InvokeAsync(() =>
+                        {
+                            if (!progressWindow.IsClosed)
+                            {
+                                progressWindow.Close();
+                                Console.WriteLine("ProgressWindow closed.");
+                            }
+                        });
+                    }
+                }
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
+        }
+        
+        private async Task<string> GetExpectedCrc32Async()
+        {
+            Exception? lastException = null;
+            string cacheBuster = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+            foreach (var candidate in AlteRio.Downloads.DownloadMirrorCatalog.BuildCandidates(AlteRio.Downloads.DownloadContentRoot.Client, "11.1.1.5002_fix/texture0.fdb.checksum.txt", cacheBuster))
+            {
+                try
+                {
+                    using var response = await NetworkService.Instance.HttpClient.GetAsync(candidate.Uri);
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK
+                        || !AlteRio.Downloads.DownloadMirrorCatalog.IsExpectedResponseUri(
+                            candidate.Mirror,
+                            candidate.Uri,
+                            response.RequestMessage?.RequestUri))
+                    {
+                        throw new InvalidDataException($"Invalid checksum response from {candidate.ProviderName}.");
+                    }
+
+                    string value = await response.Content.ReadAsStringAsync();
+                    if (LooksLikeHtmlResponse(value))
+                    {
+                        throw new InvalidDataException($"HTML checksum response from {candidate.ProviderName}.");
+                    }
+
+                    string[] parts = value.Split(':', 2);
+                    if (parts.Length != 2 || !Regex.IsMatch(parts[1].Trim(), "^[A-Fa-f0-9]{8}$"))
+                    {
+                        throw new InvalidDataException($"Texture checksum response from {candidate.ProviderName} is invalid.");
+                    }
+
+                    return parts[1].Trim().ToLowerInvariant();
+                }
+                catch (Exception ex)
+                {
+                    lastException = ex;
+                    Console.WriteLine($"Texture checksum failed on {candidate.ProviderName}: {ex.Message}");
+                }
+            }
+
+            throw new HttpRequestException("All texture checksum mirrors failed.", lastException);
+        }
+        
+        private async Task DownloadCorrectFileAsync(string destinationPath, ProgressWindow progressWindow, string expectedCrc32)
+        {
+            var tempFilePath = Path.Combine(_cacheDirectory, "texture0.fdb.temp");
+            var downloadingFlagPath = Path.Combine(_cacheDirectory, "downloading_texture0.tmp");
+            
+            if (!CheckDiskSpace(3000000000))
+            {
+                throw new Exception(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_NotEnoughDiskSpaceToDownloadFile", Assets.Resources.Resources.Culture));
+            }
+
+            try
+            {
+                File.WriteAllText(downloadingFlagPath, DateTime.Now.ToString());
+                await DownloadTextureFileFromMirrorsAsync(tempFilePath, expectedCrc32, progressWindow);
+
+                await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_DownloadCompletePreparingToReplaceFile", Assets.Resources.Resources.Culture));
+                await Task.Delay(1000); 
+
+                var fileReplaced = false;
+                while (!fileReplaced)
+                {
+                    if (IsGameRunning())
+                    {
+                        await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_GameIsRunningChooseOption", Assets.Resources.Resources.Culture));
+                        
+                        var replaceOption = await progressWindow.ShowReplaceFileOptionsAsync();
+                        
+                        if (replaceOption == ProgressWindow.ReplaceFileOption.CloseGameAndReplace)
+                        {
+                            await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_AttemptingToReplaceFile", Assets.Resources.Resources.Culture));
+                            fileReplaced = await CloseGameAndReplaceFileAsync(tempFilePath, destinationPath);
+                            if (fileReplaced)
+                            {
+                                await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_FileUpdatedSuccessfully", Assets.Resources.Resources.Culture));
+                            }
+                        }
+                        else if (replaceOption == ProgressWindow.ReplaceFileOption.ReplaceOnNextLaunch)
+                        {
+                            await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_PreparingUpdateOnNextLaunch", Assets.Resources.Resources.Culture));
+                            await CreateReplacementTaskAsync(tempFilePath, destinationPath);
+                            await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_FileWillBeUpdatedOnNextLaunch", Assets.Resources.Resources.Culture));
+                            await Task.Delay(3000);
+                            return; 
+                        }
+                        else
+                        {
+                            continue;
+                        }
+                    }
+                    else
+                    {
+                        await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_ReplacingFile", Assets.Resources.Resources.Culture));
+                        fileReplaced = await CloseGameAndReplaceFileAsync(tempFilePath, destinationPath);
+                        if (fileReplaced)
+                        {
+                            await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_FileUpdatedSuccessfully", Assets.Resources.Resources.Culture));
+                        }
+                    }
+                    
+                    if (fileReplaced)
+                    {
+                        await Task.Delay(2000);
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                await Task.Delay(1000);
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    if (!progressWindow.IsClosed)
+                    {
+                        progressWindow.Close();
+                    }
+                });
+                
+                if (File.Exists(downloadingFlagPath))
+                {
+                    File.Delete(downloadingFlagPath);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace SoltaLor.ViewModels;
+
+/// <summary>
+/// Origin of the requested install path; Default is the default value.
+/// </summary>
+public enum RequestedInstallPathSource
+{
+    Default,
+    Manual,
+    Fallback
+}
