@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Xml.Serialization;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SoltaLor.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SoltaLor.ViewModels;
 

@@ -1,4 +1,3 @@
-using SoltaLor.Models;
 using SoltaLor.ViewModels;
 using IniParser.Model;
 using System;

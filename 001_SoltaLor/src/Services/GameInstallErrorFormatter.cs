@@ -1,4 +1,3 @@
-using SoltaLor.Localization;
 
 namespace SoltaLor.Services;
 

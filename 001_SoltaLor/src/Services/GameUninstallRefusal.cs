@@ -9,7 +9,6 @@ using System.IO.Pipes;
 using System.Security.Principal;
 using System.Net.WebSockets;
 using Microsoft.Win32;
-using SoltaLor.Models;
 
 namespace SoltaLor.Services;
 

@@ -13,12 +13,3 @@ public enum IntegrityReportPhase
     Cancelled
 }
 
-/// <summary>
-/// ChangedDuringScan marks a file that changed while it was read, so its hash is not kept.
-/// </summary>
-internal enum IntegrityFileScanStatus
-{
-    Hashed,
-    Unreadable,
-    ChangedDuringScan
-}

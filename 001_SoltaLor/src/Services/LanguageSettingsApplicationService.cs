@@ -1,4 +1,3 @@
-using SoltaLor.Models;
 using Avalonia.Threading;
 
 #nullable enable

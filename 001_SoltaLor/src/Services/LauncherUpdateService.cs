@@ -15,7 +15,6 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using SoltaLor.Assets.Resources;
-using SoltaLor.Models;
 using SoltaLor.Views;
 using AlteRio.Downloads;
 

@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
-using Item = SoltaLor.Services.ConfigurationService;
 using SoltaLor.Services;
 using Resources = SoltaLor.Assets.Resources.Resources;
 using System.Net;

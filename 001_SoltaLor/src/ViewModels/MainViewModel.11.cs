@@ -6,7 +6,6 @@ using System.IO;
 using System.Management;
 using System.Net.Http;
 using System.Text;
-using static SoltaLor.ViewModels.LauncherModels;
 using Avalonia.Threading;
 using System.Threading.Tasks;
 using System.Threading;

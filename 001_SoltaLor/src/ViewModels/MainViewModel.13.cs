@@ -1,13 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using SoltaLor.Assets.Lang;
-using SoltaLor.Commands;
-using SoltaLor.Compatibility;
-using SoltaLor.Models;
 using SoltaLor.Services;
-using SoltaLor.Utils;
-using SoltaLor.Services.Connection;
 using SoltaLor.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ICSharpCode.SharpZipLib.Zip;

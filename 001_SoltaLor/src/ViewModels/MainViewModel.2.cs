@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using SoltaLor.Models;
 using SoltaLor.Services;
 using SoltaLor.Views;
 using IniParser;

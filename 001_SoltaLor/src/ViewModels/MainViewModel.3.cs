@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using SoltaLor.Models;
 using SoltaLor.Services;
 using SoltaLor.Views;
 using System.Security.Cryptography;

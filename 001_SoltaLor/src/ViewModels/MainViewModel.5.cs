@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.Generic;
-using SoltaLor.VisualForms;
 using SoltaLor.Assets.Resources;
 using IniParser;
 using IniParser.Model;

@@ -12,8 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using SoltaLor.Services;
 using SoltaLor.Assets.Resources;
 using SoltaLor.Views;
-// alias the launcher's AccessKeyChangeResult to avoid ambiguity with the AC client type
-using AccessKeyChangeResult = SoltaLor.Services.AccessKeyChangeResult;
 using System.Security.Cryptography;
 using Controls = Avalonia.Controls;
 using Media = Avalonia.Media;
@@ -21,7 +19,6 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Net.Http;
 using System.IO.Compression;
-using SoltaLor.Models;
 
 namespace SoltaLor.ViewModels
 {

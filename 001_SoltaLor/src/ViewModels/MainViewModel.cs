@@ -8,11 +8,9 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using SoltaLor.Resources.Localization;
 using SoltaLor.Services;
 using SoltaLor.Views;
 using CheckBox = Avalonia.Controls.CheckBox;
-using MenuItem = SoltaLor.Services.MenuItem;
 using Avalonia.Threading;
 
 namespace SoltaLor.ViewModels

@@ -12,8 +12,6 @@ using Avalonia.Controls;
 using System.Text.Json.Nodes;
 using SoltaLor.Services;
 using Avalonia.Media.Transformation;
-using SoltaLor.Utils;
-using SoltaLor.Models;
 using System.ComponentModel;
 using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;

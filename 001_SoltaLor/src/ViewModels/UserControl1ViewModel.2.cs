@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using SoltaLor.Assets.Resources;
 using SoltaLor.Controls;
-using SoltaLor.Models;
 using SoltaLor.Services;
-using SoltaLor.Resources;
-using SoltaLor.Validation;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -571,7 +572,7 @@ namespace SoltaLor.ViewModels
 
         #region PropertyChanged
         public event PropertyChangedEventHandler? PropertyChanged;
-        protected virtual void OnPropertyChanged(string propertyName)
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             // MoreTerrainDetail is derived from the terrain shader, smoothing and parallax

@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.Text.Json;
 using SoltaLor.Controls;
-using SoltaLor.RpcCode;
 using Avalonia;
 using Avalonia.Threading;
 using IniParser;

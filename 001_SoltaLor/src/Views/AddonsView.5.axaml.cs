@@ -14,7 +14,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using LoadingIndicators.Avalonia;
 using Projektanker.Icons.Avalonia;
-using SoltaLor.Helpers.Avalonia;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
 

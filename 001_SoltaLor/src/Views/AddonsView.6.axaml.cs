@@ -1,4 +1,3 @@
-using SoltaLor.Services.Base.Translation;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using SoltaLor.Helpers.Services;
 using SoltaLor.ViewModels;
 using Projektanker.Icons.Avalonia;
 
@@ -16,11 +15,6 @@ namespace SoltaLor.Views;
 
 public partial class AddonsView : UserControl
 {
-    public AddonsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one category entry: a checkbox whose content is an icon beside a trimmed name.
     /// </summary>

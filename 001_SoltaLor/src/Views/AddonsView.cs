@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SoltaLor.Models;
 using SoltaLor.Services;
 using SoltaLor.Views;
 using Projektanker.Icons.Avalonia;

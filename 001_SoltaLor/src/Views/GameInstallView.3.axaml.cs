@@ -33,19 +33,4 @@ public partial class GameInstallView : UserControl
             dot.BindClass("current", new Binding("IsCurrent"), null);
             return dot;
         });
-
-    /// <summary>
-    /// Pairs an artwork image address with the vertical alignment used to focus the banner crop.
-    /// </summary>
-    private readonly struct InstallArtAsset
-    {
-        public InstallArtAsset(string uri, AlignmentY bannerFocus)
-        {
-            Uri = uri;
-            BannerFocus = bannerFocus;
-        }
-
-        public string Uri { get; }
-        public AlignmentY BannerFocus { get; }
-    }
 }

@@ -3,18 +3,9 @@ using SoltaLor.Services;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Messaging;
-using ArcadiaLib.Enums;
-using ArcadiaLib.Enums.Setup;
-using SoltaLor.Constants;
-using SoltaLor.Enums;
-using SoltaLor.Models;
-using SoltaLor.Utils;
 using SoltaLor.ViewModels;
-using SoltaLor.Views.Windows;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
-using Button = SoltaLor.ViewModels.Button;
-using Progress = SoltaLor.ViewModels.Progress;
 using Avalonia;
 using SoltaLor.Controls;
 using Avalonia.Animation;
@@ -39,11 +30,6 @@ public partial class MainView : Window, ILauncherDialogOwnerState
     /// templated instance, so each button gets its own visual tree and name scope.
     /// </summary>
     internal static readonly FuncControlTemplate PlayButtonTemplate = new FuncControlTemplate(BuildPlayButtonTemplate);
-
-    public MainView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds the play button's visual tree in code. Layers in rootGrid are stacked in insertion

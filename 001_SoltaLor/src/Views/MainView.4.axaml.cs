@@ -1,8 +1,5 @@
-using SoltaLor.Helpers;
-using SoltaLor.Helpers.Utils;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
-using SoltaLor.ViewModels.Dialogs;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;

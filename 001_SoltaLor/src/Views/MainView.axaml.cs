@@ -28,7 +28,6 @@ using Avalonia.Input.GestureRecognizers;
 using Avalonia.Styling;
 using System.Security.Cryptography;
 using System.Windows;
-using SoltaLor.Assets.Settings;
 using System.Security.Principal;
 using System.Net.Sockets;
 using Microsoft.Win32;

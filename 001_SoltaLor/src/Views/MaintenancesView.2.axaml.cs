@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
-using SoltaLor.Models;
 
 namespace SoltaLor.Views;
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Messaging;
-using SoltaLor.Models;
 using Projektanker.Icons.Avalonia;
 using System;
 using System.IO;

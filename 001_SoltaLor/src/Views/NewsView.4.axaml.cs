@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using SoltaLor.Controls;
 using SoltaLor.Converters;
-using SoltaLor.Handlers;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;

@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using SoltaLor.Classes;
 using SoltaLor.ViewModels;
 
 namespace SoltaLor.Views;

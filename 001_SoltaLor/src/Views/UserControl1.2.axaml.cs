@@ -16,13 +16,11 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform;
 using IniParser;
-using SoltaLor.Models;
 using Avalonia.Threading;
 using System.Security.Cryptography;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
 using LoadingIndicators.Avalonia;
-using SoltaLor.Classes;
 using Avalonia.Controls.Converters;
 using Avalonia.Media.Immutable;
 using Newtonsoft.Json;
@@ -38,8 +36,6 @@ namespace SoltaLor.Views
 {
     public partial class UserControl1 : UserControl
     {
-        private string _settingsArchivePath;  // Путь к архиву настроек для последующей загрузки
-        private string _settingsDownloadUrl;  // Поле для хранения ссылки на скачивание настроек
 
         private async void RestoreBackup_Click(object sender, RoutedEventArgs e)
         {

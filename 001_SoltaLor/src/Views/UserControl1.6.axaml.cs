@@ -16,8 +16,6 @@ namespace SoltaLor.Views;
 
 public partial class UserControl1 : UserControl
 {
-    private bool _isCreatingShortcut = false;
-    private bool _isCreatingBackup = false;
 
     private static readonly InverseBoolConverter InverseBoolConverterResource = new();
     private static readonly ResolutionDisplayConverter ResolutionDisplayConverterResource = new();

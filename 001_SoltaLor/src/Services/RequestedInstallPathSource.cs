@@ -1,4 +1,4 @@
-namespace SoltaLor.ViewModels;
+namespace SoltaLor.Services;
 
 /// <summary>
 /// Origin of the requested install path; Default is the default value.

@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace SoltaLor.ViewModels
+{
+    public class ViewModelBase : ObservableObject
+    {
+    }
+}

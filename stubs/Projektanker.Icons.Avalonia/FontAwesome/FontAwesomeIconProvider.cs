@@ -1,0 +1,6 @@
+// Stand-in for Projektanker.Icons.Avalonia.FontAwesome (not served by any registry here).
+namespace Projektanker.Icons.Avalonia.FontAwesome;
+
+public sealed class FontAwesomeIconProvider : IIconProvider
+{
+}
