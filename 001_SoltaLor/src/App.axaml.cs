@@ -427,9 +427,9 @@ namespace SoltaLor
                                 if (isAutostartLaunch && shouldHideOnAutostart)
                                 {
                                     // Minimizing is done after Show so the window is fully created
-                                    // first. minimizeWindow: false hides it to the tray without a
-                                    // minimize animation.
-                                    mainWindow.MinimizeToTray(minimizeWindow: false);
+                                    // first. showNotification: false hides it to the tray without
+                                    // the tray notification.
+                                    mainWindow.MinimizeToTray(showNotification: false);
                                 }
 
                                 if (splashScreen != null && !splashScreen.IsClosed)
@@ -750,7 +750,8 @@ namespace SoltaLor
                             (long)(written / seconds),
                             written,
                             total);
-                    });
+                    },
+                    CancellationToken.None);
             }
             catch (Exception ex)
             {

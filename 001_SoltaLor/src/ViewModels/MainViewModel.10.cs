@@ -87,7 +87,7 @@ namespace SoltaLor.ViewModels
                 // Anything but Success is treated as failure, including partial results, so the
                 // install never runs while a client may still hold game files.
                 GameClientCloseResult closeResult = await GameClientProcesses.CloseGameClientsAsync();
-                if (closeResult != GameClientCloseResult.Success)
+                if (closeResult != GameClientCloseResult.Closed)
                 {
                     Console.WriteLine($"Failed to close game clients before update. Result={closeResult}");
                     var closeException = new InvalidOperationException($"Game client close operation returned {closeResult}.");
@@ -100,14 +100,14 @@ namespace SoltaLor.ViewModels
                     SetUpdateRetryContext(diagnostic, _activeUpdateTargetVersion, true, true);
                     await UserFacingErrorService.Default.ShowDialogAsync(
                         new UserFacingErrorRequest(
-                            errorCode: "PatchUpdateGameCloseFailed",
-                            title: Resources.ClientIsRunning,
-                            userMessage: GetLocalizedString("GameCloseFailedUserMessage", "The game could not be closed automatically. Close it manually, then try the update again."),
-                            exception: closeException,
-                            source: "patch_game_close",
-                            technicalContext: $"result={closeResult}",
-                            retryAction: RetryUpdateOperationAsync,
-                            diagnostic: diagnostic),
+                            Category: "PatchUpdateGameCloseFailed",
+                            Title: Resources.ClientIsRunning,
+                            Message: GetLocalizedString("GameCloseFailedUserMessage", "The game could not be closed automatically. Close it manually, then try the update again."),
+                            Exception: closeException,
+                            DiagnosticEntryPrefix: "patch_game_close",
+                            DiagnosticText: $"result={closeResult}",
+                            RetryAction: RetryUpdateOperationAsync,
+                            Diagnostics: diagnostic),
                         () => GetCurrentWindow());
                     // The dialog has already been awaited here, so the caller sees false only
                     // after the user has dismissed it.
@@ -128,13 +128,13 @@ namespace SoltaLor.ViewModels
                 SetUpdateRetryContext(diagnostic, _activeUpdateTargetVersion, true, true);
                 await UserFacingErrorService.Default.ShowDialogAsync(
                     new UserFacingErrorRequest(
-                        errorCode: "PatchUpdateGameCloseFailed",
-                        title: Resources.ClientIsRunning,
-                        userMessage: GetLocalizedString("GameCloseFailedUserMessage", "The game could not be closed automatically. Close it manually, then try the update again."),
-                        exception: ex,
-                        source: "patch_game_close",
-                        retryAction: RetryUpdateOperationAsync,
-                        diagnostic: diagnostic),
+                        Category: "PatchUpdateGameCloseFailed",
+                        Title: Resources.ClientIsRunning,
+                        Message: GetLocalizedString("GameCloseFailedUserMessage", "The game could not be closed automatically. Close it manually, then try the update again."),
+                        Exception: ex,
+                        DiagnosticEntryPrefix: "patch_game_close",
+                        RetryAction: RetryUpdateOperationAsync,
+                        Diagnostics: diagnostic),
                     () => GetCurrentWindow());
                 return false;
             }
@@ -306,8 +306,10 @@ namespace SoltaLor.ViewModels
                 if (patchPlan.Files.Count == 0)
                 {
                     await CheckForAvailableUpdatesCore(
-                        showError: true,
-                        cancellationToken: LifetimeToken);
+                        ignoreAutoUpdateSetting: true,
+                        null,
+                        isBackground: false,
+                        LifetimeToken);
                     return;
                 }
 
@@ -423,7 +425,7 @@ namespace SoltaLor.ViewModels
                     // The fallback version is not substituted on timeout, so a timed-out lookup
                     // cannot pass as a real server version.
                     latestVersion = await GetLatestServerVersionAsync(
-                        customTimeout: NetworkService.VersionCatalog.ProviderLookupTimeout,
+                        customTimeout: GetMetadataProviderTimeout(sequence),
                         customTimeoutMessage: null,
                         applyFallbackWhenTimedOut: false,
                         cancellationToken: cancellationToken);
@@ -438,16 +440,14 @@ namespace SoltaLor.ViewModels
                         if (candidates.Length == 0)
                         {
                             NetworkDiagnosticsLogger.Log("MainViewModel.GetAvailableUpdatesAsync: no fresh metadata candidates remain in the current sequence");
-                            // With no candidates left, an error is raised only if MediaFire was
-                            // tried and the version server answered. Otherwise the empty result is
-                            // treated as up to date.
-                            if (sequence.HasTriedVersionProvider(DownloadProvider.MediaFire) &&
-                                sequence.HasObservedVersionServerContent)
+                            // With no candidates left, an error is raised only if the version
+                            // server answered. Otherwise the empty result is treated as up to date.
+                            if (sequence.HasObservedVersionServerContent)
                             {
                                 NetworkDiagnosticsLogger.Log("MainViewModel.GetAvailableUpdatesAsync: fresh metadata unavailable after observing the published version server; no older candidate can be safe");
                                 if (reportErrors)
                                 {
-                                    _playButtonManager.SetState(PlayButtonState.Error, Resources.ErrorFetchingUpdateInfo);
+                                    _playButtonManager.SetState(PlayButtonState.Error, Resources.ErrorFetchingUpdates);
                                 }
 
                                 return new Dictionary<string, (string Version, string FileName, string MD5)>();
@@ -464,23 +464,9 @@ namespace SoltaLor.ViewModels
                             string content;
                             try
                             {
-                                if (provider == DownloadProvider.MediaFire)
-                                {
-                                    var resolvedSource = await NetworkService.VersionCatalog.GetVerifiedFileContentAsync(
-                                        cancellationToken);
-                                    content = resolvedSource.Content;
-                                    NetworkDiagnosticsLogger.Log(
-                                        $"MainViewModel.GetAvailableUpdatesAsync: MediaFire resolved {resolvedSource.Source}; rawGitHub auxiliary state={resolvedSource.AuxiliaryRawPublisherState}" +
-                                        (resolvedSource.AuxiliaryPublisherMatchesMediaFire is { } matches
-                                            ? $"; matchesMediaFire={matches}"
-                                            : string.Empty));
-                                }
-                                else
-                                {
-                                    content = await SoltaLor.Services.NetworkService.Instance.HttpClient.GetStringAsync(
-                                        candidate.VersionTxtUrl,
-                                        cancellationToken);
-                                }
+                                content = await SoltaLor.Services.NetworkService.Instance.HttpClient.GetStringAsync(
+                                    candidate.VersionTxtUrl,
+                                    cancellationToken);
                             }
                             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                             {
@@ -839,14 +825,14 @@ namespace SoltaLor.ViewModels
                     _disableAutoUpdateForSession = true;
                     UserFacingErrorService.Default.ShowDialog(
                         new UserFacingErrorRequest(
-                            errorCode: "PatchDownloadSizeFailed",
-                            title: Resources.UpdateError,
-                            userMessage: GetLocalizedString("DownloadCouldNotBeCompletedMessage", "The update size could not be determined. Check your connection and try again."),
-                            exception: new IOException("The launcher could not determine the patch download size."),
-                            source: "patch_download",
-                            technicalContext: $"files={string.Join(",", filesToDownload)}",
-                            retryAction: RetryUpdateOperationAsync,
-                            diagnostic: diagnostic),
+                            Category: "PatchDownloadSizeFailed",
+                            Title: Resources.UpdateError,
+                            Message: GetLocalizedString("DownloadCouldNotBeCompletedMessage", "The update size could not be determined. Check your connection and try again."),
+                            Exception: new IOException("The launcher could not determine the patch download size."),
+                            DiagnosticEntryPrefix: "patch_download",
+                            DiagnosticText: $"files={string.Join(",", filesToDownload)}",
+                            RetryAction: RetryUpdateOperationAsync,
+                            Diagnostics: diagnostic),
                         () => GetCurrentWindow());
                     return false;
                 }
@@ -883,14 +869,14 @@ namespace SoltaLor.ViewModels
                             SetUpdateRetryContext(diagnostic, _activeUpdateTargetVersion, true, true);
                             UserFacingErrorService.Default.ShowDialog(
                                 new UserFacingErrorRequest(
-                                    errorCode: "PatchManifestChecksumMissing",
-                                    title: Resources.UpdateError,
-                                    userMessage: GetLocalizedString("PatchManifestIncompleteUserMessage", "The launcher stopped the update because required safety information is missing. Try again later. If the problem continues, contact support."),
-                                    exception: new InvalidDataException("Patch manifest has no checksum for a required file."),
-                                    source: "patch_manifest",
-                                    technicalContext: $"file={file}",
-                                    retryAction: RetryUpdateOperationAsync,
-                                    diagnostic: diagnostic),
+                                    Category: "PatchManifestChecksumMissing",
+                                    Title: Resources.UpdateError,
+                                    Message: GetLocalizedString("PatchManifestIncompleteUserMessage", "The launcher stopped the update because required safety information is missing. Try again later. If the problem continues, contact support."),
+                                    Exception: new InvalidDataException("Patch manifest has no checksum for a required file."),
+                                    DiagnosticEntryPrefix: "patch_manifest",
+                                    DiagnosticText: $"file={file}",
+                                    RetryAction: RetryUpdateOperationAsync,
+                                    Diagnostics: diagnostic),
                                 () => GetCurrentWindow());
                             return false;
                         }
@@ -954,7 +940,7 @@ namespace SoltaLor.ViewModels
                         var failTitle = Resources.ResourceManager.GetString("DevCleanupFailedAccessDenied", Resources.Culture)
                                         ?? string.Empty;
 
-                        var exDetails = BuildExceptionChainText(ex);
+                        var exDetails = GetExceptionMessageChain(ex);
 
                         var aex = new Exception(
                             $"[DevFilesCleanup] Auto cleanup failed.\n" +
@@ -969,17 +955,15 @@ namespace SoltaLor.ViewModels
                         // exists on disk.
                         UserFacingErrorService.Default.ShowDialog(
                             new UserFacingErrorRequest(
-                                errorCode: "DevFilesCleanup_AutoFailed",
-                                title: Resources.ErrorText,
-                                userMessage: failTitle,
-                                exception: aex,
-                                source: "dev_files_cleanup",
-                                technicalContext: $"game_directory={directory}{Environment.NewLine}{exDetails}",
-                                retryAction: null,
-                                canRetry: false,
-                                canResetInstallerState: true,
-                                supportUrl: null,
-                                preservedBackupPath: Directory.Exists(backupDir) ? backupDir : null),
+                                Category: "DevFilesCleanup_AutoFailed",
+                                Title: Resources.ErrorText,
+                                Message: failTitle,
+                                Exception: aex,
+                                DiagnosticEntryPrefix: "dev_files_cleanup",
+                                DiagnosticText: $"game_directory={directory}{Environment.NewLine}{exDetails}",
+                                RetryAction: null,
+                                SupportUrl: null,
+                                RecoveryFolderPath: Directory.Exists(backupDir) ? backupDir : null),
                             () => GetCurrentWindow());
 
                         // Continue update anyway

@@ -33,7 +33,7 @@ namespace SoltaLor.ViewModels
     {
         private void OnMaintenancePropertyChanged(object sender, PropertyChangedEventArgs args)
         {
-            if (args.PropertyName == nameof(MaintenanceViewModel.IsMaintenanceOverride))
+            if (args.PropertyName == nameof(PlayButtonManager.IsMaintenanceOverride))
                 OnPropertyChanged(nameof(SidebarPlayButtonTooltipText));
         }
 
@@ -115,7 +115,7 @@ namespace SoltaLor.ViewModels
                     ex: ex,
                     detail: file);
             }
-            SetUpdateRetryContextFromLastDiagnostic(_activeUpdateTargetVersion, canRetry: true, canUseZipFallback: true);
+            SetUpdateRetryContextFromLastDiagnostic(_activeUpdateTargetVersion, blocking: true, enableAutoUpdate: true);
             PublishUpdateRetryState();
             // This runs after the fallback diagnostic is created, so the support reason lands on
             // the diagnostic that is attached to the dialog.
@@ -123,19 +123,18 @@ namespace SoltaLor.ViewModels
 
             await UserFacingErrorService.Default.ShowDialogAsync(
                 new UserFacingErrorRequest(
-                    errorCode: "PatchFileInstallationFailed",
-                    title: Assets.Resources.Resources.ResourceManager.GetString("InstallationErrorTitle", Assets.Resources.Resources.Culture),
-                    message: BuildUpdateFileErrorMessage(ex),
-                    exception: ex,
-                    operationStage: "patch_installation",
-                    diagnosticDetail: $"file={file}{Environment.NewLine}failure_kind={failureKind}",
-                    retryAction: RetryUpdateOperationAsync,
-                    canRunElevated: ShouldOfferRunAsAdministratorForInstallation(ex),
-                    includeSupportSummary: true,
-                    manualPatchUrl: OffersManualPatches(failureKind) ? ManualPatchDownloadUrl : null,
-                    manualPatchButtonText: OffersManualPatches(failureKind) ? GetManualPatchButtonText() : null,
-                    repairAccessPath: GetGameFolderAccessRepairPath(failureKind),
-                    supportDiagnostic: _lastUpdateDiagnostic),
+                    Category: "PatchFileInstallationFailed",
+                    Title: Assets.Resources.Resources.ResourceManager.GetString("InstallationErrorTitle", Assets.Resources.Resources.Culture),
+                    Message: BuildUpdateFileErrorMessage(ex),
+                    Exception: ex,
+                    DiagnosticEntryPrefix: "patch_installation",
+                    DiagnosticText: $"file={file}{Environment.NewLine}failure_kind={failureKind}",
+                    RetryAction: RetryUpdateOperationAsync,
+                    ShowRunAsAdministratorButton: ShouldOfferRunAsAdministratorForInstallation(ex),
+                    ExternalActionUrl: OffersManualPatches(failureKind) ? ManualPatchDownloadUrl : null,
+                    ExternalActionText: OffersManualPatches(failureKind) ? GetManualPatchButtonText() : null,
+                    FolderAccessRepairPath: GetGameFolderAccessRepairPath(failureKind),
+                    Diagnostics: _lastUpdateDiagnostic),
                 GetCurrentWindow);
         }
 
@@ -265,14 +264,12 @@ namespace SoltaLor.ViewModels
                     return;
                 }
 
-                // The name is inverted against the value: true here means addons are enabled, so
-                // the payload's AddonsDisabled flag and the addon list below both follow that
-                // inverted meaning.
-                bool addonsDisabled = !addonsVm.IsAddonsDisabled();
+                // The addon list is sent only while addons are enabled.
+                bool addonsEnabled = !addonsVm.IsAddonsDisabled();
                 string clientVersion = GetClientExeVersion();
                 var data = new List<object>();
 
-                if (addonsDisabled)
+                if (addonsEnabled)
                 {
                     foreach (var addon in addonsVm.GetAllDetectedAddonsForSubmission())
                     {
@@ -294,7 +291,7 @@ namespace SoltaLor.ViewModels
                 {
                     ApiKey = ApiKeyValue,
                     IpAddress = ip,
-                    AddonsDisabled = addonsDisabled,
+                    AddonsDisabled = !addonsEnabled,
                     CharacterName = characterName,
                     ClientVersion = clientVersion,
                     Data = data
@@ -380,7 +377,7 @@ namespace SoltaLor.ViewModels
             _gameClientSessionMonitor.Track(processId);
             // Log processing starts without being awaited, so a slow log read does not delay the
             // start of monitoring.
-            _ = ProcessClientLogsAsync();
+            _ = CheckClientLogsForUploadAsync();
             StartLogUploadTimer();
 
             Console.WriteLine($"Game client launched with PID: {processId}. Starting monitoring.");
@@ -400,7 +397,7 @@ namespace SoltaLor.ViewModels
             }
             // Client logs are processed after the addon upload has been attempted or skipped, so
             // both steps run in order for each detected character.
-            await ProcessClientLogsAsync().ConfigureAwait(false);
+            await CheckClientLogsForUploadAsync().ConfigureAwait(false);
         }
 
         private void OnGameCharacterRemoved(int processId, string characterName)

@@ -103,7 +103,35 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
 	private sealed class MetadataProviderSequence
 	{
+		private readonly HashSet<DownloadProvider> _usedProviders = new();
 		internal List<string> FailedProviders { get; } = new();
+		internal bool HasObservedVersionServerContent { get; private set; }
+		internal string? ManifestVersion { get; private set; }
+
+		internal void StartCandidateSequence()
+		{
+			_usedProviders.Clear();
+		}
+
+		/// <summary>
+		/// True the first time a provider is asked for in the current candidate sequence.
+		/// </summary>
+		internal bool ShouldUseNextProvider(DownloadProvider provider)
+		{
+			return _usedProviders.Add(provider);
+		}
+
+		internal void RecordManifestVersion(string? version)
+		{
+			ManifestVersion = version;
+			HasObservedVersionServerContent = true;
+		}
+
+		internal void RecordLocalizedVersionServerSuccess(string url, string content)
+		{
+			HasObservedVersionServerContent = true;
+			NetworkDiagnosticsLogger.Log($"MainViewModel.MetadataProviderSequence: version server answered {url} ({content.Length} characters)");
+		}
 		/// <summary>
 		/// The stopwatch starts when the sequence is created, so Elapsed covers every provider
 		/// tried since then.

@@ -257,7 +257,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         return false;
     }
 
-    private async Task ShowPatchRecoveryFailureAsync(PendingPatchInfo? pendingPatch, string decisionCode, string? currentVersion, string? expectedMd5, string? actualMd5, string? error, bool securitySoftwareBlocked, bool canOfferUserRetry = false)
+    private async Task ShowPatchRecoveryFailureAsync(PendingPatchInfo? pendingPatch, string? currentVersion, string decisionCode, string? error, bool canOfferUserRetry, string? expectedMd5, string? actualMd5, bool securitySoftwareBlocked)
     {
         // A recovery file already had a failed install attempt. Mark the current
         // update target as denied and show a local recovery prompt that reads the
@@ -351,7 +351,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             attemptedVersion = offeredTargetVersion;
         }
 
-        SetUpdateRetryContext(diagnostic, attemptedVersion, canOfferUserRetry, allowManual: true);
+        SetUpdateRetryContext(diagnostic, attemptedVersion, canOfferUserRetry, blocking: true);
 
         // The manual download button appears whenever the player cannot retry in the app, and also
         // when security software blocked the patch, even if a retry is offered.

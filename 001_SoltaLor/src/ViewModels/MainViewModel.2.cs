@@ -54,7 +54,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         IReadOnlyList<DownloadRequestCandidate> candidates = DownloadMirrorCatalog.BuildCandidates(
             DownloadContentRoot.Client,
-            "11.1.5002_fix/texture0.fdb",
+            "11.1.1.5002_fix/texture0.fdb",
             expectedCrc32);
         Exception lastError = null;
         for (int i = 0; i < candidates.Count; i++)
@@ -1030,7 +1030,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 try
                 {
-                    using (var userControl = new UserControl1ViewModel(this))
+                    using (var userControl = new UserControl1ViewModel(this, null))
                     {
                         userControl.SyncAddonsFolderWithConfig();
                         Console.WriteLine("[STARTUP] Addon folders synchronized successfully");

@@ -750,7 +750,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // is async void in effect, so its exceptions are not seen by the timer.
             _logUploadTimer = new Timer(async _ =>
             {
-                await ProcessClientLogsAsync();
+                await CheckClientLogsForUploadAsync();
             }, null, TimeSpan.FromMinutes(15), TimeSpan.FromMinutes(15));
         }
 

@@ -223,7 +223,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         if (_addonsViewModel != null
             && _addonsViewModel.RequiresUpdateCount > 0
             && ShouldAutoUpdateAddons()
-            && PlayButton.CurrentState == PlayButtonState.Play
+            && PlayButton.CurrentState == PlayButtonState.Ready
             && !IsGameClientRunning()
             && Volatile.Read(ref _gameLaunchRequested) == 0)
         {
@@ -386,7 +386,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // Re-checked after the catalog await because Play, patching or a game launch may have
             // started meanwhile. The deferred flag lets TryResumeDeferredAddonUpdates restart the
             // pass later.
-            if (PlayButton.CurrentState != PlayButtonState.Play || IsGameClientRunning() || Volatile.Read(ref _gameLaunchRequested) != 0)
+            if (PlayButton.CurrentState != PlayButtonState.Ready || IsGameClientRunning() || Volatile.Read(ref _gameLaunchRequested) != 0)
             {
                 Interlocked.Exchange(ref _addonUpdatesDeferred, 1);
                 NetworkDiagnosticsLogger.Log($"MainViewModel.Addons: automatic updates deferred; playState={PlayButton.CurrentState}, gameRunning={IsGameClientRunning()}");
@@ -622,7 +622,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             || Volatile.Read(ref _addonUpdatesDeferred) == 0
             || Volatile.Read(ref _gameLaunchRequested) != 0
             || IsGameClientRunning()
-            || PlayButton.CurrentState != PlayButtonState.Play)
+            || PlayButton.CurrentState != PlayButtonState.Ready)
         {
             return;
         }
@@ -685,10 +685,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 exception,
                 "addon_updates",
                 sanitizedDiagnostics,
-                ConfigureRepair: null,
-                Retryable: false,
-                AllowIgnore: true,
-                AddonFolder: failurePaths.FirstOrDefault(Directory.Exists)),
+                RecoveryFolderPath: failurePaths.FirstOrDefault(Directory.Exists)),
             () => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
     }
 

@@ -42,12 +42,10 @@ namespace SoltaLor.ViewModels
                 }
 
                 await RunUpdateCheckAsync(
-                    forceCheck: false,
+                    ignoreAutoUpdateSetting: false,
                     knownServerStatus: knownServerStatus,
                     isBackground: isBackground,
-                    cancellationToken: cancellationToken,
-                    allowDuringGameRun: false,
-                    allowSingleDownload: false);
+                    cancellationToken: cancellationToken);
 
                 NetworkDiagnosticsLogger.Log("MainViewModel.InitializeGame: completed");
             }

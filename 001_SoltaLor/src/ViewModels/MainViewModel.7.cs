@@ -330,10 +330,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         // Clearing the cache flag forces the version to load from the new install.
         _gameVersionLoaded = false;
-        await LoadGameVersion(forceRefresh: true);
+        await LoadGameVersion(forceReload: true);
         // The installation-state guard is skipped because the state was just set to Installed
         // above.
-        await CheckForAvailableUpdates(showMessageBox: false, knownServerStatus: null, skipInstallationStateGuard: true);
+        await CheckForAvailableUpdates(false, null, forceAutoUpdateAfterInstall: true);
     }
 
     private static bool IsCurrentLauncherDirectory(string installPath)
@@ -680,7 +680,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         // still has to confirm a clean finish.
         PatchSafetyInspectionResult inspection =
             PatchUpdateSafeguard.InspectLastPatchSession(directory, currentVersion);
-        if (inspection.Status == PatchSafetyInspectionStatus.Safe)
+        if (inspection.Status == PatchSafetyStatus.Safe)
         {
             return true;
         }

@@ -85,7 +85,7 @@ namespace SoltaLor.ViewModels
                 using (ZipOutputStream zipStream = new ZipOutputStream(zipFileStream))
                 {
                     zipStream.SetLevel(5); // Compression level
-                    zipStream.Password = "<update-inf-password>";
+                    zipStream.Password = UpdateInfPassword;
                     // Zip64 is turned off to keep the archive in the classic format. Entries that
                     // go over the classic size limits would then fail.
                     zipStream.UseZip64 = UseZip64.Off;
@@ -123,7 +123,7 @@ namespace SoltaLor.ViewModels
                     using (ZipOutputStream zipStream = new ZipOutputStream(zipFileStream))
                     {
                         zipStream.SetLevel(5);
-                        zipStream.Password = "<update-inf-password>";
+                        zipStream.Password = UpdateInfPassword;
                         var iniEntry = new ZipEntry("version.ini");
                         zipStream.PutNextEntry(iniEntry);
                         byte[] iniData = File.ReadAllBytes(iniFilePath);
@@ -468,7 +468,7 @@ namespace SoltaLor.ViewModels
 
                 // Deferred addon updates resume only once the play button is idle, even when the
                 // check failed or was canceled.
-                if (_playButtonManager.CurrentState == SoltaLor.Services.PlayButtonState.Idle)
+                if (_playButtonManager.CurrentState == SoltaLor.Services.PlayButtonState.Ready)
                 {
                     TryResumeDeferredAddonUpdates();
                 }

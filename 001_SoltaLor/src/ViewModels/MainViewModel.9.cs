@@ -110,10 +110,9 @@ namespace SoltaLor.ViewModels
                 }
                 Task<Dictionary<string, (string, string, string)>> availableUpdatesTask =
                     GetAvailableUpdatesCoreAsync(
-                        fetchFile: false,
+                        updateUI: false,
                         cancellationToken: cancellationToken,
-                        interactive: !isBackground,
-                        useConfiguredMetadataUrl: true,
+                        reportErrors: !isBackground,
                         forceFreshMetadata: forceFreshMetadata);
 
                 if (statusProbeTask != null)
@@ -314,7 +313,7 @@ namespace SoltaLor.ViewModels
                         ? SoltaLor.Assets.Resources.Resources.ResourceManager.GetString("UnableToFindUpdatesConfigMessage", SoltaLor.Assets.Resources.Resources.Culture)!
                         : SoltaLor.Assets.Resources.Resources.ResourceManager.GetString("UnableToCheckForUpdatesMessage", SoltaLor.Assets.Resources.Resources.Culture)!;
                     string diagnostics = $"version_base_url={_patchUrlService.VersionBaseUrl}{Environment.NewLine}configuration_failed={_patchUrlService.LastInitializationFailed}";
-                    await UserFacingErrorService.Default.ShowDialogAsync(new UserFacingErrorRequest(configurationFailed ? "UpdateMetadataConfigurationUnavailable" : "UpdateMetadataEmpty", title, message, new InvalidDataException("No usable update metadata was returned."), category: "patch_metadata", diagnostics: diagnostics, retryAction: RetryUpdateOperationAsync), () => GetCurrentWindow());
+                    await UserFacingErrorService.Default.ShowDialogAsync(new UserFacingErrorRequest(configurationFailed ? "UpdateMetadataConfigurationUnavailable" : "UpdateMetadataEmpty", title, message, new InvalidDataException("No usable update metadata was returned."), DiagnosticEntryPrefix: "patch_metadata", DiagnosticText: diagnostics, RetryAction: RetryUpdateOperationAsync), () => GetCurrentWindow());
                     return;
                 }
 
@@ -530,7 +529,7 @@ namespace SoltaLor.ViewModels
                     ? SoltaLor.Assets.Resources.Resources.UpdateConfigurationErrorTitle
                     : SoltaLor.Assets.Resources.Resources.UpdateCheckErrorTitle;
                 string diagnostics = $"version_base_url={_patchUrlService.VersionBaseUrl}{Environment.NewLine}configuration_failed={_patchUrlService.LastInitializationFailed}";
-                await UserFacingErrorService.Default.ShowDialogAsync(new UserFacingErrorRequest("UpdateCheckFailed", title, userMessage, ex, category: "patch_metadata", diagnostics: diagnostics, retryAction: RetryUpdateOperationAsync), () => GetCurrentWindow());
+                await UserFacingErrorService.Default.ShowDialogAsync(new UserFacingErrorRequest("UpdateCheckFailed", title, userMessage, ex, DiagnosticEntryPrefix: "patch_metadata", DiagnosticText: diagnostics, RetryAction: RetryUpdateOperationAsync), () => GetCurrentWindow());
                 Console.WriteLine($"Update Check Error: An error occurred while checking for updates: {ex.Message}. Please try again or contact support.");
             }
             finally

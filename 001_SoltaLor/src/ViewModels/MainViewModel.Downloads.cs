@@ -154,7 +154,7 @@ public partial class MainViewModel
             "Patch",
             InstallLogClient.ReadLogModeFromMelroTraIni(directory) != InstallLogMode.Local);
 
-        using var patchBenchmark = patchBenchmarkRun?.BeginFile(file, knownSizeBytes: 0);
+        using var patchBenchmark = patchBenchmarkRun?.BeginFile(file, expectedBytes: 0);
 
         Exception? lastDownloadException = null;
         string? recoveredFromStage = null;
@@ -196,9 +196,9 @@ public partial class MainViewModel
                 patchBenchmark?.BeginAttempt(
                     candidate.ProviderName,
                     candidate.Uri.Host,
-                    usedAlternateServer: attemptCount > 1,
-                    resumeFromBytes: resumeFrom,
-                    knownContentLengthBytes: 0);
+                    fallback: attemptCount > 1,
+                    resumeFrom: resumeFrom,
+                    expectedBytes: 0);
 
                 using var request = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
                 // Disable backend compression to guarantee byte-accurate resume offsets
@@ -378,6 +378,7 @@ public partial class MainViewModel
                 {
                     Console.WriteLine($"MD5 verification successful: {actualMd5.ToUpperInvariant()}");
                     patchBenchmark?.CompleteVerified();
+                    patchBenchmarkRun?.Complete("OK");
                     DeleteFileIfExists(resumeMetadataFile);
                     // Remember the provider that just passed the checksum, so the next file starts
                     // there.
@@ -531,24 +532,24 @@ public partial class MainViewModel
             SetUpdateRetryContext(
                 diagnostics,
                 _activeUpdateTargetVersion,
-                refreshManifest: true,
-                deleteCachedFirst: true);
+                enableAutoUpdate: true,
+                blocking: true);
             UserFacingErrorService.Default.ShowDialog(
                 new UserFacingErrorRequest(
-                    category: category,
-                    title: title,
-                    userMessage: userMessage,
-                    exception: new IOException("Patch download or verification failed."),
-                    context: "patch_download",
-                    technicalDetails: diagnostic,
-                    retryAction: RetryUpdateOperationAsync,
-                    canOpenSettings: false,
-                    canCopyDetails: true,
-                    diagnostic: diagnostics),
+                    Category: category,
+                    Title: title,
+                    Message: userMessage,
+                    Exception: new IOException("Patch download or verification failed."),
+                    DiagnosticEntryPrefix: "patch_download",
+                    DiagnosticText: diagnostic,
+                    RetryAction: RetryUpdateOperationAsync,
+                    Diagnostics: diagnostics),
                 GetCurrentWindow);
         }
         // Auto-update is turned off for the rest of this session.
         _disableAutoUpdateForSession = true;
+        patchBenchmark?.Dispose();
+        patchBenchmarkRun?.Complete("Failed");
         throw new Exception($"Failed to download and verify file after {maxAttempts} attempts: {file}. " +
                            (lastActualMd5 != null ? $"Expected MD5: {expectedMd5.ToUpperInvariant()}, Actual MD5: {lastActualMd5.ToUpperInvariant()}" : "File could not be downloaded from the server."));
     }

@@ -7,7 +7,9 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using AlteRio.Downloads;
 using SoltaLor.Services;
 using SoltaLor.Views;
 using CheckBox = Avalonia.Controls.CheckBox;
@@ -17,6 +19,207 @@ namespace SoltaLor.ViewModels
 {
     public partial class MainViewModel : ViewModelBase, IDisposable
     {
+        private const int BufferSize = 81920;
+        private const int DefaultRetryCooldownSeconds = 30;
+        private const int ApplicationControlBlockedErrorCode = 4551;
+        private const int ApplicationControlBlockedHResult = unchecked((int)0x800711C7);
+        private const int AccessDisabledByPolicyHResult = unchecked((int)0x800704EC);
+        private const int InvalidImageHashHResult = unchecked((int)0x80070241);
+        private const long PatchDiskSpaceMarginBytes = 512L * 1024 * 1024;
+        private const long PatcherTempMinimumFreeBytes = 1024L * 1024 * 1024;
+        private const long DefaultLargestPackageBytes = 2L * 1024 * 1024 * 1024;
+        private const long MaxAddonRequestArchiveBytes = 200L * 1024 * 1024;
+        private const string ApiKeyValue = "YOUR_LAUNCHER_API_KEY";
+        private const string AddonDataUploadUrl = "https://launcher.gamehost.example/upload_addon_data.php";
+        private const string UploadAddonsUrl = "https://launcher.gamehost.example/upload_addons.php";
+        private const string CompleteEmptyAddonsUrl = "https://launcher.gamehost.example/complete_empty_addons.php";
+        private const string ManualPatchDownloadUrl = "https://portal.example/manual-patches";
+
+        private double _windowWidth;
+        private double _windowHeight;
+        private double _lastGameInstallProgressPercent;
+        private string _serverStatusColor = "Gray";
+        private string _gameVersion = string.Empty;
+        private string _rawGameVersion = string.Empty;
+        private string _serverStatus = string.Empty;
+        private string _crashFolderPath;
+        private string _cachedCrc32;
+        private readonly string _cacheDirectory;
+        private readonly string _verificationFilePath;
+        private readonly string _autoUpdatePopupCacheFile;
+        private readonly string _gameLanguageNudgeDismissedCacheFile;
+        private readonly string _logUploadCacheFile;
+        private readonly string _patchlogCacheFile;
+        private readonly string _legalDocumentsUrl = "https://portal.example/legal_documents.php";
+        private readonly string _legalDocsCachePath;
+        private string? _updateServicesLocalBlockMessage;
+        private string? _preferredGameInstallTargetPath;
+        private RequestedInstallPathSource _preferredGameInstallTargetPathSource;
+        private object _currentView;
+        private object _previousViewForModal;
+        private readonly object _zipLock = new();
+        private readonly object _addonBackgroundSync = new();
+        private readonly object _serverStatusLoopSync = new();
+        private object? _wbpUpdateOperation;
+        private int _wbpUpdateRunning;
+        private readonly Stack<Type> viewHistory = new();
+        private Views.UserControl1 _cachedSettingsView;
+        private RelayCommand _openSettingsCommand;
+        private RelayCommand _openLanguageCommand;
+        private MenuItem _promoMenuItem;
+        private Avalonia.Media.Imaging.Bitmap _currentLanguageFlag;
+        private MainView? _mainView;
+        private readonly PlayButtonManager _playButtonManager;
+        private AddonsViewModel? _addonsViewModel;
+        private GameInstallViewModel _gameInstallViewModel;
+        private readonly GameInstallService _gameInstallService = new();
+        private readonly GameInstallLocationService _gameInstallLocationService = new();
+        private readonly CloudflareConnectivityProbe _cloudflareConnectivityProbe = new();
+        internal readonly PatchUrlService _patchUrlService = new();
+        private readonly IServerStatusChecker _serverStatusChecker = new ServerStatusService();
+        private readonly GameClientSessionMonitor _gameClientSessionMonitor;
+        private readonly LauncherRemoteRequestService _launcherRemoteRequestService;
+        private readonly IDisposable _launcherUpdateWatcher;
+        private DownloadBenchmarkLogClient? _patchBenchmarkLogClient;
+        private Version? _activeUpdateTargetVersion;
+        private Version? _firstStartBackupAttemptedVersion;
+        private UpdateOperationDiagnostics? _lastUpdateDiagnostic;
+        private UpdateRetryContext? _updateRetryContext;
+        private DownloadProvider? _preferredPatchProvider;
+        private DiskSpaceShortage? _lastDiskSpaceShortage;
+        private GameInstallationState _detectedInstallationState;
+        private LauncherConnectivityState _connectivityState;
+        private readonly Action<Exception?, string, string, string> _onErrorReported;
+        private CancellationTokenSource? _lifetimeCts = new();
+        private CancellationTokenSource? _networkAvailabilityDebounceCts;
+        private CancellationTokenSource? _retryCooldownCts;
+        private CancellationTokenSource? _addonBackgroundCts;
+        private CancellationTokenSource? _serverStatusLoopCts;
+        private CancellationTokenSource? _serverStatusProbeCts;
+        private Task? _addonBackgroundTask;
+        private Task? _serverStatusLoopTask;
+        private Task? _pendingGameInstallHandoffCompletionTask;
+        private SemaphoreSlim? _updateOperationGate;
+        private SemaphoreSlim? _onlineReadinessGate = new(1, 1);
+        private SemaphoreSlim? _serverStatusProbeGate = new(1, 1);
+        private readonly SemaphoreSlim _uploadSemaphore = new(1, 1);
+        private readonly SemaphoreSlim _launcherFileOperationSemaphore = new(1, 1);
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _crashFilesToUpload = new();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _logFilesToUpload = new();
+        private readonly Dictionary<string, DateTime> _lastUploadedLogs = new();
+        private DateTime _lastPatchlogUpload = DateTime.MinValue;
+        private FileSystemWatcher _crashFolderWatcher;
+        private System.Timers.Timer _directoryCheckTimer;
+        private Timer _logUploadTimer;
+        private DispatcherTimer _gameLanguageNudgeTimer;
+        private int _disposeState;
+        private int _addonUpdatesDeferred;
+        private int _gameLaunchRequested;
+        private int _automaticInstallResumeEvaluated;
+        private int _gameHostDnsCheckRunning;
+        private int _networkMenuInitializationInProgress;
+        private int _patchDownloadAttempts;
+        private int _addonsUpdateCount;
+        private long _networkAvailabilityVersion;
+        private bool _addonCatalogLoaded;
+        private bool _addonRecoveryBlocksPlay;
+        private bool _allowPlayDuringMaintenanceForDebug;
+        private bool _crashTrackingInitialized;
+        private bool _disableAutoUpdateForSession;
+        private bool _gameHostDnsFailed;
+        private bool _gameHostDnsVerified;
+        private bool _gameVersionLoaded;
+        private bool _hasUserSelectedContentView;
+        private bool _installScreenSessionApplied;
+        private bool _integrityReportSuggested;
+        private bool _isDevVersionHigher;
+        private bool _isGameInstallProcessActive;
+        private bool _isGameInstallViewActive;
+        private bool _isGameLanguageNudgeActive;
+        private bool _isGameLanguageNudgePulseOn;
+        private bool _isRetryInProgress;
+        private bool _isRetryCooldownVisible;
+        private bool _showRetryButton;
+        private bool _isUploading;
+        private bool _isUploadingLogs;
+        private bool _isUploadingPatchlog;
+        private bool _migrationCompleted;
+        private bool _networkMenuInitialized;
+        private bool _patchRecoveryUserRetryRequested;
+        private bool _patchSafetyBlocked;
+        private bool _statusUnavailableGameReachable;
+        private bool _supportsBrotli;
+        private bool _updateErrorOccurred;
+        private bool _updateServicesUnreachable;
+        private bool _uploadAddonDataEnabled;
+
+        public MainViewModel()
+        {
+            string baseDirectory = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+            _cacheDirectory = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "LauncherCoA",
+                "Cache");
+            Directory.CreateDirectory(_cacheDirectory);
+            _crashFolderPath = Path.Combine(baseDirectory, "Crash");
+            _verificationFilePath = Path.Combine(_cacheDirectory, "texture0_verified.txt");
+            _autoUpdatePopupCacheFile = Path.Combine(_cacheDirectory, "auto_update_popup.txt");
+            _gameLanguageNudgeDismissedCacheFile = Path.Combine(_cacheDirectory, "game_language_nudge_dismissed.txt");
+            _logUploadCacheFile = Path.Combine(_cacheDirectory, "log_upload_cache.json");
+            _patchlogCacheFile = Path.Combine(_cacheDirectory, "patchlog_upload_cache.txt");
+            _legalDocsCachePath = Path.Combine(_cacheDirectory, "legal_documents.json");
+            _onErrorReported = (ex, message, title, context) => _ = App.LogErrorAndUpload(ex ?? new Exception(message), context);
+            _uploadAddonDataEnabled = ReadLauncherIniFlag("UploadAddonData");
+            if (File.Exists(WbpPath))
+            {
+                _wbpUpdateOperation = new object();
+            }
+
+            MenuItems = new System.Collections.ObjectModel.ObservableCollection<MenuItem>();
+            InitializeBasicMenuItems();
+            _playButtonManager = new PlayButtonManager();
+            RegionalInfoBar = new RegionalInfoBarViewModel(new RegionalConnectivityGuideService());
+            SetupUpdateInfoBar = new SetupUpdateInfoBarViewModel(RestartIntoReadySetup);
+            LauncherUpdateIndicator = new LauncherUpdateIndicatorViewModel(InstallLauncherUpdateFromTitleBarAsync);
+            IntegrityReport = new IntegrityReportSession();
+            _gameClientSessionMonitor = new GameClientSessionMonitor(OnGameCharacterDetectedAsync, OnGameCharacterRemoved, OnGameClientSessionEnded);
+            _launcherRemoteRequestService = new LauncherRemoteRequestService(
+                ApiKeyValue,
+                GetClientExeVersion(),
+                () => Volatile.Read(ref _disposeState) == 0 && !IsInstallationOperationInProgress,
+                ExecuteRemoteRequestAsync,
+                _launcherFileOperationSemaphore);
+
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+            SetupSelfUpdateService.StatusChanged += OnSetupSelfUpdateStatusChanged;
+            _playButtonManager.PropertyChanged += OnMaintenancePropertyChanged;
+            // Checks for a newer launcher a minute after start and then every 30 minutes.
+            _launcherUpdateWatcher = new Timer(async _ =>
+            {
+                try
+                {
+                    var availability = await LauncherUpdateService.CheckAvailabilityAsync();
+                    if (availability != null)
+                    {
+                        OnLauncherUpdateAvailabilityChanged(availability);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[LauncherUpdate] Availability check failed: {ex.Message}");
+                }
+            }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(30));
+
+            LoadLogUploadCache();
+            LoadPatchlogUploadCache();
+            CheckAndDeleteTempFile();
+            DeletePatchFiles();
+            StartGameHostDnsCheck();
+            UpdateLanguageFlag(App.PeekEffectiveLanguageSettings()?.GameLanguageCode ?? "eneu");
+
+            _ = InitializeAsync();
+        }
+
         public static async Task<InstallChoiceDialogResult?> RequestInstallChoiceDialogAsync(string title, string message, string primaryButtonText, string secondaryButtonText)
         {
             var handler = InstallChoiceDialogRequested;
@@ -749,6 +952,7 @@ namespace SoltaLor.ViewModels
                         if (replaceOption == ProgressWindow.ReplaceFileOption.CloseGameAndReplace)
                         {
                             await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_AttemptingToReplaceFile", Assets.Resources.Resources.Culture));
+                            await GameClientProcesses.CloseGameClientsAsync();
                             fileReplaced = await CloseGameAndReplaceFileAsync(tempFilePath, destinationPath);
                             if (fileReplaced)
                             {

@@ -296,9 +296,9 @@ public partial class MainView : Window, ILauncherDialogOwnerState
             {
                 Name = "SubItems",
                 VerticalAlignment = VerticalAlignment.Top,
-                ItemsPanel = new FuncTemplate<Panel?>(BuildSubItemsPanel),
-                Template = new FuncControlTemplate<ItemsControl>(BuildSubItemsTemplate),
-                ItemTemplate = new FuncDataTemplate<object>((_, scope) => BuildSubItem(view, scope))
+                ItemsPanel = new FuncTemplate<Panel?>(BuildNavItemsPanel),
+                Template = new FuncControlTemplate<ItemsControl>(BuildNavItemsPresenter),
+                ItemTemplate = new FuncDataTemplate<object>((_, scope) => view.BuildNavItemTemplate(null, scope))
             };
             subItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("SubItems"));
             nameScope.Register("SubItems", subItems);

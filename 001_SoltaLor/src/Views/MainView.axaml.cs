@@ -64,8 +64,7 @@ namespace SoltaLor.Views
                     dialogException,
                     "game_launch",
                     technicalDetails,
-                    OfferRunAsAdministrator: ShouldOfferRunAsAdministrator(exception),
-                    CanRetry: true),
+                    ShowRunAsAdministratorButton: ShouldOfferRunAsAdministrator(exception)),
                 () => this);
         }
 
@@ -217,8 +216,8 @@ namespace SoltaLor.Views
         {
             var systemInfo = await Task.Run(SoltaLor.Services.GameClientSystemInfo.Read)
                 .ConfigureAwait(false);
-            var clientLog = await Task.Run(() => SoltaLor.Services.GameClientStartWatcher
-                .ReadClientLog(context.GameDirectory, startedUtc)).ConfigureAwait(false);
+            var clientLog = await Task.Run(() => IntegrityClientLogExcerpt.ReadSessionStartedAfter(
+                context.GameDirectory, context.ClientLogBefore, IntegrityClientLogExcerpt.MaximumExcerptCharacters)).ConfigureAwait(false);
             var crash = crashDump is null
                 ? null
                 : SoltaLor.Services.GameClientStartWatcher.ReadCrashDump(crashDump);
@@ -294,8 +293,8 @@ namespace SoltaLor.Views
                         $"({failure.Stage})."),
                     "game_start",
                     clientLog,
-                    ActionUrl: advice.ActionUrl,
-                    ActionText: advice.ActionText,
+                    ExternalActionUrl: advice.ActionUrl,
+                    ExternalActionText: advice.ActionText,
                     Diagnostics: diagnostics);
 
                 // The dialog has to be created on the UI thread, because this method continues on
@@ -697,7 +696,7 @@ namespace SoltaLor.Views
 
                     // The legal link records the click through the view model before opening the
                     // page.
-                    if (menuItem.Link == "https://launcher-portal.example/legal")
+                    if (menuItem.Link == "https://portal.example/legal")
                     {
                         await viewModel.HandleLegalDocumentationClick();
                         OpenWebLink(menuItem.Link);

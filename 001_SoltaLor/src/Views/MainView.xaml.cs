@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using LoadingIndicators.Avalonia;
 using Newtonsoft.Json.Linq;
@@ -72,6 +73,8 @@ namespace SoltaLor.Views
             _initializeRuntimeServices = initializeRuntimeServices;
             InitializeComponent();
             ApplyLocalizationDefaults();
+            NavigationMenu.ItemTemplate = new FuncDataTemplate<object>((_, scope) => NavigationMenuTemplates.BuildMainMenuItem(this, scope));
+            SidebarPlayButton.Template = PlayButtonTemplate;
 
             // A view built without runtime services skips all event wiring, tray, backup and
             // persistence; only the XAML and localized text are set up.
@@ -129,7 +132,11 @@ namespace SoltaLor.Views
 
             // Track window state changes to update maximize icon
             PropertyChanged += MainView_PropertyChanged;
-            DataContextChanged += (_, _) => PublishWindowPresence();
+            DataContextChanged += (_, _) =>
+            {
+                (DataContext as MainViewModel)?.SetMainView(this);
+                PublishWindowPresence();
+            };
             // Presence is published once immediately, because neither the property change nor the
             // DataContext change may fire before the first query.
             PublishWindowPresence();
