@@ -3277,5 +3277,83 @@ namespace SoltaLor.Assets.Resources {
                 return ResourceManager.GetString("GhostTrail", resourceCulture);
             }
         }
+
+        internal static string ErrorFetchingUpdateInfo {
+            get {
+                return ResourceManager.GetString("ErrorFetchingUpdateInfo", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffClosedEarly {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffClosedEarly", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffCurrentFolder {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffCurrentFolder", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffInvalidPath {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffInvalidPath", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffInvalidRequest {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffInvalidRequest", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffNotConfirmed {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffNotConfirmed", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffRestoreFailed {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffRestoreFailed", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffStartFailed {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffStartFailed", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffStillRunning {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffStillRunning", resourceCulture);
+            }
+        }
+
+        internal static string GameInstallHandoffUnexpectedFailure {
+            get {
+                return ResourceManager.GetString("GameInstallHandoffUnexpectedFailure", resourceCulture);
+            }
+        }
+
+        internal static string News_ErrorWhileLoadingTryAgain {
+            get {
+                return ResourceManager.GetString("News_ErrorWhileLoadingTryAgain", resourceCulture);
+            }
+        }
+
+        internal static string News_FailedToFetch {
+            get {
+                return ResourceManager.GetString("News_FailedToFetch", resourceCulture);
+            }
+        }
+
+        internal static string News_TemporarilyUnavailableDueToMaintenance {
+            get {
+                return ResourceManager.GetString("News_TemporarilyUnavailableDueToMaintenance", resourceCulture);
+            }
+        }
     }
 }
