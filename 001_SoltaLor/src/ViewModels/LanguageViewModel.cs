@@ -140,7 +140,7 @@ public class LanguageViewModel : INotifyPropertyChanged
             // The launcher selection follows the game selection only while the shared option is
             // on.
             if (UseSameLanguageForLauncher && value != null)
-                SelectedLauncherLanguage = value;
+                SelectedLauncherLanguage = GetLauncherLanguageItem(value.LanguageCode);
 
             OnPropertyChanged(nameof(CanApply));
         }
@@ -236,7 +236,7 @@ public class LanguageViewModel : INotifyPropertyChanged
         try
         {
             using var zipFile = new ZipFile(updateFilePath);
-            zipFile.Password = "UPDATE_ARCHIVE_PASSWORD";
+            zipFile.Password = "<update-inf-password>";
 
             foreach (ZipEntry entry in zipFile)
             {
@@ -416,11 +416,11 @@ public class LanguageViewModel : INotifyPropertyChanged
             {
                 Console.WriteLine($"[LanguageViewModel] Failed to save language settings: {saveError.Message}");
                 await UserFacingErrorService.Default.ReportAsync(new UserFacingErrorRequest(
-                    FailureCode: "LanguageSettingsSaveFailed",
+                    Category: "LanguageSettingsSaveFailed",
                     Title: Resources.ErrorText,
                     Message: string.Empty,
                     Exception: saveError,
-                    Operation: "language_settings"));
+                    DiagnosticEntryPrefix: "language_settings"));
                 result = new LanguageSaveResult(
                     LanguageSaveStatus.WriteFailed,
                     gameLanguageCode,
@@ -436,12 +436,12 @@ public class LanguageViewModel : INotifyPropertyChanged
                 if (result.ShouldShowError)
                 {
                     await UserFacingErrorService.Default.ReportAsync(new UserFacingErrorRequest(
-                        FailureCode: $"LanguageSettingsSaveFailed_{result.Status}",
+                        Category: $"LanguageSettingsSaveFailed_{result.Status}",
                         Title: Resources.ErrorText,
                         Message: string.Empty,
                         Exception: new IOException(
                             $"Language settings could not be saved. Status={result.Status}."),
-                        Operation: "language_settings"));
+                        DiagnosticEntryPrefix: "language_settings"));
                 }
 
                 return result;

@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using SoltaLor.Assets.Resources;
+using AppResources = SoltaLor.Assets.Resources.Resources;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
 
@@ -63,8 +64,8 @@ public partial class LanguageView : UserControl
         if (result.Succeeded)
         {
             ShowNotification(
-                Resources.GameLanguage,
-                Resources.ResourceManager.GetString("LanguageSettingsChangedMessage", Resources.Culture));
+                AppResources.GameLanguage,
+                AppResources.ResourceManager.GetString("LanguageSettingsChangedMessage", AppResources.Culture));
             return;
         }
 
@@ -73,8 +74,8 @@ public partial class LanguageView : UserControl
         if (result.ShouldShowError)
         {
             ShowNotification(
-                Resources.ErrorText,
-                Resources.ResourceManager.GetString("LanguageSettingsSaveFailedUserMessage", Resources.Culture)
+                AppResources.ErrorText,
+                AppResources.ResourceManager.GetString("LanguageSettingsSaveFailedUserMessage", AppResources.Culture)
                 ?? string.Empty);
         }
     }
