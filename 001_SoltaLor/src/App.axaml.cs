@@ -305,6 +305,7 @@ namespace SoltaLor
                     // Migration runs once now and again after 5 seconds. Files still held by a
                     // previous process on the first pass get picked up on the second.
                     SoltaLor.Services.LauncherLogStorage.MigrateLegacyLogs();
+                    SoltaLor.Services.NetworkDiagnosticsLogger.ConfigureFromMelroTraIni(SoltaLor.Services.MelroTraIniService.GetMelroTraIniPath());
                     _ = LauncherErrorReports.Value.StartAsync();
 
                     // Publish setup self-update results through the launcher's error-report pipeline.
