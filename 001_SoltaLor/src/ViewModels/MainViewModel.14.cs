@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using AlteRio.Downloads;
 using SoltaLor.Assets.Resources;
 using SoltaLor.Services;
@@ -60,37 +58,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 			message += "\n→ " + exception.Message;
 		}
 		return message;
-	}
-
-	public static class ImageHelper
-	{
-		public static Bitmap LoadFromResource(Uri resourceUri)
-		{
-			return new Bitmap(AssetLoader.Open(resourceUri));
-		}
-
-		public static async Task<Bitmap?> LoadFromWeb(Uri url)
-		{
-			try
-			{
-				// ResponseHeadersRead returns once headers arrive, so the body is streamed through
-				// the size limit below instead of being buffered in full first.
-				using var response = await NetworkService.Instance.GetAsync(url.ToString(), HttpCompletionOption.ResponseHeadersRead);
-				response.EnsureSuccessStatusCode();
-				// Caps the image body at 52428800 bytes (50 × 1024 × 1024, i.e. 50 MiB).
-				var content = await LimitedContentDownloadService.ReadAsByteArrayAsync(
-					response.Content,
-					52428800L,
-					$"Image '{url}'",
-					CancellationToken.None);
-				return new Bitmap(new MemoryStream(content));
-			}
-			catch (HttpRequestException e)
-			{
-				Console.WriteLine($"An error occurred while downloading image '{url}' : {e.Message}");
-				return null;
-			}
-		}
 	}
 
 	private sealed record UpdateRetryContext(

@@ -106,7 +106,7 @@ namespace SoltaLor.Views
 
             InitializeTrayIcon();
 
-            _easterEggService = new ChickenBucketEasterEggService(this);
+            _easterEggService = new ChickenBucketEasterEggService(this, EasterEggLayer);
 
             if (LauncherRunContextService.DetectCurrent().IsRuntimeGameDirectory)
             {
