@@ -280,15 +280,22 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             }
 
             ApplyLauncherServiceReachability(details);
+            LauncherConnectivityState previousState = ConnectivityState;
             await SynchronizeServerStatusPresentationAsync(details.Status, details.GameReachable);
-            NetworkDiagnosticsLogger.Log($"MainViewModel.CheckServerStatus: origin={options.Origin}; status={details.Status}");
+            NetworkDiagnosticsLogger.Log($"MainViewModel.CheckServerStatus: origin={options.Origin}; status={details.Status}; previous={previousState}");
 
-            if (options.InitializeGameAfterStatus
-                && options.Origin != ServerStatusCheckOrigin.Periodic
-                && HasPlayableConnectivity
-                && !IsInstallationOperationInProgress)
+            // The play button follows the status: a periodic check only when the state changed.
+            bool followStatus = options.InitializeGameAfterStatus
+                && (options.Origin != ServerStatusCheckOrigin.Periodic || previousState != ConnectivityState)
+                && !IsInstallationOperationInProgress;
+            if (followStatus && IsInternetAvailable)
             {
                 await InitializeGameCore(details.Status, false, cancellationToken);
+            }
+            else if (followStatus && details.Status == ServerStatusResult.NoInternet)
+            {
+                _playButtonManager.SetState(PlayButtonState.NoInternet, Resources.NoInternetConnection, "server_status_no_internet", source: nameof(CheckServerStatusCore));
+                ShowRetryButton = true;
             }
 
             var outcome = ServerStatusCheckOutcome.Completed(details.Status);

@@ -175,9 +175,9 @@ namespace SoltaLor.ViewModels
                 _wbpUpdateOperation = new object();
             }
 
+            _playButtonManager = new PlayButtonManager();
             MenuItems = new System.Collections.ObjectModel.ObservableCollection<MenuItem>();
             InitializeBasicMenuItems();
-            _playButtonManager = new PlayButtonManager();
             RegionalInfoBar = new RegionalInfoBarViewModel(new RegionalConnectivityGuideService());
             SetupUpdateInfoBar = new SetupUpdateInfoBarViewModel(RestartIntoReadySetup);
             LauncherUpdateIndicator = new LauncherUpdateIndicatorViewModel(InstallLauncherUpdateFromTitleBarAsync);
