@@ -648,9 +648,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         return PatchManifestIntegrity.HasVersionedContractMarker(content);
     }
 
-    private sealed record VersionedUpdates(string LatestVersion, IDictionary<string, (string Version, string FileName, string MD5)> Patches);
-
-    private static VersionedUpdates? ParseAvailableUpdatesFromVersionedTxt(string content, string latestVersion, out string? error)
+    private static PatchManifestIntegrity.VersionedPatchManifest? ParseAvailableUpdatesFromVersionedTxt(string content, string latestVersion, out string? error)
     {
         if (!PatchManifestIntegrity.TryParseVersionedContent(content, out var parsed, out error) || parsed is null)
         {
@@ -664,7 +662,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             return null;
         }
 
-        return new VersionedUpdates(parsed.LatestVersion, parsed.Patches);
+        return parsed;
     }
 
     private (string PrimaryVersion, string ExePath) appState => (GetCleanVersion(), _patchUrlService.VersionBaseUrl.TrimEnd('/'));
@@ -758,39 +756,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// The game server host, from [Server] Host of serverlist.ini inside update.inf; empty when
-    /// update.inf or the key is missing.
+    /// The game server host, from the server list inside update.inf; empty when none is named.
     /// </summary>
-    private string _GAME_SRV_IP_ => ReadUpdateInfValue("serverlist.ini", "Server", "Host") ?? string.Empty;
-
-    private static string? ReadUpdateInfValue(string entryName, string section, string key)
-    {
-        try
-        {
-            string updateInfPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory, "update.inf");
-            if (!File.Exists(updateInfPath))
-            {
-                return null;
-            }
-
-            using var zipFile = new ZipFile(updateInfPath);
-            zipFile.Password = UpdateInfPassword;
-            ZipEntry? entry = zipFile.GetEntry(entryName);
-            if (entry == null)
-            {
-                return null;
-            }
-
-            using var reader = new StreamReader(zipFile.GetInputStream(entry));
-            var data = new IniParser.Parser.IniDataParser().Parse(reader.ReadToEnd());
-            return data[section]?[key]?.Trim();
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine($"[update.inf] Could not read {entryName} [{section}] {key}: {ex.Message}");
-            return null;
-        }
-    }
+    private string _GAME_SRV_IP_ => ServerStatusService.ReadServerAddress(
+        Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory)?.Host ?? string.Empty;
 
     private bool TryRepairUpdateInfFile(string directory, string version)
     {

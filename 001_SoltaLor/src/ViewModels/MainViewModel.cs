@@ -79,7 +79,7 @@ namespace SoltaLor.ViewModels
         private readonly IServerStatusChecker _serverStatusChecker = new ServerStatusService();
         private readonly GameClientSessionMonitor _gameClientSessionMonitor;
         private readonly LauncherRemoteRequestService _launcherRemoteRequestService;
-        private readonly IDisposable _launcherUpdateWatcher;
+        private readonly LauncherUpdateWatcher _launcherUpdateWatcher;
         private DownloadBenchmarkLogClient? _patchBenchmarkLogClient;
         private Version? _activeUpdateTargetVersion;
         private Version? _firstStartBackupAttemptedVersion;
@@ -193,22 +193,7 @@ namespace SoltaLor.ViewModels
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             SetupSelfUpdateService.StatusChanged += OnSetupSelfUpdateStatusChanged;
             _playButtonManager.PropertyChanged += OnMaintenancePropertyChanged;
-            // Checks for a newer launcher a minute after start and then every 30 minutes.
-            _launcherUpdateWatcher = new Timer(async _ =>
-            {
-                try
-                {
-                    var availability = await LauncherUpdateService.CheckAvailabilityAsync();
-                    if (availability != null)
-                    {
-                        OnLauncherUpdateAvailabilityChanged(availability);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine($"[LauncherUpdate] Availability check failed: {ex.Message}");
-                }
-            }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(30));
+            _launcherUpdateWatcher = new LauncherUpdateWatcher(OnLauncherUpdateAvailabilityChanged);
 
             LoadLogUploadCache();
             LoadPatchlogUploadCache();
