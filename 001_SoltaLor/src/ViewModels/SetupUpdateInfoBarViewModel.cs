@@ -28,7 +28,7 @@ public class SetupUpdateInfoBarViewModel : ViewModelBase
 
     public ICommand RestartCommand { get; }
 
-    public bool IsVisible => _status.State != SetupSelfUpdateState.Inactive;
+    public bool IsVisible => _status.State != SetupSelfUpdateState.None;
 
     public bool IsReady => _status.State == SetupSelfUpdateState.Ready;
 
