@@ -37,7 +37,7 @@ public partial class MainView : Window, ILauncherDialogOwnerState
     {
         var presenter = new ItemsPresenter();
         presenter.SetValue(Layoutable.MarginProperty, new Thickness(0), BindingPriority.Template);
-        presenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
+        presenter.Bind(ItemsPresenter.ItemsPanelProperty, (IBinding)new TemplateBinding(ItemsControl.ItemsPanelProperty));
         return presenter;
     }
 
