@@ -78,7 +78,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     #region State
     public IntegrityReportSession IntegrityReport { get; }
 
-    public bool IsGameFilesAvailable { get; set; }
+    /// <summary>
+    /// True until a check finds the game files missing or unusable.
+    /// </summary>
+    public bool IsGameFilesAvailable { get; set; } = true;
 
     public bool ShowRetryButton
     {
