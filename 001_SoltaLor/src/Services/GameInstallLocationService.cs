@@ -64,6 +64,15 @@ public sealed class GameInstallLocationService
     /// </summary>
     private int _handoffAcknowledgementReadFailureLogged;
 
+    public GameInstallLocationService()
+        : this(
+            new InstallPathService(),
+            () => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            () => Environment.ProcessPath ?? string.Empty,
+            () => Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory)
+    {
+    }
+
     internal GameInstallLocationService(
         InstallPathService pathService,
         Func<string> localAppDataProvider,
@@ -936,7 +945,7 @@ public sealed class GameInstallLocationService
 
         return startedProcess.HasExited
             ? RuntimeLauncherStartupState.ExitedBeforeAcknowledgement
-            : RuntimeLauncherStartupState.AliveWithoutAcknowledgement;
+            : RuntimeLauncherStartupState.RunningWithoutAcknowledgement;
     }
 
     private bool IsPendingHandoffAcknowledged(string? installPath, string? handoffToken)

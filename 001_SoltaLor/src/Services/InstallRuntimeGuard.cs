@@ -510,7 +510,7 @@ namespace SoltaLor.Services
 
         /// <summary>
         /// Returns false on a blank path, a missing file, unreadable JSON, a schema other than 1, a
-        /// missing OperationId, an Unknown action, or a TargetPath for another folder. Every
+        /// missing OperationId, a None action, or a TargetPath for another folder. Every
         /// exception is caught and reported through diagnosticWriter, which may be null.
         /// </summary>
         internal static bool TryReadInstallRecovery(
@@ -543,7 +543,7 @@ namespace SoltaLor.Services
                 if (parsed == null
                     || parsed.SchemaVersion != 1
                     || string.IsNullOrWhiteSpace(parsed.OperationId)
-                    || parsed.Action == GameInstallHandoffAction.Unknown
+                    || parsed.Action == GameInstallHandoffAction.None
                     || string.IsNullOrWhiteSpace(parsed.TargetPath)
                     || !PathsEqual(parsed.TargetPath, fullInstallPath))
                 {

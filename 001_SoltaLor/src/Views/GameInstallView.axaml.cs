@@ -69,6 +69,8 @@ public partial class GameInstallView : UserControl
     public GameInstallView()
     {
         InitializeComponent();
+        InstallTipIndicators.ItemsPanel = InstallTipDotsPanelTemplate;
+        InstallTipIndicators.ItemTemplate = InstallTipDotTemplate;
 
         InstallScrollViewer.SizeChanged += OnInstallScrollViewerSizeChanged;
         InstallScrollViewer.ScrollChanged += OnInstallScrollViewerScrollChanged;

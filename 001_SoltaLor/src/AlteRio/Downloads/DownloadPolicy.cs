@@ -17,4 +17,5 @@ internal enum DownloadProvider
     BunnyCdn,
     Origin,
     Custom,
+    MediaFire,
 }
