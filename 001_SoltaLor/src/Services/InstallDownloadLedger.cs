@@ -47,8 +47,13 @@ internal sealed class InstallDownloadLedger {
         // case-sensitive comparer.
         data.Files ??= new Dictionary<string, FileState>(StringComparer.OrdinalIgnoreCase);
         // Copying into a case-insensitive dictionary makes "Data.pak" and "data.pak" one entry; if
-        // a loaded file holds both, the copy constructor throws on the duplicate key.
-        data.Files = new Dictionary<string, FileState>(data.Files, StringComparer.OrdinalIgnoreCase);
+        // a loaded file holds both, the ledger is rebuilt empty.
+        try {
+            data.Files = new Dictionary<string, FileState>(data.Files, StringComparer.OrdinalIgnoreCase);
+        } catch (ArgumentException ex) {
+            Console.WriteLine($"[GameInstall] Download state could not be read and is rebuilt: {ex.Message}");
+            data.Files = new Dictionary<string, FileState>(StringComparer.OrdinalIgnoreCase);
+        }
         return new InstallDownloadLedger(installPath, ledgerPath, data);
     }
 
