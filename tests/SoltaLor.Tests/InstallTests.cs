@@ -11,13 +11,12 @@ namespace SoltaLor.Tests;
 
 /// <summary>
 /// The game install through GameInstallService against a client mirror answered from memory, the
-/// automatic-resume rule, and the path refusals. Folders are made under the test output folder,
-/// because the installer refuses the temp folder.
+/// automatic-resume rule, and the path refusals.
 /// </summary>
 [Collection("NetworkService")]
 public sealed class InstallTests : IDisposable
 {
-    private readonly string _root = Path.Combine(AppContext.BaseDirectory, "install-tests", Guid.NewGuid().ToString("N"));
+    private readonly string _root = Path.Combine(TestFolder(), Guid.NewGuid().ToString("N"));
     private readonly string _target;
     private readonly ClientMirror _mirror = new();
 
@@ -44,6 +43,7 @@ public sealed class InstallTests : IDisposable
 
     public void Dispose()
     {
+        NetworkService.Instance.SetHttpClientForTesting(null!);
         try
         {
             Directory.Delete(_root, recursive: true);
@@ -135,6 +135,16 @@ public sealed class InstallTests : IDisposable
         Assert.Throws<InstallPathSafetyException>(() => InstallPathSafety.EnsureSafePathForMutation(_target, Path.Combine(_target, "fdb", "data.fdb")));
         Assert.Throws<InstallPathSafetyException>(() => InstallPathSafety.EnsureSafeDirectoryTreeForRecursiveDelete(_root, _target));
         InstallPathSafety.EnsureSafePathForMutation(_target, Path.Combine(_target, "Log", "x.log"));
+    }
+
+    private static string TestFolder()
+    {
+        // A checkout under the temp folder would be refused as an install target, so the tests
+        // then use a folder in the home directory.
+        string folder = Path.Combine(AppContext.BaseDirectory, "install-tests");
+        return new InstallPathService().IsTransientInstallRootLocation(folder)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".soltalor-install-tests")
+            : folder;
     }
 
     private GameInstallService CreateService()
