@@ -118,6 +118,7 @@ public sealed class InstallTests : IDisposable
 
         Assert.False(result.Success);
         Assert.Equal(GameInstallFailureKind.DestinationUnavailable, result.FailureKind);
+        Assert.Contains("not part of a game installation", result.Error);
         Assert.Empty(_mirror.Requests);
         Assert.False(new InstallPathService().CanCreateAndWriteToDirectory(Path.Combine(_target, "holiday.jpg", "sub"), out string error));
         Assert.NotEmpty(error);
