@@ -72,7 +72,7 @@ namespace SoltaLor.ViewModels
 		private string _linkUrl = DownloadMirrorCatalog.BuildCandidates(
             DownloadContentRoot.Client,
             "11.1.1.5002_fix/texture0.fdb",
-            targetBuild: "11.1.1.5002").First().Uri.AbsoluteUri;
+            version: "11.1.1.5002").First().Uri.AbsoluteUri;
 
 		public string LinkUrl
 		{

@@ -487,7 +487,7 @@ namespace SoltaLor.Views
                 Environment.GetCommandLineArgs().Skip(1).ToArray(),
                 out Exception relaunchException);
 
-            if (result == RunAsAdministratorService.RelaunchResult.Relaunched)
+            if (result == RunAsAdministratorService.RelaunchResult.Started)
             {
                 Close();
                 // The elevated copy now owns the session, so this process ends here.

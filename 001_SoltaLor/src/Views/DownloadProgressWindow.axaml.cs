@@ -21,6 +21,20 @@ namespace SoltaLor.Views
         private int _downloadLinkStart;
         private bool _downloadLinkHovered;
 
+        public DownloadProgressWindow()
+        {
+            InitializeComponent();
+            SetWindowProperties();
+            // SetIsBeta and ConfigureForSetupUpdate replace these texts for their channels.
+            Title = Assets.Resources.Resources.UpdatingLauncher;
+            WindowTitleText.Text = Title;
+            HeaderTextBlock.Text = Title;
+            SetupDownloadInfoText();
+            // Closing is refused until AllowClose, so Alt+F4 cannot end an update half-way.
+            Closing += OnWindowClosing;
+            PointerPressed += Window_PointerPressed;
+        }
+
         public void SetIsBeta(bool isBeta)
         {
             // Update UI elements based on beta status
@@ -243,7 +257,7 @@ namespace SoltaLor.Views
             e.Cancel = !_canClose;
         }
 
-        public void UpdateProgress(double value, string statusText, long bytesPerSecond, long totalBytesDownloaded, long? totalBytes)
+        public void UpdateProgress(double value, string statusText, long bytesPerSecond = 0, long totalBytesDownloaded = 0, long? totalBytes = null)
         {
             // Update UI component to show current progress
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>

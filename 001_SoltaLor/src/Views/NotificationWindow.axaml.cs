@@ -47,6 +47,22 @@ namespace SoltaLor.Views
 
         internal bool IsFadingOut => _isFadingOut;
 
+        public NotificationWindow()
+        {
+            InitializeComponent();
+            // The XAML binds NotificationTitle and NotificationMessage on this window.
+            DataContext = this;
+
+            _dismissTimer = new DispatcherTimer { Interval = AutoDismissDelay };
+            _dismissTimer.Tick += DismissTimer_Tick;
+            _fadeOutTimer = new DispatcherTimer { Interval = FadeOutCloseDelay };
+            _fadeOutTimer.Tick += FadeOutTimer_Tick;
+
+            PointerEntered += NotificationWindow_PointerEntered;
+            PointerExited += NotificationWindow_PointerExited;
+            Opened += NotificationWindow_Opened;
+        }
+
         /// <summary>
         /// Before the first layout Bounds.Height is 0, so MinHeight (92) stands in and stacking
         /// offsets stay nonzero.

@@ -30,6 +30,16 @@ namespace SoltaLor.Views
             ReplaceOnNextLaunch
         }
 
+        public ProgressWindow()
+        {
+            InitializeComponent();
+            ViewModel = new ProgressWindowViewModel();
+            DataContext = ViewModel;
+            ApplyLocalizationDefaults();
+            Closing += ProgressWindow_Closing;
+            PointerPressed += Window_PointerPressed;
+        }
+
         private void ApplyLocalizationDefaults()
         {
             // The same localized title is reused for the custom title bar, since the window has no

@@ -46,8 +46,8 @@ public partial class RegionalGuideWindow : Window
         // Looks up the key in the current UI culture first, then the invariant resources; a key
         // found in neither gives an empty string, so the title or button shows blank instead of
         // throwing.
-        return Resources.ResourceManager.GetString(key, Resources.Culture) ??
-               Resources.ResourceManager.GetString(key, CultureInfo.InvariantCulture) ??
+        return Assets.Resources.Resources.ResourceManager.GetString(key, Assets.Resources.Resources.Culture) ??
+               Assets.Resources.Resources.ResourceManager.GetString(key, CultureInfo.InvariantCulture) ??
                string.Empty;
     }
 }

@@ -20,7 +20,7 @@ public partial class SplashWindow : Window
         IsClosed = false;
     }
 
-    public async Task Close()
+    public new async Task Close()
     {
         // Set before the window actually closes.
         IsClosed = true;
