@@ -1,31 +1,18 @@
 using System.Runtime.CompilerServices;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
 using SoltaLor.Views;
 using Xunit;
 
-// The install screen needs GameInstallViewModel, which takes a MainViewModel; this file is left out
-// of the test project until the MainViewModel files build. If another file brings its own headless
-// application first, keep one of the two AvaloniaTestApplication attributes.
-[assembly: AvaloniaTestApplication(typeof(SoltaLor.Tests.InstallViewTestApp))]
-
 namespace SoltaLor.Tests;
 
-public sealed class InstallViewTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<InstallViewTestApp>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    public override void Initialize() => Styles.Add(new FluentTheme());
-}
-
+// The install screen needs GameInstallViewModel, which takes a MainViewModel; this file is left out
+// of the test project until the MainViewModel files build. It runs on HeadlessTestApp
+// (WindowsTests.cs).
 public sealed class InstallViewTests
 {
     [AvaloniaFact]
