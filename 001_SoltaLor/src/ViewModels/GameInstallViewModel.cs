@@ -79,11 +79,15 @@ public sealed class GameInstallViewModel : ViewModelBase
         get => _targetPath;
         set
         {
-            if (SetProperty(ref _targetPath, value ?? string.Empty))
+            // The source is set first, so listeners of the TargetPath change read the new one.
+            if (string.Equals(_targetPath, value ?? string.Empty, StringComparison.Ordinal))
             {
-                _requestedPathSource = RequestedInstallPathSource.Manual;
-                RaiseStateChanged();
+                return;
             }
+
+            _requestedPathSource = RequestedInstallPathSource.Manual;
+            SetProperty(ref _targetPath, value ?? string.Empty);
+            RaiseStateChanged();
         }
     }
 
@@ -224,11 +228,14 @@ public sealed class GameInstallViewModel : ViewModelBase
             return;
         }
 
-        if (SetProperty(ref _targetPath, targetPath, nameof(TargetPath)) || _requestedPathSource != source)
+        if (string.Equals(_targetPath, targetPath, StringComparison.Ordinal) && _requestedPathSource == source)
         {
-            _requestedPathSource = source;
-            RaiseStateChanged();
+            return;
         }
+
+        _requestedPathSource = source;
+        SetProperty(ref _targetPath, targetPath, nameof(TargetPath));
+        RaiseStateChanged();
     }
 
     public void SetManualTargetPath(string targetPath)
