@@ -2596,7 +2596,7 @@ namespace SoltaLor.Services
                     zipStream.SetLevel(3); // Fast compression
 
                     // Calculate folder offset to remove path duplication
-                    int folderOffset = interfaceSavePath.Length + (interfaceSavePath.EndsWith("\\") ? 0 : 1);
+                    int folderOffset = GetFolderOffset(interfaceSavePath);
                     
                     // Use the improved compression method that handles files better
                     CompressFolderForSettingsReport(interfaceSavePath, zipStream, folderOffset, cancellationToken);

@@ -53,7 +53,7 @@ namespace SoltaLor.Services
                 LauncherLogStorage.GetLauncherUpdateLogFileName(DateTime.Now));
             _debugEnabled = DetermineDebugEnabled();
             _useBetaChannel = useBetaChannel ?? DetermineUseBetaChannel();
-            _contentRoot = _useBetaChannel ? DownloadContentRoot.Beta : DownloadContentRoot.Stable;
+            _contentRoot = _useBetaChannel ? DownloadContentRoot.LauncherBeta : DownloadContentRoot.Launcher;
             Console.WriteLine($"[LAUNCHER_UPDATE] Channel: {(_useBetaChannel ? "BETA" : "STABLE")}, Mirrors: AWS -> BunnyCDN -> Origin");
             LogMessage($"Channel: {(_useBetaChannel ? "BETA" : "STABLE")}, Mirrors: AWS -> BunnyCDN -> Origin");
         }
@@ -600,12 +600,12 @@ namespace SoltaLor.Services
 
                 await UserFacingErrorService.Default.ShowDialogAsync(
                     new UserFacingErrorRequest(
-                        Code: "LauncherSelfUpdateFailed",
+                        Category: "LauncherSelfUpdateFailed",
                         Title: Resources.ResourceManager.GetString("UpdaterDownloadErrorTitle", Resources.Culture) ?? string.Empty,
-                        DetailedReason: userMessage,
+                        Message: userMessage,
                         Exception: ex,
-                        Context: "launcher_self_update",
-                        TechnicalDetails: $"channel={(_useBetaChannel ? "beta" : "stable")}",
+                        DiagnosticEntryPrefix: "launcher_self_update",
+                        DiagnosticText: $"channel={(_useBetaChannel ? "beta" : "stable")}",
                         RetryAction: async () =>
                         {
                             await Task.Delay(300).ConfigureAwait(false);
@@ -614,7 +614,7 @@ namespace SoltaLor.Services
                             using var retryService = new LauncherUpdateService();
                             await retryService.PerformUpdateAsync(exitProcess).ConfigureAwait(false);
                         },
-                        OfferRunAsAdministratorOnRetry: ShouldOfferRunAsAdministrator(ex)),
+                        ShowRunAsAdministratorButton: ShouldOfferRunAsAdministrator(ex)),
                     () => ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow)).ConfigureAwait(false);
 
                 return false;
@@ -1058,7 +1058,7 @@ namespace SoltaLor.Services
                     using HttpResponseMessage response = await PatchUrlService.SendMetadataRequestAsync(
                         httpClient,
                         request,
-                        hasFallback: index < candidates.Count - 1,
+                        anotherMirrorLeft: index < candidates.Count - 1,
                         CancellationToken.None);
 
                     if (!IsValidMirrorResponse(candidate, response, HttpStatusCode.OK))

@@ -129,6 +129,49 @@ internal static partial class PatchSignatureInspector
     }
 
     /// <summary>
+    /// Reads the PE headers: MZ, e_lfanew at 0x3C, "PE\0\0", the optional header magic (PE32 or
+    /// PE32+), then the size of data directory 4 (the certificate table).
+    /// </summary>
+    internal static bool HasCertificateTable(string filePath)
+    {
+        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        Span<byte> dosHeader = stackalloc byte[64];
+        ReadExactly(stream, dosHeader);
+        if (dosHeader[0] != (byte)'M' || dosHeader[1] != (byte)'Z')
+            return false;
+
+        var peOffset = BitConverter.ToInt32(dosHeader[0x3C..]);
+        if (peOffset <= 0 || peOffset > stream.Length - 24)
+            return false;
+
+        stream.Position = peOffset;
+        // Signature (4) and COFF file header (20).
+        Span<byte> fileHeader = stackalloc byte[24];
+        ReadExactly(stream, fileHeader);
+        if (fileHeader[0] != (byte)'P' || fileHeader[1] != (byte)'E' || fileHeader[2] != 0 || fileHeader[3] != 0)
+            return false;
+
+        Span<byte> magicBytes = stackalloc byte[2];
+        ReadExactly(stream, magicBytes);
+        var magic = BitConverter.ToUInt16(magicBytes);
+        // The data directories start at 96 bytes into a PE32 optional header and 112 into PE32+;
+        // each entry is 8 bytes (address, size), and the certificate table is entry 4.
+        int dataDirectoryOffset = magic switch
+        {
+            0x10B => 96,
+            0x20B => 112,
+            _ => -1
+        };
+        if (dataDirectoryOffset < 0)
+            return false;
+
+        stream.Position = peOffset + 24 + dataDirectoryOffset + 4 * 8;
+        Span<byte> entry = stackalloc byte[8];
+        ReadExactly(stream, entry);
+        return BitConverter.ToUInt32(entry[4..]) > 0;
+    }
+
+    /// <summary>
     /// Stream.Read may return fewer bytes than asked; this loops until the span is full and throws
     /// if the stream ends first.
     /// </summary>
@@ -254,3 +297,13 @@ internal static partial class PatchSignatureInspector
         internal uint UiContext;
     }
 }
+
+internal sealed record PatchSignatureInfo(
+    string Status,
+    bool? CertificateTablePresent,
+    string? VerificationResult,
+    string? Subject,
+    string? Issuer,
+    string? Thumbprint,
+    string? NotBeforeUtc,
+    string? NotAfterUtc);

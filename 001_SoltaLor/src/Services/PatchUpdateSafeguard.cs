@@ -755,7 +755,7 @@ namespace SoltaLor.Services
                 normalizedExpected,
                 StringComparison.OrdinalIgnoreCase);
             return Recovery(
-                md5Matches ? PatchRecoveryDecision.Retry : PatchRecoveryDecision.DownloadAndRetry,
+                md5Matches ? PatchRecoveryDecision.RetryExistingInstaller : PatchRecoveryDecision.DownloadAndRetry,
                 md5Matches ? "installer_md5_match" : "installer_md5_mismatch",
                 md5Matches ? PatchInstallerMd5Status.Match : PatchInstallerMd5Status.Mismatch,
                 normalizedExpected,

@@ -792,7 +792,7 @@ public class PatchUrlService
 				}
 				else if (inLauncherSection && trimmed.StartsWith("VersionURL", StringComparison.OrdinalIgnoreCase))
 				{
-					string[] parts = trimmed.Split('=');
+					string[] parts = trimmed.Split('=', 2);
 					if (parts.Length >= 2)
 					{
 						string value = parts[1].Trim();

@@ -167,14 +167,14 @@ internal sealed class SetupSelfUpdateStatus
         SetupSelfUpdateState state,
         string currentVersion,
         string availableVersion,
-        bool blocksInstallation,
-        string? readySetupPath,
+        bool minimumSetupWarning,
+        string? readySetupPath = null,
         string? notUpdatedSetupPath = null)
     {
         State = state;
         CurrentVersion = currentVersion;
         AvailableVersion = availableVersion;
-        BlocksInstallation = blocksInstallation;
+        BlocksInstallation = minimumSetupWarning;
         ReadySetupPath = readySetupPath;
         NotUpdatedSetupPath = notUpdatedSetupPath;
     }

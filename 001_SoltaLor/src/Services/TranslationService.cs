@@ -354,7 +354,7 @@ namespace SoltaLor.Services
         /// Maps each data element's name to the text of its value child. The next value element is
         /// expected inside data, and later duplicates overwrite earlier ones.
         /// </summary>
-        private Dictionary<string, string> ParseResx(string resxContent)
+        internal static Dictionary<string, string> ParseResx(string resxContent)
         {
             Dictionary<string, string> translations = new Dictionary<string, string>();
 

@@ -61,6 +61,12 @@ internal sealed class WindowsUninstallEntryStore : IUninstallEntryStore
 
         foreach (var (name, value) in values)
         {
+            // The registry holds no null values, so a null value is skipped.
+            if (value == null)
+            {
+                continue;
+            }
+
             // Only int values are stored as DWORD; everything else is written as a string.
             var valueKind = value is int
                 ? RegistryValueKind.DWord
