@@ -126,7 +126,7 @@ namespace SoltaLor.Services
                 {
                 }
 
-                if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_update.debug")))
+                if (File.Exists(Path.Combine(LauncherLogStorage.BaseDirectory, "launcher_update.debug")))
                 {
                     return true;
                 }
@@ -1213,7 +1213,7 @@ namespace SoltaLor.Services
 
         public static void StartUpdaterRemovalInBackground()
         {
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDirectory = LauncherLogStorage.BaseDirectory;
 
             // Windows only, and never in a folder the launcher does not manage.
             if (!OperatingSystem.IsWindows()
@@ -1296,7 +1296,7 @@ namespace SoltaLor.Services
 
         public static void CleanupOnStartup()
         {
-            CleanupOnStartup(AppDomain.CurrentDomain.BaseDirectory, Environment.ProcessPath);
+            CleanupOnStartup(LauncherLogStorage.BaseDirectory, Environment.ProcessPath);
         }
 
         internal static int CleanupOnStartup(string baseDirectory, string? processPath)
