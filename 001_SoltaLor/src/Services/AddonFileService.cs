@@ -39,6 +39,7 @@ internal enum AddonFolderClassification
 {
     Official,
     Custom,
+    Unknown,
 }
 
 /// <summary>

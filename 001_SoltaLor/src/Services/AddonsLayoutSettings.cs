@@ -77,7 +77,7 @@ internal static class AddonsLayoutSettings
 
                 // A null result means the existing file could not be read; returning false here
                 // avoids replacing its other settings with a nearly empty file.
-                IniData? data = MelroTraIniService.ReadWithFallback(melroTraPath, forWrite: true);
+                IniData? data = MelroTraIniService.ReadWithFallback(melroTraPath);
                 if (data == null)
                     return false;
 

@@ -171,7 +171,7 @@ public static class AddonsToggleService
                 {
                     // Throws here rather than starting with empty data, because writing empty data
                     // would erase every other setting in an unreadable file.
-                    data = MelroTraIniService.ReadWithFallback(configPath, forWrite: true)
+                    data = MelroTraIniService.ReadWithFallback(configPath)
                         ?? throw new InvalidDataException("Existing MelroTra.ini is unreadable; refusing to overwrite it.");
                 }
                 else

@@ -20,8 +20,8 @@ namespace SoltaLor.Services
         /// </summary>
         public static Task CleanAsync(string appDirectory)
         {
-            string interfaceAddonsPath = Path.Combine(appDirectory, "interface", "addons");
-            string interfaceDisabledAddonsPath = Path.Combine(appDirectory, "interface", "addons_disabled");
+            string interfaceAddonsPath = Path.Combine(appDirectory, "Interface", "Addons");
+            string interfaceDisabledAddonsPath = Path.Combine(appDirectory, "Interface", "Addons_disabled");
             // A .git entry in either the install root or interface/addons marks a working tree;
             // that narrows the cleanup to the data folder and skips built-in addon removal.
             bool isDevEnvironment = IsGitDevEnvironment(appDirectory, interfaceAddonsPath);
@@ -346,7 +346,7 @@ namespace SoltaLor.Services
         /// </summary>
         internal static bool IsGitDevEnvironment(string appDirectory)
         {
-            return IsGitDevEnvironment(appDirectory, Path.Combine(appDirectory, "interface", "addons"));
+            return IsGitDevEnvironment(appDirectory, Path.Combine(appDirectory, "Interface", "Addons"));
         }
 
         private static bool IsGitDevEnvironment(string appDirectory, string interfaceAddonsPath)

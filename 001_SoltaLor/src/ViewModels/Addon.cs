@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using IniParser;
 using IniParser.Model;
 using System.ComponentModel;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
@@ -379,7 +378,7 @@ namespace SoltaLor.ViewModels
                         try
                         {
                             // Use retry policy for directory deletion
-                            await RetryPolicies.CreateFileOperationRetryPolicy()
+                            await RetryPolicies.CreateFileOperationRetryPolicy(3)
                                 .ExecuteAsync(async () =>
                                 {
                                     // Ensure no read-only attribute on directory and files

@@ -18,6 +18,20 @@ namespace SoltaLor.ViewModels
         public long Id { get; set; }
         public string Name { get; set; }
 
+        private int _count;
+        public int Count
+        {
+            get => _count;
+            set
+            {
+                _count = value;
+                OnPropertyChanged(nameof(Count));
+                OnPropertyChanged(nameof(NameWithCount));
+            }
+        }
+
+        public string NameWithCount => $"{Name} ({Count})";
+
         public AddonAuthorRole Role
         {
             get => _role;

@@ -14,6 +14,20 @@ namespace SoltaLor.ViewModels
         /// </summary>
         public int Id { get; set; }
         public string Name { get; set; }
+
+        private int _count;
+        public int Count
+        {
+            get => _count;
+            set
+            {
+                _count = value;
+                OnPropertyChanged(nameof(Count));
+                OnPropertyChanged(nameof(NameWithCount));
+            }
+        }
+
+        public string NameWithCount => $"{Name} ({Count})";
         
         /// <summary>
         /// Gets the appropriate icon class for this category based on its ID

@@ -290,16 +290,16 @@ public partial class AddonsView : UserControl
 
         var tags = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildTagsItemsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTagItem())
+            ItemsPanel = new FuncTemplate<Panel?>(CreateTagsPanel),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateTagItem())
         };
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
         badges.Children.Add(tags);
 
         var categories = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildCategoriesItemsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCategoryItem())
+            ItemsPanel = new FuncTemplate<Panel?>(CreateCategoriesPanel),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateCategoryItem())
         };
         categories.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categories"));
         badges.Children.Add(categories);

@@ -517,4 +517,88 @@ public partial class AddonsView : UserControl
             }
         };
     }
+
+    private static Panel? CreateTagsPanel()
+    {
+        return new WrapPanel { Orientation = Orientation.Horizontal };
+    }
+
+    /// <summary>
+    /// Builds one issue badge: a border coloured from the tag's ColorHex, holding a warning icon
+    /// and the tag name, with the description as a wrapping tooltip.
+    /// </summary>
+    private Control CreateTagItem()
+    {
+        return new Border
+        {
+            Classes = { "addon-badge", "addon-issue" },
+            [!Border.BackgroundProperty] = new Binding("ColorHex") { Converter = this.FindResource("StringToBrushConverter") as IValueConverter },
+            [ToolTip.TipProperty] = new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Description"),
+                TextWrapping = TextWrapping.Wrap,
+                MaxWidth = 300
+            },
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children =
+                {
+                    new Icon
+                    {
+                        Value = "fa-solid fa-exclamation-triangle",
+                        [!TemplatedControl.ForegroundProperty] = new DynamicResourceExtension("LauncherTextBrush"),
+                        FontSize = 11,
+                        Margin = new Thickness(0, 0, 5, 0)
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("TagName"),
+                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("LauncherTextBrush"),
+                        FontSize = 11,
+                        FontWeight = FontWeight.SemiBold,
+                        VerticalAlignment = VerticalAlignment.Center
+                    }
+                }
+            }
+        };
+    }
+
+    private static Panel? CreateCategoriesPanel()
+    {
+        return new WrapPanel { Orientation = Orientation.Horizontal };
+    }
+
+    /// <summary>
+    /// Builds one category badge: the category's icon and name in the secondary text colour.
+    /// </summary>
+    private static Control CreateCategoryItem()
+    {
+        return new Border
+        {
+            Classes = { "addon-badge", "addon-category" },
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 5,
+                Children =
+                {
+                    new Icon
+                    {
+                        [!Icon.ValueProperty] = new Binding("Icon"),
+                        FontSize = 11,
+                        Width = 13,
+                        [!TemplatedControl.ForegroundProperty] = new DynamicResourceExtension("LauncherTextSecondaryBrush")
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Name"),
+                        FontSize = 11,
+                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("LauncherTextSecondaryBrush")
+                    }
+                }
+            }
+        };
+    }
 }

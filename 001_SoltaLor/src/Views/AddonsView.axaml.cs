@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -27,6 +28,8 @@ namespace SoltaLor.Views
         public AddonsView()
         {
             InitializeComponent();
+            Resources["AddonTemplate"] = new FuncDataTemplate<Addon>((_, _) => BuildAddonCard(), true);
+            Resources["AddonTileTemplate"] = new FuncDataTemplate<Addon>((_, _) => BuildAddonTile(), true);
             Loaded += OnViewLoaded;
             Unloaded += OnViewUnloaded;
 
