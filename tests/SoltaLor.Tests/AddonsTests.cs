@@ -17,6 +17,7 @@ public sealed class AddonsTests : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "soltalor-addons-" + Guid.NewGuid().ToString("N"));
     private readonly string _game;
     private readonly string _addons;
+    private static bool _catalogueDown;
 
     public AddonsTests()
     {
@@ -33,6 +34,7 @@ public sealed class AddonsTests : IDisposable
     public void Dispose()
     {
         AddonsViewModel.TestOverrideGameDirectory = null;
+        _catalogueDown = false;
         Directory.Delete(_root, true);
     }
 
@@ -98,6 +100,21 @@ public sealed class AddonsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task CatalogueDown_ShowsTheErrorAndRetryLoadsItOnceBack()
+    {
+        _catalogueDown = true;
+        using var vm = new AddonsViewModel();
+        await vm.InitializeCatalogAsync(CancellationToken.None);
+        Assert.True(vm.IsError);
+
+        _catalogueDown = false;
+        await ((IAsyncRelayCommand)vm.RetryCommand).ExecuteAsync(null);
+
+        Assert.False(vm.IsError);
+        Assert.Equal(2, vm.ToDownloadAddons.Count);
+    }
+
+    [AvaloniaFact]
     public async Task Recovery_RestoresTheBackedUpModule()
     {
         string operation = Path.Combine(_game, "Interface", "Addons_updates", "op1");
@@ -142,6 +159,8 @@ public sealed class AddonsTests : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             string path = request.RequestUri!.AbsolutePath;
+            if (_catalogueDown)
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
             string? file = path switch
             {
                 "/v1/mods/search" => "catalogue.json",
