@@ -194,6 +194,10 @@ namespace SoltaLor.ViewModels
                     $"Patch response ended early. Expected {totalBytes} bytes, received {totalBytesRead}.");
             }
 
+            // The download stream holds the file with FileShare.None; it is closed before the
+            // header is read again. The using declaration disposes it a second time, which is allowed.
+            await fileStream.DisposeAsync();
+
             // For EXE files, perform additional validation
             if (isExeFile && !TestDisableExeValidation && File.Exists(tempFile))
             {
