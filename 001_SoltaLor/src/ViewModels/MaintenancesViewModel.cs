@@ -157,10 +157,6 @@ namespace SoltaLor.ViewModels
 
                 var posts = await GetMaintenancePosts();
 
-                // The same list instance is cleared and refilled and no change is raised, so the
-                // view depends on a later notification to refresh.
-                MaintenanceList.Clear();
-
                 // An empty result is shown as an error; a swallowed non-network failure in
                 // GetMaintenancePosts also arrives here as empty.
                 if (posts.Count == 0)
@@ -170,10 +166,8 @@ namespace SoltaLor.ViewModels
                     return;
                 }
 
-                foreach (var post in posts)
-                {
-                    MaintenanceList.Add(post);
-                }
+                // Assigned as a new list so the setter raises a change notification for the grid.
+                MaintenanceList = new List<MaintenancePost>(posts);
             }
             catch (HttpRequestException httpEx)
             {

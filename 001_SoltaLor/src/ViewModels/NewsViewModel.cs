@@ -13,12 +13,11 @@ using Newtonsoft.Json;
 using System.Globalization;
 using SoltaLor.Services;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using Avalonia.Threading;
 
 namespace SoltaLor.ViewModels
 {
-    public class NewsViewModel : ReactiveObject, System.ComponentModel.INotifyPropertyChanged, IDisposable
+    public class NewsViewModel : System.ComponentModel.INotifyPropertyChanged, IDisposable
     {
         // ===================== RESOURCE STRINGS =====================
         public string LoadingText => Assets.Resources.Resources.LoadingNews;
@@ -819,7 +818,14 @@ namespace SoltaLor.ViewModels
         public int SelectedIndex
         {
             get => _selectedIndex;
-            set => this.RaiseAndSetIfChanged(ref _selectedIndex, value);
+            set
+            {
+                if (_selectedIndex != value)
+                {
+                    _selectedIndex = value;
+                    OnPropertyChanged(nameof(SelectedIndex));
+                }
+            }
         }
 
         public double ItemWidth
@@ -830,7 +836,10 @@ namespace SoltaLor.ViewModels
                 // A change of 1 px or less is ignored. Note that UpdateColumnCount writes the
                 // field directly and does not go through this setter.
                 if (Math.Abs(_itemWidth - value) > 1) // Trigger only on a visible width change.
-                    this.RaiseAndSetIfChanged(ref _itemWidth, value);
+                {
+                    _itemWidth = value;
+                    OnPropertyChanged(nameof(ItemWidth));
+                }
             }
         }
 
@@ -843,7 +852,8 @@ namespace SoltaLor.ViewModels
                 // at the new width.
                 if (_columnCount != value)
                 {
-                    this.RaiseAndSetIfChanged(ref _columnCount, value);
+                    _columnCount = value;
+                    OnPropertyChanged(nameof(ColumnCount));
                     OnPropertyChanged(nameof(ItemWidth));
                     OnPropertyChanged(nameof(NewsList));
                 }

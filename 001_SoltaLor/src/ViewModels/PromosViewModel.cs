@@ -181,9 +181,6 @@ namespace SoltaLor.ViewModels
 			{
 				var promos = await GetPromoPosts();
 
-				// The list is changed in place, not reassigned, so PromoList is never raised here;
-				// the view refreshes only when ColumnCount changes.
-				PromoList.Clear();
 				if (promos.Count == 0)
 				{
 					IsError = true;
@@ -194,10 +191,8 @@ namespace SoltaLor.ViewModels
 					return;
 				}
 
-				foreach (var promo in promos)
-				{
-					PromoList.Add(promo);
-				}
+				// Assigned as a new list so the setter raises a change notification for the grid.
+				PromoList = new List<PromoItem>(promos);
 			}
 			catch (HttpRequestException httpEx)
 			{

@@ -55,6 +55,8 @@ public partial class NewsView : UserControl
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
+        // Bindings made in code find named elements only through a NameScope of their own.
+        var nameScopeReference = new WeakReference<INameScope>(nameScope);
 
         Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
@@ -148,6 +150,11 @@ public partial class NewsView : UserControl
             var preview = new Border
             {
                 Name = name,
+                // ShowDotPreview centres the preview from its Width: 174 of thumbnail plus padding.
+                Width = 190,
+                Padding = new Thickness(8),
+                // Hidden until a dot is hovered (ShowDotPreview / HideDotPreview).
+                Opacity = 0,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, bottomMargin),
@@ -239,7 +246,7 @@ public partial class NewsView : UserControl
         CarouselAmbient.Child = ambientPanel;
 
         var ambientImage = new Image { Stretch = Stretch.UniformToFill };
-        ambientImage.Bind(Image.SourceProperty, new Binding("SelectedItem.AmbientImage") { ElementName = "ImageSlider" });
+        ambientImage.Bind(Image.SourceProperty, new Binding("SelectedItem.AmbientImage") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         RenderOptions.SetBitmapInterpolationMode(ambientImage, BitmapInterpolationMode.HighQuality);
         ambientPanel.Children.Add(ambientImage);
         ambientPanel.Children.Add(new Border { Background = new ImmutableSolidColorBrush(0xB30F0A07u) });
@@ -279,7 +286,7 @@ public partial class NewsView : UserControl
         nameScope.Register("SideInfoPanel", SideInfoPanel);
         Grid.SetColumn(SideInfoPanel, 1);
         SideInfoPanel.Classes.Add("side-info-panel");
-        SideInfoPanel.Bind(Layoutable.HeightProperty, new Binding("Bounds.Height") { ElementName = "ImageSlider" });
+        SideInfoPanel.Bind(Layoutable.HeightProperty, new Binding("Bounds.Height") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         WideCarouselLayout.Children.Add(SideInfoPanel);
 
         var sideInfoGrid = new Grid
@@ -293,7 +300,7 @@ public partial class NewsView : UserControl
         CarouselTitleText = new TextBlock { Name = "CarouselTitleText" };
         nameScope.Register("CarouselTitleText", CarouselTitleText);
         Grid.SetRow(CarouselTitleText, 0);
-        CarouselTitleText.Bind(EmojiText.SourceProperty, new Binding("SelectedItem.Title") { ElementName = "ImageSlider" });
+        CarouselTitleText.Bind(EmojiText.SourceProperty, new Binding("SelectedItem.Title") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         CarouselTitleText.Classes.Add("carousel-title-side");
         sideInfoGrid.Children.Add(CarouselTitleText);
 
@@ -302,6 +309,7 @@ public partial class NewsView : UserControl
         dateText.Bind(TextBlock.TextProperty, new Binding("SelectedItem.Date")
         {
             ElementName = "ImageSlider",
+            NameScope = nameScopeReference,
             Converter = dateFormatConverter
         });
         dateText.Classes.Add("carousel-date-side");
@@ -309,9 +317,9 @@ public partial class NewsView : UserControl
 
         var subtitleText = new TextBlock();
         Grid.SetRow(subtitleText, 2);
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("SelectedItem.Subtitle") { ElementName = "ImageSlider" });
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("SelectedItem.Subtitle") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         subtitleText.Classes.Add("carousel-subtitle-side");
-        subtitleText.Bind(Visual.IsVisibleProperty, new Binding("SelectedItem.IsDescVisible") { ElementName = "ImageSlider" });
+        subtitleText.Bind(Visual.IsVisibleProperty, new Binding("SelectedItem.IsDescVisible") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         sideInfoGrid.Children.Add(subtitleText);
 
         PatchInfoHost = new Panel
@@ -333,6 +341,7 @@ public partial class NewsView : UserControl
         patchInfoText.Bind(TextBlock.MaxLinesProperty, new Binding("Bounds.Height")
         {
             ElementName = "PatchInfoHost",
+            NameScope = nameScopeReference,
             Converter = Converters.TextLineBudgetConverter.Instance,
             ConverterParameter = "22"
         });
@@ -340,9 +349,9 @@ public partial class NewsView : UserControl
         {
             Converter = Application.Current?.FindResource("FeaturedCaptionFit") as IMultiValueConverter
         };
-        patchInfoBinding.Bindings.Add(new Binding { ElementName = "ImageSlider", Path = "SelectedItem.PatchInfoPreview" });
-        patchInfoBinding.Bindings.Add(new Binding { ElementName = "PatchInfoHost", Path = "Bounds.Width" });
-        patchInfoBinding.Bindings.Add(new Binding { ElementName = "PatchInfoHost", Path = "Bounds.Height" });
+        patchInfoBinding.Bindings.Add(new Binding { ElementName = "ImageSlider", NameScope = nameScopeReference, Path = "SelectedItem.PatchInfoPreview" });
+        patchInfoBinding.Bindings.Add(new Binding { ElementName = "PatchInfoHost", NameScope = nameScopeReference, Path = "Bounds.Width" });
+        patchInfoBinding.Bindings.Add(new Binding { ElementName = "PatchInfoHost", NameScope = nameScopeReference, Path = "Bounds.Height" });
         patchInfoText.Bind(TextBlock.TextProperty, patchInfoBinding);
         PatchInfoHost.Children.Add(patchInfoText);
 
@@ -360,7 +369,7 @@ public partial class NewsView : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });
-        readMoreButton.Bind(Button.CommandParameterProperty, new Binding("SelectedItem.Link") { ElementName = "ImageSlider" });
+        readMoreButton.Bind(Button.CommandParameterProperty, new Binding("SelectedItem.Link") { ElementName = "ImageSlider", NameScope = nameScopeReference });
         sideInfoGrid.Children.Add(readMoreButton);
 
         // Narrow layout: carousel only
@@ -474,10 +483,267 @@ public partial class NewsView : UserControl
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(TileMarginTotal)
         };
-        scrollToTopButton.Bind(ScrollToTopButton.TargetScrollViewerProperty, new Binding { ElementName = "MainScrollViewer" });
+        scrollToTopButton.Bind(ScrollToTopButton.TargetScrollViewerProperty, new Binding { ElementName = "MainScrollViewer", NameScope = nameScopeReference });
         rootGrid.Children.Add(scrollToTopButton);
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
+    }
+
+    private IDataTemplate CreateSlideTemplate()
+    {
+        return new FuncDataTemplate<NewsViewModel.NewsItem>((item, scope) => BuildBannerItem(scope));
+    }
+
+    /// <summary>
+    /// The narrow banner stacks the post's title, date, subtitle and read-more button below the
+    /// artwork, since there is no side panel to hold them.
+    /// </summary>
+    private IDataTemplate CreateNarrowSlideTemplate()
+    {
+        return new FuncDataTemplate<NewsViewModel.NewsItem>((item, scope) =>
+        {
+            var clickableGrid = BuildBannerItem(scope);
+            clickableGrid.RowDefinitions = new RowDefinitions("Auto,Auto");
+
+            var overlay = new Border { Padding = new Thickness(TileMarginTotal) };
+            Grid.SetRow(overlay, 1);
+            overlay.Classes.Add("carousel-overlay");
+            clickableGrid.Children.Add(overlay);
+
+            var overlayPanel = new StackPanel { Spacing = 6 };
+            overlay.Child = overlayPanel;
+
+            var title = new TextBlock();
+            title.Bind(EmojiText.SourceProperty, new Binding("Title"));
+            title.Classes.Add("carousel-title");
+            overlayPanel.Children.Add(title);
+
+            var date = new TextBlock();
+            date.Bind(TextBlock.TextProperty, new Binding("Date") { Converter = (IValueConverter)Resources["DateFormatConverter"]! });
+            date.Classes.Add("carousel-date");
+            overlayPanel.Children.Add(date);
+
+            var subtitle = new TextBlock();
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Classes.Add("carousel-subtitle");
+            subtitle.Bind(Visual.IsVisibleProperty, new Binding("IsDescVisible"));
+            overlayPanel.Children.Add(subtitle);
+
+            var readMore = new Button
+            {
+                Cursor = new Cursor(StandardCursorType.Hand),
+                Margin = new Thickness(0, 10, 0, 0)
+            };
+            readMore.Classes.Add("read-more");
+            readMore.Classes.Add("compact-read-more");
+            readMore.Bind(ContentControl.ContentProperty, new Binding("DataContext.ReadMoreButton")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            });
+            readMore.Bind(Button.CommandProperty, new Binding("DataContext.OpenLinkCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            });
+            readMore.Bind(Button.CommandParameterProperty, new Binding("Link"));
+            overlayPanel.Children.Add(readMore);
+
+            return clickableGrid;
+        });
+    }
+
+    /// <summary>
+    /// One banner: the post's artwork at the carousel's width and 16:9 height, clickable through
+    /// Grid_PointerReleased with the post's link in Tag.
+    /// </summary>
+    private Grid BuildBannerItem(INameScope scope)
+    {
+        var clickableGrid = new Grid
+        {
+            Name = "ClickableGrid",
+            VerticalAlignment = VerticalAlignment.Top,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            ClipToBounds = true,
+            Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        scope?.Register("ClickableGrid", clickableGrid);
+        clickableGrid.Bind(Control.TagProperty, new Binding("Link"));
+        clickableGrid.PointerReleased += Grid_PointerReleased;
+
+        var image = new CrispImage
+        {
+            Stretch = Stretch.UniformToFill,
+            VerticalAlignment = VerticalAlignment.Top,
+            HorizontalAlignment = HorizontalAlignment.Center
+        };
+        RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.HighQuality);
+        image.Bind(CrispImage.OriginalSourceProperty, new Binding("DisplayImage"));
+        image.Bind(WidthProperty, new Binding("Bounds.Width")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Carousel) }
+        });
+        image.Bind(HeightProperty, new Binding("Bounds.Width")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Carousel) },
+            Converter = (IValueConverter)Resources["BannerAspectRatioConverter"]!,
+            ConverterParameter = ".5625"
+        });
+
+        clickableGrid.Children.Add(image);
+        return clickableGrid;
+    }
+
+    private ITemplate<Panel> CreateDotsPanelTemplate()
+    {
+        return new FuncTemplate<Panel>(() => new StackPanel { Orientation = Orientation.Horizontal });
+    }
+
+    private ITemplate<Panel> CreateNarrowDotsPanelTemplate()
+    {
+        return new FuncTemplate<Panel>(() => new StackPanel { Orientation = Orientation.Horizontal });
+    }
+
+    private IDataTemplate CreateDotTemplate()
+    {
+        return new FuncDataTemplate<NewsViewModel.NewsItem>((item, scope) => new Panel { Width = 16d, Height = 16d });
+    }
+
+    private IDataTemplate CreateNarrowDotTemplate()
+    {
+        return new FuncDataTemplate<NewsViewModel.NewsItem>((item, scope) => new Panel { Width = 16d, Height = 16d });
+    }
+
+    private ITemplate<Panel> CreateNewsPanelTemplate()
+    {
+        return new FuncTemplate<Panel>(() =>
+        {
+            var grid = new UniformGrid
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(0)
+            };
+            grid.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.ColumnCount")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            });
+            return grid;
+        });
+    }
+
+    /// <summary>
+    /// Builds one news card: a button that raises OpenLink with the item's Link in Tag, holding a
+    /// 16:9 image with a gradient over it and a text stack below.
+    /// </summary>
+    private IDataTemplate CreateNewsItemTemplate()
+    {
+        return new FuncDataTemplate<NewsViewModel.NewsItem>((item, nameScope) =>
+        {
+            // Bindings built later reach the named elements through this weak reference, so
+            // they do not keep the name scope alive.
+            var nameScopeReference = new WeakReference<INameScope>(nameScope);
+
+            var root = new Border();
+            // Every card takes its width from the ItemWidth of the enclosing UserControl's
+            // DataContext, not from its own item, so all cards in the feed share one width.
+            root.Bind(Layoutable.WidthProperty, new Binding("DataContext.ItemWidth")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            });
+            root.Margin = new Thickness(10.0, 10.0, 10.0, 10.0);
+
+            var button = new Button();
+            root.Child = button;
+            button.Classes.Add("news-item");
+            button.AddHandler(Button.ClickEvent, OpenLink, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            button.Bind(Control.TagProperty, new Binding("Link"));
+            button.HorizontalAlignment = HorizontalAlignment.Stretch;
+
+            var card = new Border();
+            button.Content = card;
+            card.Classes.Add("post-card");
+
+            var cardGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto") };
+            card.Child = cardGrid;
+
+            var imageContainer = new Border();
+            cardGrid.Children.Add(imageContainer);
+            Grid.SetRow(imageContainer, 0);
+            imageContainer.Classes.Add("post-image-container");
+
+            var imageGrid = new Grid();
+            imageContainer.Child = imageGrid;
+
+            var image = new CrispImage();
+            imageGrid.Children.Add(image);
+            RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.HighQuality);
+            image.Bind(CrispImage.OriginalSourceProperty, new Binding("DisplayImage"));
+            image.Bind(Layoutable.WidthProperty, new Binding("Bounds.Width")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border), Tree = TreeType.Visual }
+            });
+            image.Bind(Layoutable.HeightProperty, new Binding("Bounds.Width")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border), Tree = TreeType.Visual },
+                Converter = Converters.AspectRatioConverter.Instance,
+                ConverterParameter = ".5625"
+            });
+
+            var gradient = new Border();
+            imageGrid.Children.Add(gradient);
+            gradient.Classes.Add("post-image-gradient");
+
+            var content = new StackPanel { Name = "CardContent" };
+            cardGrid.Children.Add(content);
+            Grid.SetRow(content, 1);
+            content.Classes.Add("post-card-content");
+            nameScope.Register("CardContent", content);
+
+            // Turns the measured heights of title and subtitle into a line count stored in this
+            // panel's Tag.
+            var bodyLines = new MultiBinding
+            {
+                Converter = Application.Current?.FindResource("CardBodyLines") as IMultiValueConverter
+            };
+            bodyLines.Bindings.Add(new Binding("Bounds.Height") { ElementName = "CardTitle", NameScope = nameScopeReference });
+            bodyLines.Bindings.Add(new Binding("Bounds.Height") { ElementName = "CardSubtitle", NameScope = nameScopeReference });
+            content.Bind(Control.TagProperty, bodyLines);
+
+            var title = new TextBlock { Name = "CardTitle" };
+            content.Children.Add(title);
+            nameScope.Register("CardTitle", title);
+            title.Bind(EmojiText.SourceProperty, new Binding("Title"));
+            title.Classes.Add("news-title");
+
+            var date = new TextBlock();
+            content.Children.Add(date);
+            date.Bind(TextBlock.TextProperty, new Binding("Date") { Converter = (IValueConverter)Resources["DateFormatConverter"]! });
+            date.Classes.Add("news-date");
+
+            var subtitle = new TextBlock { Name = "CardSubtitle" };
+            content.Children.Add(subtitle);
+            nameScope.Register("CardSubtitle", subtitle);
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Classes.Add("news-subtitle");
+            subtitle.Bind(Visual.IsVisibleProperty, new Binding("IsDescVisible"));
+
+            var patchInfo = new TextBlock();
+            content.Children.Add(patchInfo);
+            patchInfo.Classes.Add("news-patch-info");
+            // The line count from CardContent's Tag caps how many lines the patch text may take.
+            patchInfo.Bind(TextBlock.MaxLinesProperty, new Binding("Tag") { ElementName = "CardContent", NameScope = nameScopeReference });
+
+            // Trims the patch text against the panel's width and the same line count, so the text
+            // is cut to the space left and not only clipped by MaxLines.
+            var caption = new MultiBinding
+            {
+                Converter = Application.Current?.FindResource("CardCaptionFit") as IMultiValueConverter
+            };
+            caption.Bindings.Add(new Binding("PatchInfoCardText"));
+            caption.Bindings.Add(new Binding("Bounds.Width") { ElementName = "CardContent", NameScope = nameScopeReference });
+            caption.Bindings.Add(new Binding("Tag") { ElementName = "CardContent", NameScope = nameScopeReference });
+            patchInfo.Bind(TextBlock.TextProperty, caption);
+
+            return root;
+        });
     }
 }
