@@ -400,35 +400,16 @@ namespace SoltaLor.ViewModels
                 Interval = TimeSpan.FromSeconds(1)
             };
 
-            timer.Tick += (sender, e) =>
+            // The context keeps one presence handler per countdown and detaches it when the promo
+            // ends, so hiding the window no longer stops the timer for good.
+            var countdown = new PromoCountdownContext
             {
-                if (!RefreshPromoCountdown(
-                    promoMenuItem,
-                    promoMenuItem.PromoEndDateUtc,
-                    DateTime.UtcNow))
-                {
-                    timer.Stop();
-                    HideExpiredPromo(promoMenuItem);
-                }
+                timer = timer,
+                owner = this,
+                promoMenuItem = promoMenuItem
             };
-
-            LauncherWindowPresence.Changed += visible =>
-            {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    if (visible && PromoMenuItem == promoMenuItem)
-                    {
-                        RefreshPromoCountdown(
-                            promoMenuItem,
-                            promoMenuItem.PromoEndDateUtc,
-                            DateTime.UtcNow);
-                    }
-                    else
-                    {
-                        timer.Stop();
-                    }
-                });
-            };
+            timer.Tick += countdown.OnTimerTick;
+            LauncherWindowPresence.Changed += countdown.OnWindowPresenceChanged;
 
             timer.Start();
         }
