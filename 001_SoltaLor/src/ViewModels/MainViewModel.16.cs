@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using AlteRio.Downloads;
-using Avalonia.Media;
 using Avalonia.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using IniParser;
@@ -126,8 +125,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         "An internet connection is required for this feature.");
 
     public string SettingsLoadingText => Resources.Loading;
-
-    public IBrush BackgroundBrush { get; } = Brushes.Transparent;
 
     internal LauncherRunContext CurrentRunContext { get; } = LauncherRunContextService.DetectCurrent();
 
