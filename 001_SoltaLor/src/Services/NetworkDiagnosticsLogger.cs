@@ -73,6 +73,34 @@ public static class NetworkDiagnosticsLogger
         }
     }
 
+    public static void Log(string message, Exception exception)
+    {
+        if (!ENABLE_NETWORK_DIAGNOSTICS) return;
+        Log($"{message}: {DescribeException(exception)}");
+    }
+
+    /// <summary>
+    /// One line for an exception and its inner exceptions: type, HTTP status or request error,
+    /// socket error code and message of each.
+    /// </summary>
+    public static string DescribeException(Exception exception)
+    {
+        var parts = new System.Collections.Generic.List<string>();
+        for (var current = exception; current != null; current = current.InnerException)
+        {
+            var detail = current switch
+            {
+                System.Net.Http.HttpRequestException http when http.StatusCode != null => $" (HTTP {(int)http.StatusCode.Value})",
+                System.Net.Http.HttpRequestException http => $" ({http.HttpRequestError})",
+                System.Net.Sockets.SocketException socket => $" ({socket.SocketErrorCode})",
+                _ => string.Empty
+            };
+            parts.Add($"{current.GetType().Name}{detail}: {current.Message}");
+        }
+
+        return string.Join(" -> ", parts);
+    }
+
     public static void LogSeparator()
     {
         if (!ENABLE_NETWORK_DIAGNOSTICS) return;

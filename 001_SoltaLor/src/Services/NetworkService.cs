@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Polly;
 
 namespace SoltaLor.Services;
 
@@ -22,6 +23,7 @@ public partial class NetworkService
     private readonly object _httpClientLock = new();
     private HttpClient? _metadataRangeClient;
     private bool _diagnosticsInitialized = false;
+    private const int TransportRetryCount = 2;
 
     public static NetworkService Instance => _instance.Value;
 
@@ -241,6 +243,32 @@ public partial class NetworkService
         return await ExecuteWithRetryAsync(
             (client, _) => httpRequest(client),
             CancellationToken.None).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Runs the request on the shared client, retrying transport faults (no response, or a
+    /// timeout that is not the caller's cancellation) up to twice, 1 and 2 seconds apart. Any
+    /// response, successful or not, is returned to the caller as it came.
+    /// </summary>
+    private async Task<T> ExecuteWithRetryAsync<T>(
+        Func<HttpClient, CancellationToken, Task<T>> httpRequest,
+        CancellationToken cancellationToken)
+    {
+        var policy = Policy
+            .Handle<HttpRequestException>(ex => ex.StatusCode == null)
+            .Or<TaskCanceledException>(_ => !cancellationToken.IsCancellationRequested)
+            .WaitAndRetryAsync(
+                TransportRetryCount,
+                retryAttempt => TimeSpan.FromSeconds(retryAttempt),
+                onRetry: (exception, delay, retryCount, _) =>
+                {
+                    Console.WriteLine($"[Network] Request failed ({exception.GetType().Name}: {exception.Message}); retry {retryCount}/{TransportRetryCount} in {delay.TotalSeconds:0}s");
+                    NetworkDiagnosticsLogger.Log($"NetworkService: retry {retryCount}/{TransportRetryCount} after transport fault", exception);
+                });
+
+        return await policy.ExecuteAsync(
+            token => httpRequest(HttpClient, token),
+            cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<HttpResponseMessage> GetAsync(string url)

@@ -1,0 +1,18 @@
+[
+  {
+    "image": "https://launcher.example/images/event-1.png",
+    "ThreadID": "301",
+    "Subject": "Double experience weekend",
+    "Message": "All experience gains are doubled from Friday to Sunday.",
+    "Date": "2026-12-11 08:00:00",
+    "Link": "https://portal.example/events/301"
+  },
+  {
+    "image": "https://launcher.example/images/event-2.png",
+    "ThreadID": "302",
+    "Subject": "Guild siege tournament",
+    "Message": "Sign up your guild for the tournament.",
+    "Date": "2026-12-09 20:00:00",
+    "Link": "https://portal.example/events/302"
+  }
+]

@@ -1,0 +1,3 @@
+{
+  "next_poll_seconds": 60
+}

@@ -1,0 +1,4 @@
+{
+  "status": "success",
+  "message": "File uploaded successfully"
+}

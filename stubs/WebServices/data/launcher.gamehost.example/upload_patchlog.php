@@ -1,0 +1,1 @@
+Patchlog uploaded successfully
