@@ -131,7 +131,7 @@ public sealed class WebServicesStandIn : IAsyncDisposable
     private static string GetContentType(string file)
     {
         var extension = Path.GetExtension(file).ToLowerInvariant();
-        if (extension == ".php")
+        if (extension == ".php" || extension.Length == 0)
         {
             // Scripts answer JSON or plain text; which one is told by the content.
             using var reader = new StreamReader(file);

@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Makes a stand-in game folder: copies template/ (MelroTra.ini, fdb/, Interface/Addons/ with a
+# sample addon, client.exe), packs update-inf/*.ini into update.inf (a password zip, as the
+# launcher reads it), and publishes the launcher's desktop apphost (SoltaLor.Desktop) into it,
+# since the launcher takes its own folder as the game folder.
+# Usage: stubs/GameFolder/make-game-folder.sh <game folder> [--no-launcher]
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+root="$(cd "$here/../.." && pwd)"
+dest="${1:?usage: make-game-folder.sh <game folder> [--no-launcher]}"
+# The password literal the launcher's code uses for update.inf (ViewModels/MainViewModel.8.cs).
+update_inf_password='<update-inf-password>'
+
+command -v zip >/dev/null || { echo "make-game-folder: 'zip' is missing (apt-get install zip)" >&2; exit 1; }
+mkdir -p "$dest"
+dest="$(cd "$dest" && pwd)"
+cp -a "$here/template/." "$dest/"
+rm -f "$dest/update.inf"
+(cd "$here/update-inf" && zip -q -X -P "$update_inf_password" "$dest/update.inf" ./*.ini)
+
+if [[ "${2:-}" != "--no-launcher" ]]; then
+  dotnet publish "$root/002_SoltaLorDesktop/src/SoltaLor.Desktop.csproj" -c Debug -o "$dest" -nologo -v q
+fi
+echo "Game folder ready: $dest"

@@ -1,0 +1,2 @@
+-- Quest Helper: stand-in sample addon
+QuestHelper = { version = "1.0" }

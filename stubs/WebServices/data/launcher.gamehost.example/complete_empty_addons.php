@@ -1,0 +1,1 @@
+SUCCESS: request completed

@@ -1,0 +1,1 @@
+{"status":"success","message":"Addon data stored"}

@@ -1,0 +1,1 @@
+SUCCESS: addons stored
