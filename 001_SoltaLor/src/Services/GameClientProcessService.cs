@@ -22,6 +22,14 @@ public sealed class GameClientProcessService
     /// </summary>
     private static long _closeRequestedTicks = DateTime.MinValue.Ticks;
 
+    public GameClientProcessService()
+        : this(
+            new SystemGameClientProcessAdapter(),
+            () => Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory,
+            Task.Delay)
+    {
+    }
+
     internal GameClientProcessService(
         IGameClientProcessAdapter processAdapter,
         Func<string> launcherDirectoryProvider,
@@ -86,7 +94,7 @@ public sealed class GameClientProcessService
             await KillRemainingClientsAsync();
             return await WaitUntilNoGameClientsAsync(_forceCloseTimeout)
                 ? GameClientCloseResult.Closed
-                : GameClientCloseResult.CloseFailed;
+                : GameClientCloseResult.StillRunning;
         }
         catch (Exception ex)
         {

@@ -73,16 +73,16 @@ public sealed class Crc32 : HashAlgorithm
             // Each slice extends the previous slice by one more zero byte: entry k = (entry k-1 >>
             // 8) ^ table[low byte of entry k-1].
             for (int k = 256; k < 16 * 256; k += 256)
-                table[k + i] = (table0[i] >> 8) ^ table[table0[i] & 0xFF];
+                table[k + i] = (table[k - 256 + i] >> 8) ^ table0[table[k - 256 + i] & 0xFF];
         }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static uint CalculateHash(uint crc, byte[] buffer, int start, int size)
     {
-        // Callers pass the finalized form (Seed at start, or the previous return value), so undo
-        // the final XOR before continuing.
-        uint kCrc = crc ^ Seed;
+        // Callers pass the running register (Seed at start, or the previous return value); the final
+        // XOR is applied only once, by HashFinal or Compute.
+        uint kCrc = crc;
 
         int currentPos = start;
         uint[] tab = Table;
@@ -100,22 +100,22 @@ public sealed class Crc32 : HashAlgorithm
 
             // The last byte of the block (Four's top byte) gets the slice with the fewest trailing
             // bytes appended; the first byte gets slice 15.
-            kCrc = tab[((int)(Four >> 24) & 0xFF) + 0xF00]
-                   ^ tab[((int)(Four >> 16) & 0xFF) + 0xE00]
-                   ^ tab[((int)(Four >> 8) & 0xFF) + 0xD00]
-                   ^ tab[(int)(Four & 0xFF) + 0xC00]
-                   ^ tab[((int)(Three >> 24) & 0xFF) + 0xB00]
-                   ^ tab[((int)(Three >> 16) & 0xFF) + 0xA00]
-                   ^ tab[((int)(Three >> 8) & 0xFF) + 0x900]
-                   ^ tab[(int)(Three & 0xFF) + 0x800]
-                   ^ tab[((int)(Two >> 24) & 0xFF) + 0x700]
-                   ^ tab[((int)(Two >> 16) & 0xFF) + 0x600]
-                   ^ tab[((int)(Two >> 8) & 0xFF) + 0x500]
-                   ^ tab[(int)(Two & 0xFF) + 0x400]
-                   ^ tab[((int)(One >> 24) & 0xFF) + 0x300]
-                   ^ tab[((int)(One >> 16) & 0xFF) + 0x200]
-                   ^ tab[((int)(One >> 8) & 0xFF) + 0x100]
-                   ^ tab[(int)(One & 0xFF)];
+            kCrc = tab[((int)(Four >> 24) & 0xFF)]
+                   ^ tab[((int)(Four >> 16) & 0xFF) + 0x100]
+                   ^ tab[((int)(Four >> 8) & 0xFF) + 0x200]
+                   ^ tab[(int)(Four & 0xFF) + 0x300]
+                   ^ tab[((int)(Three >> 24) & 0xFF) + 0x400]
+                   ^ tab[((int)(Three >> 16) & 0xFF) + 0x500]
+                   ^ tab[((int)(Three >> 8) & 0xFF) + 0x600]
+                   ^ tab[(int)(Three & 0xFF) + 0x700]
+                   ^ tab[((int)(Two >> 24) & 0xFF) + 0x800]
+                   ^ tab[((int)(Two >> 16) & 0xFF) + 0x900]
+                   ^ tab[((int)(Two >> 8) & 0xFF) + 0xA00]
+                   ^ tab[(int)(Two & 0xFF) + 0xB00]
+                   ^ tab[((int)(One >> 24) & 0xFF) + 0xC00]
+                   ^ tab[((int)(One >> 16) & 0xFF) + 0xD00]
+                   ^ tab[((int)(One >> 8) & 0xFF) + 0xE00]
+                   ^ tab[(int)(One & 0xFF) + 0xF00];
 
             currentPos += 16;
         }
@@ -129,9 +129,8 @@ public sealed class Crc32 : HashAlgorithm
             currentPos++;
         }
 
-        // Returned finalized so Compute's result is the usual CRC-32 and can be fed back in as
-        // crc.
-        return kCrc ^ Seed;
+        // Returned as the running register, so it can be fed back in as crc.
+        return kCrc;
     }
 
     /// <summary>
@@ -140,6 +139,6 @@ public sealed class Crc32 : HashAlgorithm
     public static uint Compute(byte[] buffer)
     {
         // Empty input returns 0 because Seed ^ Seed cancels out.
-        return CalculateHash(Seed, buffer, 0, buffer.Length);
+        return CalculateHash(Seed, buffer, 0, buffer.Length) ^ Seed;
     }
 }
