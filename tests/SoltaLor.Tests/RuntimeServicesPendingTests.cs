@@ -86,7 +86,9 @@ public class RuntimeServicesPendingTests
             Assert.Contains("SaveFailed", errors);
 
             Assert.True(await service.FlushTodayAndCheckSentAsync(TimeSpan.FromSeconds(5)));
-            Assert.True(await service.FlushTodayAndCheckSentAsync(TimeSpan.FromSeconds(5)));
+            // A rescan (as after the log migration) finds the archive already sent.
+            await service.RefreshAfterMigrationAsync();
+            await service.TryFlushPendingAsync(TimeSpan.FromSeconds(5));
             Assert.Single(client.Requests);
             Assert.Equal("2026-03-04", client.Requests[0].LogDate);
             Assert.Equal(LauncherErrorArchive.CalculateSha256(archive), client.Requests[0].Sha256);
@@ -111,7 +113,9 @@ public class RuntimeServicesPendingTests
             await service.LogErrorAsync(new Exception("x"), "X");
             Assert.False(await service.FlushTodayAndCheckSentAsync(TimeSpan.FromSeconds(5)));
 
-            var pending = Assert.Single(service.GetStateSnapshot().PendingReports);
+            var state = System.Text.Json.JsonSerializer.Deserialize<LauncherErrorUploadState>(
+                File.ReadAllText(Path.Combine(service.ReportDirectory, "launcher_error_upload_state.json")))!;
+            var pending = Assert.Single(state.PendingReports);
             Assert.Equal(1, pending.FailureCount);
             Assert.Equal(clock.UtcNow + TimeSpan.FromMinutes(30), pending.NextAttemptUtc);
         }

@@ -168,14 +168,6 @@ internal sealed class LauncherErrorReportService
     internal string GetArchivePath(DateTimeOffset localNow) =>
         Path.Combine(ReportDirectory, $"error_launcher_{localNow:yyyy-MM-dd}.zip");
 
-    internal LauncherErrorUploadState GetStateSnapshot()
-    {
-        lock (_state)
-        {
-            return _state.Clone();
-        }
-    }
-
     internal async Task StartAsync()
     {
         await _gate.WaitAsync().ConfigureAwait(false);
