@@ -846,6 +846,44 @@ public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
     public bool IsSkyObjectDetailEnabled => SkyObjects && IsModernVisuals;
 
     /// <summary>
+    /// Sky levels as SkyQualityLevelText numbers them: Normal is the plain sky (0), Medium adds sky
+    /// objects (1, the highest level DX9 and Legacy Visuals keep), Ultra is the realistic sky (4).
+    /// </summary>
+    private enum SkyQualityLevel
+    {
+        Normal = 0,
+        Medium = 1,
+        Ultra = 4
+    }
+
+    /// <summary>
+    /// Terrain texture steps, zero-based: None is the lowest step, Medium the first one with the
+    /// terrain surface highlights, VeryHigh the highest splat detail and Ultra that detail with
+    /// MoreTerrainDetail (modern visuals only).
+    /// </summary>
+    private enum TerrainTextureQualityLevel
+    {
+        None = 0,
+        Medium = 1,
+        VeryHigh = 3,
+        Ultra = 4
+    }
+
+    /// <summary>
+    /// What each sky level turns on, indexed by level 0 to 4, following SkyQualityLevelText:
+    /// objects from 1, procedural clouds with cloud quality 8 from 2, full detail and cloud quality
+    /// 16 from 3, and the realistic sky with cloud quality 24 at 4.
+    /// </summary>
+    private static readonly (bool Realistic, bool Objects, int Detail, bool Clouds, int CloudQuality)[] SkyQualityLevels =
+    {
+        (false, false, 0, false, 0),
+        (false, true, 0, false, 0),
+        (false, true, 1, true, 8),
+        (false, true, 3, true, 16),
+        (true, true, 3, true, 24)
+    };
+
+    /// <summary>
     /// Returns the index of the sky preset from 0 to 4 that is closest to the given individual
     /// settings. A mismatch in realistic or objects costs 4, a mismatch in clouds costs 2, the
     /// detail gap counts from level 1 on, and the cloud quality gap divided by 8 counts from level

@@ -741,13 +741,10 @@ namespace SoltaLor.ViewModels
             }
 
             // Windowed mode: 0 = full screen, 1 = window, 2 = borderless window
-            configData["display"]["windowed mode"] = DisplayMode switch
-            {
-                DisplayModeFullScreen => "0",
-                DisplayModeWindowMode => "1",
-                DisplayModeBorderlessWindow => "2",
-                _ => "0"
-            };
+            configData["display"]["windowed mode"] =
+                DisplayMode == DisplayModeWindowMode ? "1"
+                : DisplayMode == DisplayModeBorderlessWindow ? "2"
+                : "0";
 
             // The preset index is written as is, so Manual is written as 0.
             configData["display"]["quality"] = _displayQuality.ToString(CultureInfo.InvariantCulture);

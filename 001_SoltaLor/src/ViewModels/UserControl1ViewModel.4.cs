@@ -515,6 +515,47 @@ namespace SoltaLor.ViewModels
         }
 
         /// <summary>
+        /// The quality id stored as [display] quality for each preset tier (0 manual, 1 lowest, 2
+        /// low, 3 medium, 4 standard, 5 high, 6 very high, 7 ultra). Very high is 6 and ultra is 4;
+        /// the standard preset came later and takes the next free id, 7.
+        /// </summary>
+        private static readonly int[] GraphicPresetQualityIds = { 0, 1, 2, 3, 7, 5, 6, 4 };
+
+        // Preset values by preset index: 0 lowest, 1 low, 2 medium, 3 standard, 4 high, 5 very
+        // high, 6 ultra. Each stays inside the range its property accepts.
+        private static readonly bool[] PresetBloom = { false, false, true, true, true, true, true };
+        private static readonly int[] PresetWorldDetail = { 0, 1, 2, 2, 3, 3, 3 };
+        private static readonly int[] PresetTextureDetail = { 0, 1, 2, 3, 3, 4, 4 };
+        private static readonly int[] PresetCharacterDetail = { 0, 2, 4, 5, 5, 6, 6 };
+        private static readonly int[] PresetTerrainTextureDetail = { 0, 1, 2, 3, 3, 3, 3 };
+        private static readonly int[] PresetTerrainMinLod = { 0, 1, 2, 3, 3, 4, 4 };
+        private static readonly bool[] PresetModernTerrainDetail = { false, false, false, true, true, true, true };
+        private static readonly int[] PresetWaterDetailsModern = { 0, 1, 1, 2, 2, 3, 3 };
+        private static readonly int[] PresetWaterDetailsLegacy = { 0, 0, 1, 1, 1, 1, 1 };
+        private static readonly int[] PresetSkyQuality = { 0, 1, 2, 2, 2, 3, 4 };
+        private static readonly bool[] PresetWaterObjectInteraction = { false, false, true, true, true, true, true };
+        private static readonly bool[] PresetWaterRipples = { false, false, true, true, true, true, true };
+        private static readonly bool[] PresetPuddlesModern = { false, false, false, true, true, true, true };
+        private static readonly double[] PresetPuddleDensity = { 30, 30, 50, 50, 70, 85, 100 };
+        private static readonly int[] PresetViewDistanceStep = { 0, 2, 4, 6, 7, 9, 10 };
+        private static readonly int[] PresetDoodadDistance = { 400, 600, 800, 800, 1000, 1200, 1200 };
+        private static readonly int[] PresetEffectDensity = { 1, 2, 3, 4, 4, 5, 5 };
+        private static readonly bool[] PresetLootEffects = { false, true, true, true, true, true, true };
+        private static readonly bool[] PresetWeaponGlow = { false, false, true, true, true, true, true };
+        private static readonly int[] PresetFarTerrainModern = { 0, 0, 1, 2, 2, 2, 2 };
+        private static readonly int[] PresetShadowLevelModern = { 0, 1, 2, 2, 2, 3, 4 };
+        private static readonly int[] PresetShadowLevelLegacy = { 0, 1, 2, 2, 2, 3, 3 };
+        private static readonly int[] PresetShadowStepModern = { 1, 1, 2, 3, 3, 4, 4 };
+        private static readonly int[] PresetShadowStepLegacy = { 1, 1, 2, 2, 3, 3, 4 };
+        private static readonly bool[] PresetShadowType = { false, false, false, false, true, true, true };
+        private static readonly int[] PresetGrassTypeModern = { 0, 1, 1, 2, 2, 2, 2 };
+        private static readonly double[] PresetGrassDensityModern = { 0, 30, 50, 75, 100, 100, 100 };
+        private static readonly int[] PresetAnisotropicFiltering = { 1, 2, 4, 4, 8, 16, 16 };
+        private static readonly int[] PresetSnowQualityModern = { 0, 0, 1, 1, 1, 2, 2 };
+        private static readonly bool[] PresetBackdropBlur = { false, false, false, true, true, true, true };
+        private static readonly int[] PresetAmbientLifeQuality = { 0, 1, 2, 2, 2, 3, 3 };
+
+        /// <summary>
         /// The array index is the preset tier. Index 0 is the manual entry, and the order must
         /// match GraphicPresetQualityIds.
         /// </summary>

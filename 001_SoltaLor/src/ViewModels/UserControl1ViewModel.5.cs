@@ -779,6 +779,16 @@ public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
         return defaultList;
     }
 
+    /// <summary>
+    /// Game translations are shared by every instance and loaded once per process under
+    /// _gameTranslationsLoadLock; until then both tables are empty and every lookup uses its
+    /// fallback.
+    /// </summary>
+    private static readonly object _gameTranslationsLoadLock = new();
+    private static Dictionary<string, string> _gameTranslations = new();
+    private static Dictionary<string, string> _gameTranslationsEnglish = new();
+    private static volatile bool _gameTranslationsLoadedFromClient;
+
     internal static Task EnsureGameTranslationsLoadedAsync()
     {
         lock (_gameTranslationsLoadLock)

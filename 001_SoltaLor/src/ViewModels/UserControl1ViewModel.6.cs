@@ -124,7 +124,7 @@ namespace SoltaLor.ViewModels
         /// and the current resolution) so bindings have values before InitializeAsync replaces them
         /// with detected data.
         /// </summary>
-        public UserControl1ViewModel(MainViewModel mainViewModel, object previousView)
+        public UserControl1ViewModel(MainViewModel mainViewModel, object previousView = null)
         {
             _mainViewModel = mainViewModel;
             _previousView = previousView;
@@ -279,6 +279,15 @@ namespace SoltaLor.ViewModels
                         (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?
                             .MainWindow);
             }
+        }
+
+        /// <summary>
+        /// The diagnostics text of a failed cleanup: a header in the launcher language, then the
+        /// exception with its inner exceptions.
+        /// </summary>
+        private static string LocalizeAddonDiagnosticsHeader(Exception exception)
+        {
+            return GetLauncherString("AddonDiagnosticsHeader", "Diagnostics:") + Environment.NewLine + exception;
         }
 
         public void InitializeNotificationHandler(Action<string, string> showNotificationHandler)

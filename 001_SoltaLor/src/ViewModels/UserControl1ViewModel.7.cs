@@ -802,5 +802,149 @@ namespace SoltaLor.ViewModels
         /// gives 3.
         /// </summary>
         private static int ClampShadowStep(double step) => step >= 1 ? step >= 4 ? 4 : (int)Math.Floor(step + 0.5) : 1;
+
+        /// <summary>
+        /// Stored DX11 methods in the order of Dx11AntiAliasingOptions (Off, FXAA, CMAA, SSAA, MSAA);
+        /// method 3 is not offered.
+        /// </summary>
+        private static readonly int[] Dx11AntiAliasingMethods = { Dx11AaMethodOff, Dx11AaMethodFxaa, Dx11AaMethodCmaa, Dx11AaMethodSsaa, Dx11AaMethodMsaa };
+        private static readonly int[] AntiAliasingMultipliers = { 1, 2, 4, 8 };
+        private static readonly int[] AnisotropicFilteringValues = { 1, 2, 4, 8, 16 };
+
+        /// <summary>
+        /// False when the section or key is missing or the value is not an invariant integer.
+        /// </summary>
+        private static bool TryParseKeyInt(KeyDataCollection section, string key, out int value)
+        {
+            value = 0;
+            return section != null && section.ContainsKey(key)
+                && int.TryParse(section[key], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+        }
+
+        private static bool TryParseKeyDouble(KeyDataCollection section, string key, out double value)
+        {
+            value = 0;
+            return section != null && section.ContainsKey(key)
+                && double.TryParse(section[key], NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                && double.IsFinite(value);
+        }
+
+        /// <summary>
+        /// Writes back every key that LoadLegacyVisualsSetting, LoadAntiAliasingSettings,
+        /// LoadRendererDependentSettings and LoadQualityLevels read, so a reload shows the same
+        /// values, then the colour grade and the values only presets set.
+        /// </summary>
+        private void SaveRendererDependentSettings(IniData data)
+        {
+            foreach (var section in new[] { "display", "visual effects", "visual detail", "sky", "shadows", "combat" })
+                data.Sections.AddSection(section);
+
+            var display = data["display"];
+            var visualEffects = data["visual effects"];
+            var visualDetail = data["visual detail"];
+            var shadows = data["shadows"];
+            string Flag(bool value) => value ? "1" : "0";
+            string Number(int value) => value.ToString(CultureInfo.InvariantCulture);
+            string Fraction(double percent) => (percent / 100.0).ToString("0.##", CultureInfo.InvariantCulture);
+
+            display["legacy visuals"] = Flag(_legacyVisuals);
+            display["dx9 aa method windowed"] = Number(_dx9AaMethodWindowed);
+            display["dx9 aa multiplier windowed"] = Number(_dx9AaMultiplierWindowed);
+            display["dx9 aa method fullscreen"] = Number(_dx9AaMethodFullscreen);
+            display["dx9 aa multiplier fullscreen"] = Number(_dx9AaMultiplierFullscreen);
+
+            // The method is stored from selection version 4 on; fxaa and temporal are kept in step
+            // with it so the loader maps them back to the same method.
+            if (!TryParseKeyInt(visualEffects, "dx11 aa selection version", out int selectionVersion) || selectionVersion < 4)
+                visualEffects["dx11 aa selection version"] = "4";
+            visualEffects["dx11 aa method"] = Number(_dx11AaMethod);
+            visualEffects["dx11 aa multiplier"] = Number(Dx11AntiAliasingMultiplier);
+            visualEffects["dx11 fxaa"] = Flag(_dx11AaMethod != Dx11AaMethodOff);
+            visualEffects["dx11 temporal aa"] = Flag(_dx11AaMethod == Dx11AaMethodCmaa);
+
+            visualDetail["view distance step"] = Number(ViewDistanceStep);
+            visualDetail["far terrain quality"] = Number(FarTerrainQuality);
+            visualDetail["terrain texture quality"] = Number(TerrainTextureQuality);
+            visualEffects["water details"] = Number(WaterDetails);
+            visualEffects["godrays"] = Flag(Godrays);
+            visualEffects["animation quality"] = Number(AnimationQuality);
+            visualEffects["runtime grass type"] = Number(RuntimeGrassType);
+            visualEffects["runtime grass density"] = Fraction(GrassDensity);
+            visualEffects["runtime flower density"] = Fraction(FlowerDensity);
+            visualEffects["terrain parallax"] = Flag(TerrainParallax);
+            visualEffects["sprite lights enabled"] = Flag(AdvancedLighting);
+            visualEffects["per-pixel lighting"] = Flag(AdvancedLighting);
+            visualEffects["sky reflections"] = Flag(AdvancedLighting);
+            visualEffects["ambient occlusion"] = Flag(AmbientOcclusion);
+            visualEffects["motion blur v2"] = Flag(MotionBlur);
+            visualEffects["anisotropic filtering"] = Number(AnisotropicFiltering);
+            visualEffects["crowded area override"] = Flag(CrowdedAreaOverride);
+            visualEffects["cape physics enabled"] = Flag(CapePhysics);
+            visualEffects["death ragdolls enabled"] = Flag(DeathRagdolls);
+            data["combat"]["hit feedback enabled"] = Flag(HitFeedback);
+            data["sky"]["procedural clouds enabled"] = Flag(ProceduralClouds);
+            data["sky"]["sky quality"] = Number(SkyQuality);
+
+            shadows["shadow distance step"] = Number(ShadowDistanceStep);
+            shadows["shadow quality level"] = Number(ShadowQualityLevel);
+            // Older keys found on load are left as they were while their step or level is
+            // unchanged; otherwise they follow the new value.
+            if (_foundShadowDistance is { } foundDistance && foundDistance.Item2 != ShadowDistanceStep)
+            {
+                shadows["shadow distance"] = (ShadowDistanceStep
+                    * (IsModernVisuals ? ShadowStepMetersModern : ShadowStepMetersLegacy)).ToString(CultureInfo.InvariantCulture);
+            }
+            if (_foundShadowQuality is { } foundQuality && foundQuality.Item2 != ShadowQualityLevel)
+            {
+                shadows["shadow quality"] = Number(IsModernVisuals
+                    ? Math.Min(ShadowQualityLevel, 3)
+                    : ShadowQualityLevel <= 1 ? ShadowQualityLevel : ShadowQualityLevel + 1);
+            }
+
+            SaveColorGrade(visualEffects);
+
+            if (_presetOnlyIniValues != null)
+            {
+                foreach (var ((section, key), value) in _presetOnlyIniValues)
+                {
+                    data.Sections.AddSection(section);
+                    data[section][key] = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Default values of the settings whose range or meaning depends on the renderer; the AA
+        /// defaults are the loader's fallbacks (DX11 method 2 at 1x, DX9 off).
+        /// </summary>
+        private void SetRendererDependentDefaults()
+        {
+            WaterDetails = DefaultWaterDetails;
+            ViewDistanceStep = DefaultViewDistanceStep;
+            FarTerrainQuality = DefaultFarTerrainQuality;
+            GrassDensity = DefaultGrassDensityPercent;
+            FlowerDensity = DefaultFlowerDensityPercent;
+            MotionBlur = DefaultMotionBlur;
+            RuntimeGrassType = DefaultRuntimeGrassType;
+            ForgetFoundShadowValues();
+            ShadowDistanceStep = DefaultShadowDistanceStep;
+            ShadowQualityLevel = DefaultShadowQualityLevel;
+            AnisotropicFiltering = DefaultAnisotropicFiltering;
+            ColorGamma = DefaultColorGradePercent;
+            ColorBrightness = DefaultColorGradePercent;
+            ColorContrast = DefaultColorGradePercent;
+            ColorSaturation = DefaultColorGradePercent;
+            ColorVibrance = DefaultColorVibrancePercent;
+            SetDx11AntiAliasing(Dx11AaMethodCmaa, 1);
+            _dx9AaMethodWindowed = 0;
+            _dx9AaMethodFullscreen = 0;
+            _dx9AaMultiplierWindowed = 1;
+            _dx9AaMultiplierFullscreen = 1;
+            OnPropertyChanged(nameof(Dx9AntiAliasingMethod));
+            OnPropertyChanged(nameof(SelectedDx9AntiAliasingIndex));
+            OnPropertyChanged(nameof(Dx9AntiAliasingMultiplier));
+            OnPropertyChanged(nameof(SelectedDx9AntiAliasingMultiplierIndex));
+            OnPropertyChanged(nameof(IsDx9AntiAliasingMultiplierEnabled));
+        }
     }
 }

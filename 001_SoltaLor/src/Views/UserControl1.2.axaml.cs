@@ -54,10 +54,10 @@ namespace SoltaLor.Views
                                 "BackupValidationFailed",
                                 Assets.Resources.Resources.RestoreError,
                                 GetLauncherResourceString("BackupCorruptedUserMessage"),
-                                exception: new InvalidDataException(errorMessage),
-                                source: "settings_backup_restore",
-                                technicalDetails: $"backup={selectedBackup.FilePath}{Environment.NewLine}validation={errorMessage}",
-                                logDirectoryPath: Path.GetDirectoryName(selectedBackup.FilePath)),
+                                Exception: new InvalidDataException(errorMessage),
+                                DiagnosticEntryPrefix: "settings_backup_restore",
+                                DiagnosticText: $"backup={selectedBackup.FilePath}{Environment.NewLine}validation={errorMessage}",
+                                RecoveryFolderPath: Path.GetDirectoryName(selectedBackup.FilePath)),
                             () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
                         return;
                     }
@@ -147,8 +147,8 @@ namespace SoltaLor.Views
                                         Assets.Resources.Resources.DeletionWarning,
                                         string.Empty,
                                         aggregateError,
-                                        source: "settings_backup_restore",
-                                        technicalDetails: string.Join(Environment.NewLine, failedDeletions)));
+                                        DiagnosticEntryPrefix: "settings_backup_restore",
+                                        DiagnosticText: string.Join(Environment.NewLine, failedDeletions)));
                                 // If the user agrees, extraction goes ahead on top of the items
                                 // that could not be removed. Files with matching names are then
                                 // overwritten by File.Create, and other leftovers stay in place.
@@ -211,10 +211,10 @@ namespace SoltaLor.Views
                                 "BackupRestoreArchiveInvalid",
                                 Assets.Resources.Resources.BackupRestoreError,
                                 GetLauncherResourceString("BackupCorruptedUserMessage"),
-                                exception: zipEx,
-                                source: "settings_backup_restore",
-                                technicalDetails: "backup=" + selectedBackup.FilePath,
-                                logDirectoryPath: Path.GetDirectoryName(selectedBackup.FilePath)),
+                                Exception: zipEx,
+                                DiagnosticEntryPrefix: "settings_backup_restore",
+                                DiagnosticText: "backup=" + selectedBackup.FilePath,
+                                RecoveryFolderPath: Path.GetDirectoryName(selectedBackup.FilePath)),
                             () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
                     }
                     catch (Exception ex)
@@ -224,11 +224,11 @@ namespace SoltaLor.Views
                                 "BackupRestoreFailed",
                                 Assets.Resources.Resources.BackupRestoreError,
                                 GetLauncherResourceString("BackupRestoreFailedUserMessage"),
-                                exception: ex,
-                                source: "settings_backup_restore",
-                                technicalDetails: $"backup={selectedBackup.FilePath}{Environment.NewLine}target={targetFolderPath}",
-                                isPermissionProblem: ex is UnauthorizedAccessException,
-                                logDirectoryPath: Path.GetDirectoryName(selectedBackup.FilePath)),
+                                Exception: ex,
+                                DiagnosticEntryPrefix: "settings_backup_restore",
+                                DiagnosticText: $"backup={selectedBackup.FilePath}{Environment.NewLine}target={targetFolderPath}",
+                                ShowRunAsAdministratorButton: ex is UnauthorizedAccessException,
+                                RecoveryFolderPath: Path.GetDirectoryName(selectedBackup.FilePath)),
                             () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
                     }
                 }
@@ -239,8 +239,8 @@ namespace SoltaLor.Views
                             "BackupRestoreUnexpectedFailure",
                             Assets.Resources.Resources.UnexpectedError,
                             GetLauncherResourceString("BackupRestoreFailedUserMessage"),
-                            exception: ex,
-                            source: "settings_backup_restore"),
+                            Exception: ex,
+                            DiagnosticEntryPrefix: "settings_backup_restore"),
                         () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
                 }
             }

@@ -90,6 +90,7 @@ public partial class UserControl1 : UserControl
             NetworkInfoStatusTextBlock.Text = string.Format(Assets.Resources.Resources.ResourceManager.GetString("NetworkInfoSaveOrUploadFailedFormat", Assets.Resources.Resources.Culture), ex.Message);
             NetworkInfoStatusTextBlock.Foreground = new SolidColorBrush(Color.Parse("#DBA19A"));
             NetworkInfoSuccessPanel.IsVisible = false;
+            CollectNetworkInfoButton.IsVisible = true;
         }
         finally
         {
@@ -160,8 +161,11 @@ public partial class UserControl1 : UserControl
         string bindUrl = "https://launcher.game-portal.example/upload_network_info.php?api=YOUR_API_KEY";
 
         // Check directory permissions before uploading
-        if (!await CheckDirectoryPermissionsAsync(bindUrl))
+        if (!await CheckDirectoryPermissionsAsync(bindUrl, cancellationToken))
+        {
+            CollectNetworkInfoButton.IsVisible = true;
             return;
+        }
 
         using var client = new HttpClient();
         using (var formData = new MultipartFormDataContent())
@@ -242,10 +246,10 @@ public partial class UserControl1 : UserControl
         NetworkInfoSuccessPanel.IsVisible = false;
     }
 
-    private async Task<bool> CheckDirectoryPermissionsAsync(string url)
+    private async Task<bool> CheckDirectoryPermissionsAsync(string url, CancellationToken cancellationToken)
     {
         using var client = new HttpClient();
-        var response = await client.GetAsync(url);
+        var response = await client.GetAsync(url, cancellationToken);
         var responseContent = await response.Content.ReadAsStringAsync();
 
         if (response.IsSuccessStatusCode)
@@ -254,9 +258,9 @@ public partial class UserControl1 : UserControl
 
             // Only an error whose message contains "not writable" blocks the upload. Every other
             // reply with a success status lets it continue.
-            if (result["status"].ToString() == "error")
+            if (result["status"]?.ToString() == "error")
             {
-                var message = result["message"].ToString();
+                var message = result["message"]?.ToString() ?? string.Empty;
                 if (message.Contains("not writable"))
                 {
                     NetworkInfoStatusTextBlock.Text = Assets.Resources.Resources.ResourceManager.GetString("DirectoryNotWritable", Assets.Resources.Resources.Culture);
@@ -319,22 +323,22 @@ public partial class UserControl1 : UserControl
             if (vm.GameSettingsSaveError is { } gameSettingsSaveError)
             {
                 Services.UserFacingErrorService.Default.ShowNotification(new Services.UserFacingErrorRequest(
-                    eventKey: "GameSettingsSaveFailed",
-                    title: Assets.Resources.Resources.Error,
-                    userMessage: GetLauncherResourceString("FolderCreateFailedUserMessage"),
-                    exception: gameSettingsSaveError,
-                    context: "settings_folder",
-                    details: $"file={vm.GameSettingsSavePath}"));
+                    Category: "GameSettingsSaveFailed",
+                    Title: Assets.Resources.Resources.Error,
+                    Message: GetLauncherResourceString("FolderCreateFailedUserMessage"),
+                    Exception: gameSettingsSaveError,
+                    DiagnosticEntryPrefix: "settings_folder",
+                    DiagnosticText: $"file={vm.GameSettingsSavePath}"));
             }
             else if (vm.MelroTraSettingsSaveError is { } runeSettingsSaveError)
             {
                 Services.UserFacingErrorService.Default.ShowNotification(new Services.UserFacingErrorRequest(
-                    eventKey: "MelroTraSettingsSaveFailed",
-                    title: Assets.Resources.Resources.Error,
-                    userMessage: GetLauncherResourceString("MelroTraSettingsSaveFailedUserMessage"),
-                    exception: runeSettingsSaveError,
-                    context: "settings_file",
-                    details: "file=MelroTra.ini"));
+                    Category: "MelroTraSettingsSaveFailed",
+                    Title: Assets.Resources.Resources.Error,
+                    Message: GetLauncherResourceString("MelroTraSettingsSaveFailedUserMessage"),
+                    Exception: runeSettingsSaveError,
+                    DiagnosticEntryPrefix: "settings_file",
+                    DiagnosticText: "file=MelroTra.ini"));
             }
             else if (hadInstallAction)
             {
@@ -377,7 +381,8 @@ public partial class UserControl1 : UserControl
                 return;
 
             var viewModel = this.DataContext as UserControl1ViewModel;
-            if (viewModel != null)
+            // While the settings load, IsChecked only follows the detected addons state.
+            if (viewModel != null && !viewModel.IsLoading)
             {
                 // In install mode the change is ignored, and the switch is not reset here.
                 if (viewModel.IsInstallModeSettings)
@@ -438,13 +443,13 @@ public partial class UserControl1 : UserControl
                     if (result.ErrorKind != AddonToggleErrorKind.NoAddonsFolder)
                     {
                         await Services.UserFacingErrorService.Default.ReportAsync(new Services.UserFacingErrorRequest(
-                            eventKey: $"AddonToggleFailed_{result.ErrorKind}",
-                            title: GetLauncherResourceString("AddonsToggle_FailedTitle"),
-                            userMessage: string.Empty,
-                            exception: result.Exception ?? new IOException(
+                            Category: $"AddonToggleFailed_{result.ErrorKind}",
+                            Title: GetLauncherResourceString("AddonsToggle_FailedTitle"),
+                            Message: string.Empty,
+                            Exception: result.Exception ?? new IOException(
                                 $"Addon toggle failed without an exception. ErrorKind={result.ErrorKind}."),
-                            context: "addon_toggle",
-                            details:
+                            DiagnosticEntryPrefix: "addon_toggle",
+                            DiagnosticText:
                                 $"requested_enabled={newState}{Environment.NewLine}" +
                                 $"actual_enabled={result.ActualEnabled}{Environment.NewLine}" +
                                 $"error_kind={result.ErrorKind}"));
@@ -521,13 +526,13 @@ public partial class UserControl1 : UserControl
                                 else
                                 {
                                     await Services.UserFacingErrorService.Default.ShowNotificationAsync(new Services.UserFacingErrorRequest(
-                                        eventKey: "AddonSettingsBackupRestoreFailed",
-                                        title: Assets.Resources.Resources.ResourceManager.GetString("RestoreErrorTitle", Assets.Resources.Resources.Culture),
-                                        userMessage: Assets.Resources.Resources.ResourceManager.GetString("FailedToRestoreSettingsBackupStartingCleanMessage", Assets.Resources.Resources.Culture),
-                                        exception: new InvalidDataException(
+                                        Category: "AddonSettingsBackupRestoreFailed",
+                                        Title: Assets.Resources.Resources.ResourceManager.GetString("RestoreErrorTitle", Assets.Resources.Resources.Culture),
+                                        Message: Assets.Resources.Resources.ResourceManager.GetString("FailedToRestoreSettingsBackupStartingCleanMessage", Assets.Resources.Resources.Culture),
+                                        Exception: new InvalidDataException(
                                             "BackupService.RestoreBackup returned false for the addon settings backup."),
-                                        context: "addon_settings_backup",
-                                        details: "backup=" + latestAddonsBackup));
+                                        DiagnosticEntryPrefix: "addon_settings_backup",
+                                        DiagnosticText: "backup=" + latestAddonsBackup));
                                     // The backup is deleted even after a failed restore, so the
                                     // same backup is not offered again on the next enable.
                                     await Task.Run(() => backupService.DeleteBackup(latestAddonsBackup));
@@ -546,11 +551,11 @@ public partial class UserControl1 : UserControl
                     {
                         Console.WriteLine($"Error handling addons backup restore: {ex.Message}");
                         await Services.UserFacingErrorService.Default.ShowNotificationAsync(new Services.UserFacingErrorRequest(
-                            eventKey: "AddonSettingsBackupHandlingFailed",
-                            title: Assets.Resources.Resources.BackupError,
-                            userMessage: GetLauncherResourceString("AddonSettingsBackupFailedUserMessage"),
-                            exception: ex,
-                            context: "addon_settings_backup"));
+                            Category: "AddonSettingsBackupHandlingFailed",
+                            Title: Assets.Resources.Resources.BackupError,
+                            Message: GetLauncherResourceString("AddonSettingsBackupFailedUserMessage"),
+                            Exception: ex,
+                            DiagnosticEntryPrefix: "addon_settings_backup"));
                     }
                 }
             }
@@ -623,11 +628,11 @@ public partial class UserControl1 : UserControl
                     catch (Exception ex)
                     {
                         await Services.UserFacingErrorService.Default.ShowNotificationAsync(new Services.UserFacingErrorRequest(
-                            eventKey: "SettingsResetGameCloseFailed",
-                            title: Assets.Resources.Resources.Error,
-                            userMessage: GetLauncherResourceString("SettingsResetGameCloseFailedUserMessage"),
-                            exception: ex,
-                            context: "settings_reset"));
+                            Category: "SettingsResetGameCloseFailed",
+                            Title: Assets.Resources.Resources.Error,
+                            Message: GetLauncherResourceString("SettingsResetGameCloseFailedUserMessage"),
+                            Exception: ex,
+                            DiagnosticEntryPrefix: "settings_reset"));
                         return;
                     }
                 }
@@ -704,14 +709,14 @@ public partial class UserControl1 : UserControl
                             var aggregateException = new IOException(
                                 $"Unable to remove {undeletableItems.Count} settings items during reset.");
                             await Services.UserFacingErrorService.Default.ShowNotificationAsync(new Services.UserFacingErrorRequest(
-                                eventKey: "SettingsResetPartialFailure",
-                                title: Assets.Resources.Resources.ResetPartial,
-                                userMessage: string.Format(
+                                Category: "SettingsResetPartialFailure",
+                                Title: Assets.Resources.Resources.ResetPartial,
+                                Message: string.Format(
                                     GetLauncherResourceString("SettingsResetPartialUserMessageFormat"),
                                     undeletableItems.Count),
-                                exception: aggregateException,
-                                context: "settings_reset",
-                                details: string.Join(Environment.NewLine, undeletableItems)));
+                                Exception: aggregateException,
+                                DiagnosticEntryPrefix: "settings_reset",
+                                DiagnosticText: string.Join(Environment.NewLine, undeletableItems)));
                         }
                         else
                         {
@@ -727,11 +732,11 @@ public partial class UserControl1 : UserControl
             catch (Exception ex)
             {
                 await Services.UserFacingErrorService.Default.ShowNotificationAsync(new Services.UserFacingErrorRequest(
-                    eventKey: "SettingsResetFailed",
-                    title: Assets.Resources.Resources.ResetError,
-                    userMessage: GetLauncherResourceString("SettingsResetFailedUserMessage"),
-                    exception: ex,
-                    context: "settings_reset"));
+                    Category: "SettingsResetFailed",
+                    Title: Assets.Resources.Resources.ResetError,
+                    Message: GetLauncherResourceString("SettingsResetFailedUserMessage"),
+                    Exception: ex,
+                    DiagnosticEntryPrefix: "settings_reset"));
             }
         }
     }

@@ -24,7 +24,7 @@ public partial class UserControl1 : UserControl
         ProgressReportGeneration.Value = 0;
         // Zero the bar and the localized percentage text together, so a later reveal shows no
         // leftover progress.
-        ProgressText.Text = string.Format(Resources.ProgressPercent, 0);
+        ProgressText.Text = string.Format(SoltaLor.Assets.Resources.Resources.ProgressPercent, 0);
 
         ScannedFilesText.IsVisible = false;
         LastScannedFileText.IsVisible = false;
@@ -35,5 +35,12 @@ public partial class UserControl1 : UserControl
         ResetReportResendCooldownUI();
         // Clear indeterminate mode, otherwise the bar keeps animating.
         ProgressReportGeneration.IsIndeterminate = false;
+    }
+
+    private void ResetReportResendCooldownUI()
+    {
+        // Stops the resend countdown so a new report starts without a cooldown.
+        _reportResendTimer?.Stop();
+        _reportResendCountdown = 0;
     }
 }

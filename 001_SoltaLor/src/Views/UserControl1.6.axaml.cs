@@ -218,11 +218,11 @@ public partial class UserControl1 : UserControl
         {
             await SoltaLor.Services.UserFacingErrorService.Default.ShowDialogAsync(
                 new SoltaLor.Services.UserFacingErrorRequest(
-                    ErrorCodeId: "BackupCreationFailed",
+                    Category: "BackupCreationFailed",
                     Title: Assets.Resources.Resources.BackupError,
-                    UserMessage: GetLauncherResourceString("BackupCreationFailedUserMessage"),
+                    Message: GetLauncherResourceString("BackupCreationFailedUserMessage"),
                     Exception: ex,
-                    LogKey: "settings_backup"),
+                    DiagnosticEntryPrefix: "settings_backup"),
                 () =>
                     (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         }
@@ -254,12 +254,12 @@ public partial class UserControl1 : UserControl
                 bool isDevWorkspace = await Task.Run(() =>
                     GameInstallShortcutService.IsDevelopmentClientFolder(gameFolder));
                 created = await shortcutService.CreateBestEffortAsync(
-                    gameFolder: gameFolder,
-                    desktop: desktop,
-                    startMenu: !desktop,
-                    mode: InstallLogMode.Local,
-                    sourceScenario: "Settings",
-                    isDevelopment: isDevWorkspace);
+                    targetPath: gameFolder,
+                    createDesktopShortcut: desktop,
+                    createStartMenuShortcut: !desktop,
+                    installLogMode: InstallLogMode.Local,
+                    source: "Settings",
+                    developmentClient: isDevWorkspace);
             }
 
             ShowNotification("Chronicles of Arcadia", created ? createdMessage : failedMessage);

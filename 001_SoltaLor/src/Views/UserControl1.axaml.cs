@@ -295,7 +295,7 @@ namespace SoltaLor.Views
                     var backupFiles = Directory.GetFiles(normalizedPath, "*.zip")
                                              .Where(f => {
                                                  var name = Path.GetFileNameWithoutExtension(f);
-                                                 return name.EndsWith("_EvmeVik") || name.EndsWith("_EvmeVik_damaged") || name.StartsWith("TormeDorBackup_") || name.EndsWith("_addons");
+                                                 return BackupService.TryParseDailyBackupName(f, out _, out _) || name.EndsWith("_addons");
                                              });
                     hasBackupFiles = backupFiles.Any();
                 }
@@ -473,7 +473,7 @@ namespace SoltaLor.Views
             {
                 var backupService = new BackupService();
                 // Prefer the location containing existing archives; otherwise choose the first folder that exists.
-                var latestBackup = backupService.GetLatestBackup("_EvmeVik");
+                var latestBackup = backupService.GetLatestBackup();
                 // GetDirectoryName returns null when there is no latest archive. The search then
                 // falls back to the first configured backup folder that exists, and finally to the
                 // default backup path.
@@ -564,15 +564,13 @@ namespace SoltaLor.Views
         }
 
         /// <summary>
-        /// Decides which archive names the restore flow accepts. Names starting with the
-        /// TormeDorBackup_ prefix are accepted. So are names ending in _addons, and names ending in
-        /// _EvmeVik or _EvmeVik_damaged when longer than 14 characters. The last branch accepts
-        /// any name whose text before the final underscore is 14 to 18 digits, e.g.
+        /// Decides which archive names the restore flow accepts: every daily backup name
+        /// BackupService writes (current, damaged and legacy), names ending in _addons, and any
+        /// name whose text before the final underscore is 14 to 18 digits, e.g.
         /// "20240101120000_x" passes, "2024_x" does not.
         /// </summary>
         internal static bool IsRestorableBackupName(string fileName) =>
-            fileName.StartsWith("TormeDorBackup_")
-            || fileName.Length > 14 && (fileName.EndsWith("_EvmeVik") || fileName.EndsWith("_EvmeVik_damaged"))
+            BackupService.TryParseDailyBackupName(fileName, out _, out _)
             || fileName.EndsWith("_addons")
             || fileName.Contains("_") && Regex.IsMatch(fileName[..fileName.LastIndexOf('_')], @"^\d{14,18}$");
 
