@@ -22,9 +22,9 @@ namespace SoltaLor.ViewModels
         {
             UpdateMinimizeToTrayText();
             var settingsParser = new FileIniDataParser();
-            // Resolve files next to the running executable; ProcessPath can be null, so the
-            // AppDomain base directory is the fallback.
-            string exeDir = Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory;
+            // Resolve files in the folder the save writes to (next to the running executable by
+            // default).
+            string exeDir = SettingsFileDirectory;
             string melroTraIniForRenderer = Path.Combine(exeDir, "MelroTra.ini");
             // Renderer settings come from MelroTra.ini before the game config is read, so the
             // renderer-dependent values loaded later from client.config.ini can build on them.

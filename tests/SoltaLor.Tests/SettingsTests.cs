@@ -1,0 +1,93 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Avalonia.Headless.XUnit;
+using IniParser;
+using SoltaLor.Services;
+using SoltaLor.ViewModels;
+using Xunit;
+
+namespace SoltaLor.Tests;
+
+public class SettingsTests : IDisposable
+{
+    private readonly string _gameFolder = Path.Combine(Path.GetTempPath(), "SettingsTests_" + Guid.NewGuid().ToString("N"));
+    private readonly string _settingsFolder;
+
+    public SettingsTests()
+    {
+        _settingsFolder = Path.Combine(_gameFolder, "Settings");
+        Directory.CreateDirectory(_settingsFolder);
+        File.WriteAllText(Path.Combine(_gameFolder, "client.config.ini"),
+            "[display]\nwindowed mode=1\nwindowed width=1280\nwindowed height=720\nfullscreen width=1920\nfullscreen height=1080\nquality=0\n" +
+            "[visual detail]\nview distance step=6\n[shadows]\n[character detail]\n[visual effects]\n" +
+            "[audio]\nmaster volume=0.25\n[sky]\n[rain]\n[water]\n[puddles]\n");
+        File.WriteAllText(Path.Combine(_gameFolder, "MelroTra.ini"),
+            $"[Locale]\nLanguage=eneu\nInterfaceSavePath={_settingsFolder}\n[Launcher]\nMinimizeToTray=0\n[Renderer]\nBackend=DX11\n");
+        File.WriteAllText(Path.Combine(_settingsFolder, "GameSettings.ini"), "[Game]\nMergeExtendEffect=1\nShowFarObjects=1\n");
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_gameFolder, true); } catch (IOException) { }
+    }
+
+    /// <summary>
+    /// The settings screen of a game folder: a runtime folder (not install mode) whose files are
+    /// read from and written to _gameFolder.
+    /// </summary>
+    private UserControl1ViewModel OpenSettings()
+    {
+        var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        typeof(MainViewModel).GetField("<IntegrityReport>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(main, new IntegrityReportSession());
+        var settings = new UserControl1ViewModel(main);
+        typeof(UserControl1ViewModel).GetField("<IsInstallModeSettings>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(settings, false);
+        settings.SettingsFileDirectory = _gameFolder;
+        settings.LoadSettings();
+        settings.CompleteInitialization();
+        return settings;
+    }
+
+    [AvaloniaFact]
+    public void Apply_WritesTheThreeIniFiles_AndReopeningShowsTheChanges()
+    {
+        var settings = OpenSettings();
+        Assert.Equal(6, settings.ViewDistanceStep);
+        Assert.Equal(25, settings.MasterVolume, 3);
+        Assert.Equal("1280x720", settings.Resolution);
+
+        settings.ViewDistanceStep = 9;
+        settings.MasterVolume = 40;
+        settings.SelectedDx11AntiAliasingIndex = 3;
+        settings.MinimizeToTray = true;
+        settings.MergeExtendEffects = false;
+        settings.SaveSettings();
+
+        Assert.Null(settings.MelroTraSettingsSaveError);
+        Assert.Null(settings.GameSettingsSaveError);
+        Assert.False(settings.HasUnsavedChanges);
+        var reopened = OpenSettings();
+        Assert.Equal(9, reopened.ViewDistanceStep);
+        Assert.Equal(40, reopened.MasterVolume, 3);
+        Assert.Equal(UserControl1ViewModel.Dx11AaMethodSsaa, reopened.Dx11AntiAliasingMethod);
+        Assert.Equal("1280x720", reopened.Resolution);
+        Assert.True(reopened.MinimizeToTray);
+        Assert.False(reopened.MergeExtendEffects);
+        Assert.Equal("0", new FileIniDataParser().ReadFile(Path.Combine(_settingsFolder, "GameSettings.ini"))["Game"]["MergeExtendEffect"]);
+    }
+
+    [AvaloniaFact]
+    public void Apply_WithASettingsFolderThatCannotBeCreated_KeepsTheChangesUnsaved()
+    {
+        var settings = OpenSettings();
+        var blockingFile = Path.Combine(_gameFolder, "NotAFolder");
+        File.WriteAllText(blockingFile, string.Empty);
+
+        settings.InterfaceSavePath = blockingFile;
+        settings.SaveSettings();
+
+        Assert.IsAssignableFrom<IOException>(settings.GameSettingsSaveError);
+        Assert.True(settings.HasUnsavedChanges);
+    }
+}
