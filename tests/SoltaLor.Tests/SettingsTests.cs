@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using IniParser;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
+using SoltaLor.Views;
 using Xunit;
 
 namespace SoltaLor.Tests;
@@ -75,6 +76,15 @@ public class SettingsTests : IDisposable
         Assert.True(reopened.MinimizeToTray);
         Assert.False(reopened.MergeExtendEffects);
         Assert.Equal("0", new FileIniDataParser().ReadFile(Path.Combine(_settingsFolder, "GameSettings.ini"))["Game"]["MergeExtendEffect"]);
+    }
+
+    [Fact]
+    public void RestoreList_TakesTheDailyBackupsBackupServiceWrites()
+    {
+        const string stamp = "202401021530451234";
+        Assert.True(UserControl1.IsRestorableBackupName(stamp + BackupService.DailyBackupSuffix));
+        Assert.True(UserControl1.IsRestorableBackupName(stamp + BackupService.DamagedDailyBackupSuffix));
+        Assert.True(UserControl1.IsRestorableBackupName("ChroniclesOfArcadiaBackup_20240102153045"));
     }
 
     [AvaloniaFact]

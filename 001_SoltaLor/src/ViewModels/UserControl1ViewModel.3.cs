@@ -848,6 +848,11 @@ namespace SoltaLor.ViewModels
             // Doodad Distance
             configData["visual detail"]["doodad distance"] = DoodadDistance.ToString();
 
+            // Older configs have no sky, rain, water or puddles section yet (the loader allows
+            // that), so they are added before their keys are written.
+            foreach (var section in new[] { "sky", "rain", "water", "puddles" })
+                configData.Sections.AddSection(section);
+
             // Performance-critical weather
             configData["sky"]["sky system enabled"] = WeatherSystem ? "1" : "0";
             configData["sky"]["weather events enabled"] = WeatherEvents ? "1" : "0";
