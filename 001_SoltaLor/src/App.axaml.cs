@@ -305,6 +305,7 @@ namespace SoltaLor
                     // Migration runs once now and again after 5 seconds. Files still held by a
                     // previous process on the first pass get picked up on the second.
                     SoltaLor.Services.LauncherLogStorage.MigrateLegacyLogs();
+                    SoltaLor.Services.NetworkDiagnosticsLogger.ConfigureFromMelroTraIni(SoltaLor.Services.MelroTraIniService.GetMelroTraIniPath());
                     _ = LauncherErrorReports.Value.StartAsync();
 
                     // Publish setup self-update results through the launcher's error-report pipeline.
@@ -427,9 +428,9 @@ namespace SoltaLor
                                 if (isAutostartLaunch && shouldHideOnAutostart)
                                 {
                                     // Minimizing is done after Show so the window is fully created
-                                    // first. minimizeWindow: false hides it to the tray without a
-                                    // minimize animation.
-                                    mainWindow.MinimizeToTray(minimizeWindow: false);
+                                    // first. showNotification: false hides it to the tray without
+                                    // the tray notification.
+                                    mainWindow.MinimizeToTray(showNotification: false);
                                 }
 
                                 if (splashScreen != null && !splashScreen.IsClosed)
@@ -750,7 +751,8 @@ namespace SoltaLor
                             (long)(written / seconds),
                             written,
                             total);
-                    });
+                    },
+                    CancellationToken.None);
             }
             catch (Exception ex)
             {

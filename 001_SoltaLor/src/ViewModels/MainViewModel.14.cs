@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using AlteRio.Downloads;
 using SoltaLor.Assets.Resources;
 using SoltaLor.Services;
@@ -62,37 +60,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 		return message;
 	}
 
-	public static class ImageHelper
-	{
-		public static Bitmap LoadFromResource(Uri resourceUri)
-		{
-			return new Bitmap(AssetLoader.Open(resourceUri));
-		}
-
-		public static async Task<Bitmap?> LoadFromWeb(Uri url)
-		{
-			try
-			{
-				// ResponseHeadersRead returns once headers arrive, so the body is streamed through
-				// the size limit below instead of being buffered in full first.
-				using var response = await NetworkService.Instance.GetAsync(url.ToString(), HttpCompletionOption.ResponseHeadersRead);
-				response.EnsureSuccessStatusCode();
-				// Caps the image body at 52428800 bytes (50 × 1024 × 1024, i.e. 50 MiB).
-				var content = await LimitedContentDownloadService.ReadAsByteArrayAsync(
-					response.Content,
-					52428800L,
-					$"Image '{url}'",
-					CancellationToken.None);
-				return new Bitmap(new MemoryStream(content));
-			}
-			catch (HttpRequestException e)
-			{
-				Console.WriteLine($"An error occurred while downloading image '{url}' : {e.Message}");
-				return null;
-			}
-		}
-	}
-
 	private sealed record UpdateRetryContext(
 		string OperationId,
 		string OperationKind,
@@ -103,7 +70,35 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
 	private sealed class MetadataProviderSequence
 	{
+		private readonly HashSet<DownloadProvider> _usedProviders = new();
 		internal List<string> FailedProviders { get; } = new();
+		internal bool HasObservedVersionServerContent { get; private set; }
+		internal string? ManifestVersion { get; private set; }
+
+		internal void StartCandidateSequence()
+		{
+			_usedProviders.Clear();
+		}
+
+		/// <summary>
+		/// True the first time a provider is asked for in the current candidate sequence.
+		/// </summary>
+		internal bool ShouldUseNextProvider(DownloadProvider provider)
+		{
+			return _usedProviders.Add(provider);
+		}
+
+		internal void RecordManifestVersion(string? version)
+		{
+			ManifestVersion = version;
+			HasObservedVersionServerContent = true;
+		}
+
+		internal void RecordLocalizedVersionServerSuccess(string url, string content)
+		{
+			HasObservedVersionServerContent = true;
+			NetworkDiagnosticsLogger.Log($"MainViewModel.MetadataProviderSequence: version server answered {url} ({content.Length} characters)");
+		}
 		/// <summary>
 		/// The stopwatch starts when the sequence is created, so Elapsed covers every provider
 		/// tried since then.
