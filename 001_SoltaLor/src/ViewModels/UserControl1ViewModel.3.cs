@@ -741,13 +741,10 @@ namespace SoltaLor.ViewModels
             }
 
             // Windowed mode: 0 = full screen, 1 = window, 2 = borderless window
-            configData["display"]["windowed mode"] = DisplayMode switch
-            {
-                DisplayModeFullScreen => "0",
-                DisplayModeWindowMode => "1",
-                DisplayModeBorderlessWindow => "2",
-                _ => "0"
-            };
+            configData["display"]["windowed mode"] =
+                DisplayMode == DisplayModeWindowMode ? "1"
+                : DisplayMode == DisplayModeBorderlessWindow ? "2"
+                : "0";
 
             // The preset index is written as is, so Manual is written as 0.
             configData["display"]["quality"] = _displayQuality.ToString(CultureInfo.InvariantCulture);
@@ -850,6 +847,11 @@ namespace SoltaLor.ViewModels
 
             // Doodad Distance
             configData["visual detail"]["doodad distance"] = DoodadDistance.ToString();
+
+            // Older configs have no sky, rain, water or puddles section yet (the loader allows
+            // that), so they are added before their keys are written.
+            foreach (var section in new[] { "sky", "rain", "water", "puddles" })
+                configData.Sections.AddSection(section);
 
             // Performance-critical weather
             configData["sky"]["sky system enabled"] = WeatherSystem ? "1" : "0";
