@@ -48,6 +48,10 @@ if [[ -z "$proxy" ]]; then
   echo "start: the web services stand-in did not start; see $run/web-services.log" >&2
   exit 1
 fi
+if ! kill -0 "${pids[1]}" 2>/dev/null; then
+  echo "start: the game server status stand-in did not start (is $status_host:$status_port in use?); see $run/game-server-status.log" >&2
+  exit 1
+fi
 echo "Stand-ins up: HTTPS_PROXY=$proxy, CA $ca, game server status on $status_host:$status_port"
 
 export HTTPS_PROXY="$proxy" SSL_CERT_FILE="$ca"
