@@ -100,4 +100,27 @@ public class RuntimeServicesTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void VersionedManifest_GivesThePatchChain_AndRefusesABrokenOne()
+    {
+        const string manifest = """
+            [Manifest]
+            Format=versioned-1
+            LatestVersion=1.0.0.3.en
+            [1.0.0.2.en]
+            Version=1.0.0.3.en
+            DownloadFile=patch_1.0.0.2.en_1.0.0.3.en.exe
+            MD5=0123456789abcdef0123456789abcdef
+            """;
+
+        Assert.True(PatchManifestIntegrity.TryParseVersionedContent(manifest, out var parsed, out _));
+        Assert.Equal("1.0.0.3.en", parsed!.LatestVersion);
+        Assert.Equal(("1.0.0.3.en", "patch_1.0.0.2.en_1.0.0.3.en.exe", "0123456789abcdef0123456789abcdef"), parsed.Patches["1.0.0.2.EN"]);
+
+        var broken = manifest.Replace("LatestVersion=1.0.0.3.en", "LatestVersion=1.0.0.4.en");
+        Assert.True(PatchManifestIntegrity.HasVersionedContractMarker(broken));
+        Assert.False(PatchManifestIntegrity.TryParseVersionedContent(broken, out _, out var error));
+        Assert.Contains("does not reach", error);
+    }
 }
