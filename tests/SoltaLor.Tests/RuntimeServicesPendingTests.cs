@@ -355,7 +355,8 @@ public class RuntimeServicesPendingTests
         {
             Directory.Delete(root, true);
         }
-    
+    }
+
     [Fact]
     public async Task StartWatcher_ClientEndingAtOnce_GetsTheFailureAdvice()
     {
@@ -387,5 +388,41 @@ public class RuntimeServicesPendingTests
         {
             Directory.Delete(gameDir, true);
         }
-}
+    }
+
+    [Theory]
+    [InlineData(HttpStatusCode.OK, "File uploaded successfully", true)]
+    [InlineData(HttpStatusCode.OK, "Upload refused", false)]
+    [InlineData(HttpStatusCode.InternalServerError, "File uploaded successfully", false)]
+    public async Task IntegrityReport_IsUploadedWithTheScanAndTheMaskedLog(HttpStatusCode status, string reply, bool uploaded)
+    {
+        var game = Directory.CreateTempSubdirectory("integrity-report-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(game, "client.exe"), "abc");
+            var session = Path.Combine(game, "Log", "20260101", "1");
+            Directory.CreateDirectory(session);
+            File.WriteAllText(Path.Combine(session, "Client.log"), "###################### Binary Started\nconnect 192.168.1.20\n");
+            var handler = new AnsweringHandler((request, _) => request.RequestUri!.AbsolutePath.EndsWith("get_ip.php")
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("203.0.113.5") }
+                : new HttpResponseMessage(status) { Content = new StringContent(reply) });
+            NetworkService.Instance.SetHttpClientForTesting(new HttpClient(handler));
+
+            var result = await new IntegrityReportSession(game).RunAsync(new IntegrityReportRunContext { RequestId = 7, ClaimToken = "tok" });
+
+            Assert.True(result.Generated);
+            Assert.Equal(uploaded, result.Success);
+            Assert.Equal(uploaded, result.Error is null);
+            var upload = handler.Bodies.Last();
+            Assert.Contains("client.exe: 900150983CD24FB0D6963F7D28E17F72, Size: 3 bytes", upload);
+            Assert.Contains("name=file; filename=FileIntegrityReport.txt", upload);
+            Assert.Contains("203.0.113.5", upload);
+            Assert.Contains("name=claim_token", upload);
+            Assert.DoesNotContain("192.168.1.20", upload);
+        }
+        finally
+        {
+            Directory.Delete(game, true);
+        }
+    }
 }

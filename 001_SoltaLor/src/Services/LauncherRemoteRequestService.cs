@@ -1066,7 +1066,9 @@ public sealed class IntegrityReportSession : ObservableObject
         IntegrityReportRunContext context,
         CancellationToken cancellationToken)
     {
-        using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        // The five-minute limit covers sending both files and reading the reply.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        timeout.CancelAfter(TimeSpan.FromMinutes(5));
         using var formData = new MultipartFormDataContent();
         if (!await PublicIpv4Service.TryAddClientIpv4Async(formData, "INTEGRITY_REPORT").ConfigureAwait(false))
         {
@@ -1101,8 +1103,10 @@ public sealed class IntegrityReportSession : ObservableObject
             }
 
             Console.WriteLine("[IntegrityReport] Sending POST request to: " + UploadUrl.Split('?')[0]);
-            using var response = await client.PostAsync(UploadUrl, formData, cancellationToken).ConfigureAwait(false);
-            var responseString = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            using var response = await NetworkService.Instance.HttpClient
+                .PostAsync(UploadUrl, formData, timeout.Token)
+                .ConfigureAwait(false);
+            var responseString = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
             Console.WriteLine($"[IntegrityReport] Server response status code: {response.StatusCode}");
             if (!response.IsSuccessStatusCode || !responseString.Contains("File uploaded successfully"))
             {
