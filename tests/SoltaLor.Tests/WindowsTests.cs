@@ -18,6 +18,8 @@ using Xunit;
 using AppResources = SoltaLor.Assets.Resources.Resources;
 
 [assembly: AvaloniaTestApplication(typeof(SoltaLor.Tests.HeadlessTestApp))]
+// The tests share the launcher's process-wide state (NetworkService's client, the game folder overrides).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SoltaLor.Tests;
 
@@ -28,7 +30,7 @@ namespace SoltaLor.Tests;
 public class HeadlessTestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HeadlessTestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public override void Initialize()
     {
