@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using IniParser;
 using SoltaLor.Services;
@@ -9,7 +10,9 @@ using Xunit;
 
 namespace SoltaLor.Tests;
 
-public class SettingsTests : IDisposable
+// The settings screen checks the launcher version when it opens; the stand-in answers it.
+[Collection("NetworkService")]
+public class SettingsTests : IClassFixture<WebServicesFixture>, IDisposable
 {
     private readonly string _gameFolder = Path.Combine(Path.GetTempPath(), "SettingsTests_" + Guid.NewGuid().ToString("N"));
     private readonly string _settingsFolder;
@@ -36,7 +39,7 @@ public class SettingsTests : IDisposable
     /// The settings screen of a game folder: a runtime folder (not install mode) whose files are
     /// read from and written to _gameFolder.
     /// </summary>
-    private UserControl1ViewModel OpenSettings()
+    private UserControl1ViewModel NewSettings()
     {
         var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
         typeof(MainViewModel).GetField("<IntegrityReport>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -45,9 +48,30 @@ public class SettingsTests : IDisposable
         typeof(UserControl1ViewModel).GetField("<IsInstallModeSettings>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
             .SetValue(settings, false);
         settings.SettingsFileDirectory = _gameFolder;
+        return settings;
+    }
+
+    private UserControl1ViewModel OpenSettings()
+    {
+        var settings = NewSettings();
         settings.LoadSettings();
         settings.CompleteInitialization();
         return settings;
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsScreen_OpensWithTheGameFolderValues()
+    {
+        var settings = NewSettings();
+        var view = new UserControl1 { DataContext = settings };
+        new Window { Content = view }.Show();
+
+        for (var wait = 0; wait < 500 && settings.IsLoading; wait++)
+            await Task.Delay(20);
+
+        Assert.False(settings.IsLoading);
+        Assert.Equal(6, settings.ViewDistanceStep);
+        Assert.True(view.FindControl<ScrollViewer>("VideoScrollViewer")!.IsVisible);
     }
 
     [AvaloniaFact]
