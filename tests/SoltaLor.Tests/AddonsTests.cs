@@ -18,6 +18,7 @@ public sealed class AddonsTests : IDisposable
     private readonly string _game;
     private readonly string _addons;
     private static bool _catalogueDown;
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public AddonsTests()
     {
@@ -34,6 +35,7 @@ public sealed class AddonsTests : IDisposable
     public void Dispose()
     {
         AddonsViewModel.TestOverrideGameDirectory = null;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         _catalogueDown = false;
         Directory.Delete(_root, true);
     }

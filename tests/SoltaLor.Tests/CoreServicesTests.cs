@@ -8,9 +8,9 @@ public sealed class CoreServicesTests : IDisposable
     private const string Md5A = "0123456789ABCDEF0123456789ABCDEF";
     private const string Md5B = "FEDCBA9876543210FEDCBA9876543210";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "soltalor-core-" + Guid.NewGuid().ToString("N"));
-    // The uninstaller refuses folders inside the temp folder, so its test folders lie beside the
-    // test assembly.
-    private readonly string _uninstallRoot = Path.Combine(AppContext.BaseDirectory, "uninstall-" + Guid.NewGuid().ToString("N"));
+    // The uninstaller refuses folders inside the temp folder (where a clone may lie), so its test
+    // folders lie in the user's local application data.
+    private readonly string _uninstallRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "soltalor-tests", "uninstall-" + Guid.NewGuid().ToString("N"));
 
     public CoreServicesTests()
     {
@@ -130,7 +130,7 @@ public sealed class CoreServicesTests : IDisposable
         var service = CreateUninstallService();
 
         var plan = service.Prepare(game);
-        Assert.True(plan.CanProceed);
+        Assert.True(plan.CanProceed, plan.Refusal.ToString());
         Assert.Equal(game, plan.InstallPath);
 
         var result = await service.UninstallAsync(plan, false, null);

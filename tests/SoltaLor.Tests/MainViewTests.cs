@@ -11,7 +11,8 @@ namespace SoltaLor.Tests;
 
 // Rename to MainViewTests.cs once MainView and MainViewModel are in the build.
 // The web services stand-in answers the start-up's requests on loopback.
-public class MainViewTests : IClassFixture<WebServicesFixture>
+[Collection("NetworkService")]
+public class MainViewTests
 {
     [AvaloniaFact]
     public void Main_window_shows_the_sidebar_menu_and_the_play_button()

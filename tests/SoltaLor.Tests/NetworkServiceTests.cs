@@ -5,7 +5,7 @@ using Xunit;
 namespace SoltaLor.Tests;
 
 [Collection("NetworkService")]
-public class NetworkServiceTests(WebServicesFixture webServices) : IClassFixture<WebServicesFixture>
+public class NetworkServiceTests(WebServicesFixture webServices)
 {
     [Fact]
     public async Task NewsFeed_ComesFromTheWebServicesThroughTheProxy()

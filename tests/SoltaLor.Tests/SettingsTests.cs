@@ -12,7 +12,7 @@ namespace SoltaLor.Tests;
 
 // The settings screen checks the launcher version when it opens; the stand-in answers it.
 [Collection("NetworkService")]
-public class SettingsTests : IClassFixture<WebServicesFixture>, IDisposable
+public class SettingsTests : IDisposable
 {
     private readonly string _gameFolder = Path.Combine(Path.GetTempPath(), "SettingsTests_" + Guid.NewGuid().ToString("N"));
     private readonly string _settingsFolder;
