@@ -46,7 +46,9 @@ public static class NetworkDiagnostics
             // Test connectivity to known endpoints
             NetworkDiagnosticsLogger.Log("Testing connectivity to known endpoints...");
             
-            var testEndpoints = new[]
+            // [Launcher] NetworkDiagnosticsEndpoints (host:port,...) replaces the public endpoints,
+            // so a test machine points the probes at itself.
+            var testEndpoints = ReadConfiguredEndpoints() ?? new[]
             {
                 ("Google DNS", "8.8.8.8", 53),
                 ("Cloudflare DNS", "1.1.1.1", 53),
@@ -90,6 +92,19 @@ public static class NetworkDiagnostics
         }
         
         NetworkDiagnosticsLogger.LogSeparator();
+    }
+
+    private static (string, string, int)[]? ReadConfiguredEndpoints()
+    {
+        string? value = MelroTraIniService.ReadWithFallback(MelroTraIniService.GetMelroTraIniPath())?["Launcher"]?["NetworkDiagnosticsEndpoints"];
+        if (string.IsNullOrWhiteSpace(value))
+            return null;
+
+        return value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(endpoint => endpoint.Split(':'))
+            .Where(parts => parts.Length == 2 && int.TryParse(parts[1], out _))
+            .Select(parts => (parts[0], parts[0], int.Parse(parts[1])))
+            .ToArray();
     }
 
     public static async Task TestCloudflareConnectivity(string? testUrl = null)
