@@ -1045,7 +1045,7 @@ namespace SoltaLor
             }
         }
 
-        private static bool TryLoadExternalTranslations(string resourcesPath, string sourceLabel, CultureInfo launcherCulture)
+        internal static bool TryLoadExternalTranslations(string resourcesPath, string sourceLabel, CultureInfo launcherCulture)
         {
             if (!Directory.Exists(resourcesPath))
             {

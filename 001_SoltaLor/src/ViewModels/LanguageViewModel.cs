@@ -217,14 +217,14 @@ public class LanguageViewModel : INotifyPropertyChanged
         }
     }
 
-    private static IReadOnlyList<LanguageDefinition> LoadLanguageDefinitions()
+    internal static IReadOnlyList<LanguageDefinition> LoadLanguageDefinitions(string? executableDirectory = null)
     {
         Console.WriteLine("Starting LoadLanguageDefinitions");
 
         // Environment.ProcessPath can be null, in which case the application base directory is
         // used to find update.inf.
-        var executableDirectory = Path.GetDirectoryName(Environment.ProcessPath)
-                                  ?? AppDomain.CurrentDomain.BaseDirectory;
+        executableDirectory ??= Path.GetDirectoryName(Environment.ProcessPath)
+                                ?? AppDomain.CurrentDomain.BaseDirectory;
         var updateFilePath = Path.Combine(executableDirectory, "update.inf");
 
         if (!File.Exists(updateFilePath))
@@ -607,5 +607,5 @@ public class LanguageViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(CanApply));
     }
 
-    private sealed record LanguageDefinition(string LanguageName, string LanguageCode);
+    internal sealed record LanguageDefinition(string LanguageName, string LanguageCode);
 }
