@@ -97,8 +97,32 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public bool IsRetryCooldownVisible
     {
         get => _isRetryCooldownVisible;
-        private set => SetProperty(ref _isRetryCooldownVisible, value);
+        private set
+        {
+            if (SetProperty(ref _isRetryCooldownVisible, value))
+            {
+                OnPropertyChanged(nameof(CanRetry));
+            }
+        }
     }
+
+    public string NoInternetTitleText => Resources.NoInternetConnection;
+
+    public string NoInternetDetailText => GetLocalizedString("ConnectionUnavailable", string.Empty);
+
+    public bool HasNoInternetDetail => !string.IsNullOrEmpty(NoInternetDetailText);
+
+    public string RetryConnectionText => Resources.Retry;
+
+    public ICommand RetryConnectionCommand => CheckServerStatusCommand;
+
+    public bool CanRetry => !IsCheckingConnection && !IsRetryCooldownVisible;
+
+    public string CheckingConnectionText => Resources.SERVERCHECKING;
+
+    public string RetryCountdownText => string.Format(
+        GetLocalizedString("RetryCountdownFormat", "You can retry in {0} s"),
+        _retryCountdownSeconds);
 
     /// <summary>
     /// True while the game is installed or a patch is downloaded or installed.
@@ -271,6 +295,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 _isRetryInProgress = true;
                 OnPropertyChanged(nameof(IsCheckingConnection));
+                OnPropertyChanged(nameof(CanRetry));
             }
 
             ServerStatusCheckDetails details = await ExecuteOptionalServerStatusProbeAsync(cancellationToken);
@@ -323,6 +348,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 _isRetryInProgress = false;
                 OnPropertyChanged(nameof(IsCheckingConnection));
+                OnPropertyChanged(nameof(CanRetry));
             }
 
             gate.Release();
@@ -336,7 +362,11 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         try
         {
             IsRetryCooldownVisible = true;
-            await Task.Delay(TimeSpan.FromSeconds(5), cooldownCts.Token);
+            for (_retryCountdownSeconds = 5; _retryCountdownSeconds > 0; _retryCountdownSeconds--)
+            {
+                OnPropertyChanged(nameof(RetryCountdownText));
+                await Task.Delay(TimeSpan.FromSeconds(1), cooldownCts.Token);
+            }
         }
         catch (OperationCanceledException)
         {

@@ -731,6 +731,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             OnPropertyChanged(nameof(IsInternetAvailable));
             OnPropertyChanged(nameof(IsCheckingConnection));
             OnPropertyChanged(nameof(IsRetryCooldownVisible));
+            OnPropertyChanged(nameof(CanRetry));
             OnPropertyChanged(nameof(NetworkContentOpacity));
             OnPropertyChanged(nameof(CanUseInternetFeatures));
             OnPropertyChanged(nameof(InternetFeaturesToolTipText));

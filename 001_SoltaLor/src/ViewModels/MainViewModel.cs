@@ -139,6 +139,7 @@ namespace SoltaLor.ViewModels
         private bool _isGameLanguageNudgePulseOn;
         private bool _isRetryInProgress;
         private bool _isRetryCooldownVisible;
+        private int _retryCountdownSeconds;
         private bool _showRetryButton;
         private bool _isUploading;
         private bool _isUploadingLogs;
