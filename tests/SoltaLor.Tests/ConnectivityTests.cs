@@ -22,7 +22,7 @@ public class ConnectivityTests
         typeof(MainViewModel).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(main, value);
 
     [AvaloniaFact]
-    public async Task NoInternetStatus_DisablesNetworkFeatures_AndASuccessfulRetryRestoresThem()
+    public async Task NoInternetAtStart_DisablesNetworkFeatures_AndASuccessfulRetryRestoresThem()
     {
         var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
         var status = new StatusAnswer { Status = ServerStatusResult.NoInternet };
@@ -33,7 +33,8 @@ public class ConnectivityTests
         Set(main, "_playButtonManager", new PlayButtonManager());
         Set(main, "<MenuItems>k__BackingField", new ObservableCollection<SoltaLor.ViewModels.MenuItem> { news });
 
-        await main.CheckServerStatus(CheckServerStatusOptions.Default);
+        await main.CheckServerStatus(CheckServerStatusOptions.Startup);
+        await main.CompleteStartupNetworkInitializationAsync(CancellationToken.None);
 
         Assert.Equal(LauncherConnectivityState.NoInternet, main.ConnectivityState);
         Assert.Equal(PlayButtonState.NoInternet, main.PlayButton.CurrentState);
@@ -42,7 +43,6 @@ public class ConnectivityTests
         Assert.False(main.CanUseInternetFeatures);
         Assert.False(news.IsAvailable);
         Assert.Equal(0.48, main.NetworkContentOpacity);
-        Assert.False(main.CanRetry); // the retry cooldown after a failed manual retry
 
         status.Status = ServerStatusResult.Online;
         await main.CheckServerStatus(new CheckServerStatusOptions { InitializeGameAfterStatus = false });

@@ -793,6 +793,12 @@ namespace SoltaLor.ViewModels
                     cancellationToken);
                 await InitializeAndCheckUpdatesAsync();
             }
+            else if (ConnectivityState == LauncherConnectivityState.NoInternet)
+            {
+                await HandleNoInternetStatus(
+                    ServerStatusCheckOrigin.Startup,
+                    Volatile.Read(ref _networkAvailabilityVersion));
+            }
         }
 
         #region HandleMenuItemClick
