@@ -14,9 +14,9 @@ namespace SoltaLor.Services;
 
 public class PatchUrlService
 {
-	private const string DefaultPatchBaseUrl = "https://download.gameportal.example/patch/";
+	private const string DefaultPatchBaseUrl = "https://download.launcher-host.example/patch/";
 
-	private const string InitialPatchBaseUrl = "https://aws-download.gameportal.example/patch/";
+	private const string InitialPatchBaseUrl = "https://aws-download.launcher-host.example/patch/";
 
 	internal const int MetadataResumeRangeBytes = 6144;
 
