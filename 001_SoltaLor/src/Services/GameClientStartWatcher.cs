@@ -390,13 +390,13 @@ internal static class GameClientStartWatcher
             process.Dispose();
         }
 
-        private static string ReadClassName(IntPtr handle)
+        internal static string ReadClassName(IntPtr handle)
         {
             var buffer = new StringBuilder(256);
             return GetClassName(handle, buffer, buffer.Capacity) > 0 ? buffer.ToString() : string.Empty;
         }
 
-        private static string ReadWindowText(IntPtr handle)
+        internal static string ReadWindowText(IntPtr handle)
         {
             int length = GetWindowTextLength(handle);
             if (length <= 0)

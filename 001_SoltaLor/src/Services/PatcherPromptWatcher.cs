@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace SoltaLor.Services;
 
@@ -36,17 +35,17 @@ internal static class PatcherPromptWatcher
             EnumWindows((handle, _) =>
             {
                 GetWindowThreadProcessId(handle, out uint owner);
-                if (owner != (uint)processId || !IsWindowVisible(handle) || ReadClassName(handle) != DialogClassName)
+                if (owner != (uint)processId || !IsWindowVisible(handle) || GameClientStartWatcher.SystemStartedGameClient.ReadClassName(handle) != DialogClassName)
                 {
                     return true;
                 }
 
-                var texts = new List<string> { ReadWindowText(handle) };
+                var texts = new List<string> { GameClientStartWatcher.SystemStartedGameClient.ReadWindowText(handle) };
                 EnumChildWindows(handle, (child, _) =>
                 {
-                    if (ReadClassName(child) == "Static")
+                    if (GameClientStartWatcher.SystemStartedGameClient.ReadClassName(child) == "Static")
                     {
-                        texts.Add(ReadWindowText(child));
+                        texts.Add(GameClientStartWatcher.SystemStartedGameClient.ReadWindowText(child));
                     }
 
                     return true;
@@ -82,25 +81,6 @@ internal static class PatcherPromptWatcher
         }
     }
 
-    private static string ReadClassName(IntPtr handle)
-    {
-        var buffer = new StringBuilder(256);
-        return GetClassName(handle, buffer, buffer.Capacity) > 0 ? buffer.ToString() : string.Empty;
-    }
-
-    private static string ReadWindowText(IntPtr handle)
-    {
-        int length = GetWindowTextLength(handle);
-        if (length <= 0)
-        {
-            return string.Empty;
-        }
-
-        var buffer = new StringBuilder(length + 1);
-        GetWindowText(handle, buffer, buffer.Capacity);
-        return buffer.ToString();
-    }
-
     private const int ShowWindowRestore = 9;
 
     private delegate bool EnumWindowsProc(IntPtr handle, IntPtr parameter);
@@ -122,13 +102,4 @@ internal static class PatcherPromptWatcher
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr handle);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(IntPtr handle, StringBuilder className, int maxCount);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetWindowText(IntPtr handle, StringBuilder text, int maxCount);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetWindowTextLength(IntPtr handle);
 }
