@@ -220,7 +220,7 @@ public sealed class InstallTests : IDisposable
         }
     }
 
-    private sealed class BrokenStream(byte[] data, int cut) : MemoryStream(data)
+    internal sealed class BrokenStream(byte[] data, int cut) : MemoryStream(data)
     {
         public override int Read(byte[] buffer, int offset, int count)
         {

@@ -4,6 +4,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using SoltaLor.Services;
@@ -13,7 +15,7 @@ using Xunit;
 namespace SoltaLor.Tests;
 
 [Collection("NetworkService")]
-public class RuntimeServicesTests
+public class RuntimeServicesTests(WebServicesFixture webServices)
 {
     private sealed class FixedClock(DateTimeOffset now) : ILauncherErrorReportClock
     {
@@ -325,6 +327,52 @@ public class RuntimeServicesTests
         // 1 minute after the first failure (jitter 0.5 = x1.0), which also holds the next poll
         // back, then 2 minutes after the second.
         Assert.Equal(new[] { TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(2) }, delays.Take(3));
+    }
+
+    /// <summary>
+    /// The service as MainViewModel starts it for a character, against the stand-in's queue: an
+    /// addons request for the character (this process's folder holds no addons, so the empty
+    /// completion is posted), an integrity report, and an addons request without a character,
+    /// which the launcher refuses with the fail action.
+    /// </summary>
+    [Fact]
+    public async Task RemoteRequests_FromTheStandInsQueue_AreUploadedWithTheirTokensOrFailed()
+    {
+        NetworkService.Instance.SetHttpClientForTesting(null!);
+        var game = Directory.CreateTempSubdirectory("remote-requests-").FullName;
+        File.WriteAllText(Path.Combine(game, "client.exe"), "abc");
+        var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        typeof(MainViewModel).GetField("<IntegrityReport>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(main, new IntegrityReportSession(game));
+        var execute = typeof(MainViewModel).GetMethod("ExecuteRemoteRequestAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .CreateDelegate<Func<LauncherRemoteRequest, Task<RemoteRequestExecutionResult>>>(main);
+        using var service = new LauncherRemoteRequestService(
+            "YOUR_LAUNCHER_API_KEY", "1.0.0.0", () => true, execute,
+            claimOverride: null,
+            failureOverride: null,
+            pollInterval: TimeSpan.FromMinutes(5),
+            delay: (_, token) => Task.Delay(50, token),
+            reportException: (_, _) => Task.CompletedTask,
+            localLog: _ => { });
+
+        service.AddCharacter("Hero");
+        string uploads = webServices.UploadsDirectory;
+        string state = Path.Combine(uploads, "launcher.example", "launcher_request_api.php", "state");
+        JsonNode? State(int id) => File.Exists(Path.Combine(state, $"{id}.json"))
+            ? JsonNode.Parse(File.ReadAllText(Path.Combine(state, $"{id}.json"))) : null;
+        string Fields(string host, string endpoint) => string.Join("\n",
+            Directory.Exists(Path.Combine(uploads, host, endpoint))
+                ? Directory.GetFiles(Path.Combine(uploads, host, endpoint), "fields.txt", SearchOption.AllDirectories).Select(File.ReadAllText)
+                : []);
+        for (int wait = 0; wait < 600 && State(3)?["status"]?.GetValue<string>() != "failed"; wait++)
+            await Task.Delay(50);
+        service.RemoveCharacter("Hero");
+        Directory.Delete(game, true);
+
+        Assert.Contains($"request_id=1\nclaim_token={State(1)!["claim_token"]}", Fields("launcher.gamehost.example", "complete_empty_addons.php"));
+        Assert.Contains($"request_id=2\nclaim_token={State(2)!["claim_token"]}", Fields("reports.example", "upload_integrityreports.php"));
+        Assert.Equal("Addon request has no character name.", State(3)!["error"]!.GetValue<string>());
+        Assert.False(State(3)!["retryable"]!.GetValue<bool>());
     }
 
     [Fact]
