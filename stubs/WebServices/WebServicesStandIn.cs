@@ -118,7 +118,11 @@ public sealed class WebServicesStandIn : IAsyncDisposable
             return;
         }
 
-        await Results.File(dataFile, GetContentType(dataFile), enableRangeProcessing: true).ExecuteAsync(context);
+        // A strong ETag from the file's length and time, as web servers give one, so a download
+        // cut off on one mirror may go on from another.
+        var info = new FileInfo(dataFile);
+        var entityTag = new Microsoft.Net.Http.Headers.EntityTagHeaderValue($"\"{info.Length:x}-{info.LastWriteTimeUtc.Ticks:x}\"");
+        await Results.File(dataFile, GetContentType(dataFile), entityTag: entityTag, enableRangeProcessing: true).ExecuteAsync(context);
     }
 
     internal static string? MapToFile(string root, string host, string path)

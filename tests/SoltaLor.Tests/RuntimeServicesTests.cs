@@ -376,7 +376,7 @@ public class RuntimeServicesTests(WebServicesFixture webServices)
     }
 
     [Fact]
-    public async Task AddonArchive_ZipsTheAddonsFolderWithCounts()
+    public async Task AddonArchive_ZipsTheAddonsFolderWithCounts_AndIsUploadedWithTheRequestsToken()
     {
         var root = Directory.CreateTempSubdirectory("addon-archive-").FullName;
         try
@@ -392,8 +392,17 @@ public class RuntimeServicesTests(WebServicesFixture webServices)
             Assert.True(result.HasAddons);
             Assert.Equal(1, result.AddonFolderCount);
             Assert.Equal(2, result.FileCount);
-            using var zip = ZipFile.OpenRead(result.ArchivePath!);
-            Assert.Contains(zip.Entries, entry => entry.FullName.EndsWith("MyBars/core.lua"));
+            using (var zip = ZipFile.OpenRead(result.ArchivePath!))
+                Assert.Contains(zip.Entries, entry => entry.FullName.EndsWith("MyBars/core.lua"));
+
+            // The upload step of an addons request, to the stand-in.
+            var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+            var upload = (Task<RemoteRequestExecutionResult>)typeof(MainViewModel).GetMethod("UploadAddonsZipAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(main, [result.ArchivePath, new AddonRequestInfo { RequestId = 41, ClaimToken = "token41" }, "203.0.113.10", "Hero", "1.0"])!;
+            Assert.True((await upload).Success);
+            var stored = Directory.GetDirectories(Path.Combine(webServices.UploadsDirectory, "launcher.gamehost.example", "upload_addons.php"))
+                .Single(folder => File.ReadAllText(Path.Combine(folder, "fields.txt")).Contains("request_id=41\nclaim_token=token41\ncharacter_name=Hero"));
+            Assert.Equal(File.ReadAllBytes(result.ArchivePath!), File.ReadAllBytes(Directory.GetFiles(stored, "addons_zip--*").Single()));
 
             Directory.Delete(Path.Combine(game, "Interface", "Addons", "MyBars"), true);
             Assert.False((await service.CreateArchiveAsync("Hero")).HasAddons);
