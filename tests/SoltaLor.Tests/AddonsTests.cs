@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Input;
+using Newtonsoft.Json.Linq;
 using SoltaLor.Services;
 using SoltaLor.ViewModels;
 using Xunit;
@@ -18,6 +21,7 @@ public sealed class AddonsTests : IDisposable
     private readonly string _game;
     private readonly string _addons;
     private static bool _catalogueDown;
+    private static readonly List<string> AddonDataUploads = new();
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public AddonsTests()
@@ -37,6 +41,7 @@ public sealed class AddonsTests : IDisposable
         AddonsViewModel.TestOverrideGameDirectory = null;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         _catalogueDown = false;
+        AddonDataUploads.Clear();
         Directory.Delete(_root, true);
     }
 
@@ -136,6 +141,26 @@ public sealed class AddonsTests : IDisposable
         Assert.False(Directory.Exists(operation));
     }
 
+    /// <summary>
+    /// The addon data upload MainViewModel sends when a character is detected (UploadAddonData=1).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task CharacterDetected_SendsTheDownloadedAddonsWithTheCharacter()
+    {
+        WriteInstalledModule("old.lua", version: "1");
+        using var vm = await LoadAsync();
+        var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        typeof(MainViewModel).GetField("_addonsViewModel", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(main, vm);
+        typeof(MainViewModel).GetField("_uploadAddonDataEnabled", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(main, true);
+
+        await (Task)typeof(MainViewModel).GetMethod("SendAddonDataAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, ["Hero"])!;
+
+        var sent = JObject.Parse(Assert.Single(AddonDataUploads));
+        Assert.Equal("Hero", (string?)sent["CharacterName"]);
+        Assert.False((bool)sent["AddonsDisabled"]!);
+        Assert.Equal(101, (int)Assert.Single(sent["Data"]!)["ModId"]!);
+    }
+
     private async Task<AddonsViewModel> LoadAsync()
     {
         var vm = new AddonsViewModel();
@@ -161,6 +186,13 @@ public sealed class AddonsTests : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             string path = request.RequestUri!.AbsolutePath;
+            if (path == "/get_ip.php")
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("203.0.113.5") });
+            if (path == "/upload_addon_data.php")
+            {
+                AddonDataUploads.Add(request.Content!.ReadAsStringAsync(cancellationToken).Result);
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("OK") });
+            }
             if (_catalogueDown)
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
             string? file = path switch
