@@ -432,19 +432,19 @@ internal static class GameClientStartWatcher
             return string.Join(" ", parts);
         }
 
-        private delegate bool EnumWindowsProc(IntPtr handle, IntPtr parameter);
+        internal delegate bool EnumWindowsProc(IntPtr handle, IntPtr parameter);
 
         [DllImport("user32.dll")]
-        private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
+        internal static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
 
         [DllImport("user32.dll")]
-        private static extern bool EnumChildWindows(IntPtr parent, EnumWindowsProc callback, IntPtr parameter);
+        internal static extern bool EnumChildWindows(IntPtr parent, EnumWindowsProc callback, IntPtr parameter);
 
         [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr handle, out uint processId);
+        internal static extern uint GetWindowThreadProcessId(IntPtr handle, out uint processId);
 
         [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr handle);
+        internal static extern bool IsWindowVisible(IntPtr handle);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int GetClassName(IntPtr handle, StringBuilder className, int maxCount);

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+// The window readers are the start watcher's.
+using Windows = SoltaLor.Services.GameClientStartWatcher.SystemStartedGameClient;
 
 namespace SoltaLor.Services;
 
@@ -32,20 +34,20 @@ internal static class PatcherPromptWatcher
         PatcherPrompt? found = null;
         try
         {
-            EnumWindows((handle, _) =>
+            Windows.EnumWindows((handle, _) =>
             {
-                GetWindowThreadProcessId(handle, out uint owner);
-                if (owner != (uint)processId || !IsWindowVisible(handle) || GameClientStartWatcher.SystemStartedGameClient.ReadClassName(handle) != DialogClassName)
+                Windows.GetWindowThreadProcessId(handle, out uint owner);
+                if (owner != (uint)processId || !Windows.IsWindowVisible(handle) || Windows.ReadClassName(handle) != DialogClassName)
                 {
                     return true;
                 }
 
-                var texts = new List<string> { GameClientStartWatcher.SystemStartedGameClient.ReadWindowText(handle) };
-                EnumChildWindows(handle, (child, _) =>
+                var texts = new List<string> { Windows.ReadWindowText(handle) };
+                Windows.EnumChildWindows(handle, (child, _) =>
                 {
-                    if (GameClientStartWatcher.SystemStartedGameClient.ReadClassName(child) == "Static")
+                    if (Windows.ReadClassName(child) == "Static")
                     {
-                        texts.Add(GameClientStartWatcher.SystemStartedGameClient.ReadWindowText(child));
+                        texts.Add(Windows.ReadWindowText(child));
                     }
 
                     return true;
@@ -82,20 +84,6 @@ internal static class PatcherPromptWatcher
     }
 
     private const int ShowWindowRestore = 9;
-
-    private delegate bool EnumWindowsProc(IntPtr handle, IntPtr parameter);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumChildWindows(IntPtr parent, EnumWindowsProc callback, IntPtr parameter);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr handle, out uint processId);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(IntPtr handle);
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr handle, int command);
