@@ -140,6 +140,9 @@ internal sealed class RemoteRequestQueue
 
     private static void WriteState(string stateDirectory, string id, JsonObject state)
     {
-        File.WriteAllText(Path.Combine(stateDirectory, $"{id}.json"), state.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        // Written aside and moved in, so a reader never sees a half-written state.
+        var file = Path.Combine(stateDirectory, $"{id}.json");
+        File.WriteAllText(file + ".tmp", state.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(file + ".tmp", file, true);
     }
 }

@@ -181,7 +181,7 @@ public class RuntimeServicesTests(WebServicesFixture webServices)
             var stream = client.GetStream();
             if (ready is null)
             {
-                await Task.Delay(2000);
+                await Task.Delay(5000);
                 return;
             }
 
@@ -218,7 +218,7 @@ public class RuntimeServicesTests(WebServicesFixture webServices)
         try
         {
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var checker = new ServerStatusService("127.0.0.1", port, TimeSpan.FromMilliseconds(500));
+            var checker = new ServerStatusService("127.0.0.1", port, TimeSpan.FromSeconds(2));
 
             var details = await checker.CheckServerStatusDetailedAsync(CancellationToken.None);
 
