@@ -3,7 +3,10 @@
 # launcher's desktop apphost in it), starts the web services stand-in (HTTPS + CONNECT proxy) and
 # the game server status stand-in (on the host and port of the game folder's serverlist.ini), then
 # runs the launcher from the game folder with HTTPS_PROXY and SSL_CERT_FILE set, on $DISPLAY or
-# under xvfb-run when there is none. The stand-ins are ended when the launcher exits.
+# under xvfb-run when there is none. The stand-ins (and xvfb-run's display) are ended when no
+# launcher from the game folder runs any more: the launcher restarts itself (e.g. after a language
+# change), and the new one is not the process this script started.
+# SOLTALOR_GAME_VERSION=<version> makes the game folder at that version (default: update-inf's).
 # Logs and uploads: run/ (git-ignored).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
@@ -57,12 +60,28 @@ echo "Stand-ins up: HTTPS_PROXY=$proxy, CA $ca, game server status on $status_ho
 export HTTPS_PROXY="$proxy" SSL_CERT_FILE="$ca"
 unset NO_PROXY no_proxy https_proxy
 cd "$game"
+# Runs the launcher, then waits while any process runs the game folder's launcher executable.
+run_launchers() {
+  local status=0 exe running
+  ./SoltaLor.Desktop "$@" || status=$?
+  while :; do
+    running=""
+    for exe in /proc/[0-9]*/exe; do
+      [[ "$(readlink "$exe" 2>/dev/null)" == "$launcher_exe" ]] && { running=1; break; }
+    done
+    [[ -n "$running" ]] || break
+    sleep 1
+  done
+  return "$status"
+}
+launcher_exe="$(readlink -f ./SoltaLor.Desktop)"
+export launcher_exe
 status=0
 if [[ -n "${DISPLAY:-}" ]]; then
-  ./SoltaLor.Desktop "$@" || status=$?
+  run_launchers "$@" || status=$?
 else
   command -v xvfb-run >/dev/null || { echo "start: no DISPLAY and no xvfb-run (apt-get install xvfb)" >&2; exit 1; }
-  xvfb-run -a ./SoltaLor.Desktop "$@" || status=$?
+  xvfb-run -a bash -c "$(declare -f run_launchers); "'run_launchers "$@"' run_launchers "$@" || status=$?
 fi
 echo "Launcher exited with $status; stand-in logs and uploads are in $run"
 exit "$status"

@@ -3,6 +3,8 @@
 # sample addon, client.exe), packs update-inf/*.ini into update.inf (a password zip, as the
 # launcher reads it), and publishes the launcher's desktop apphost (SoltaLor.Desktop) into it,
 # since the launcher takes its own folder as the game folder.
+# SOLTALOR_GAME_VERSION=<version> puts that Current_Version in version.ini and update.ini instead
+# of update-inf's (e.g. 11.1.1.5002.en, the patch mirror's latest, for a game that needs no update).
 # Usage: stubs/GameFolder/make-game-folder.sh <game folder> [--no-launcher]
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -16,7 +18,13 @@ mkdir -p "$dest"
 dest="$(cd "$dest" && pwd)"
 cp -a "$here/template/." "$dest/"
 rm -f "$dest/update.inf"
-(cd "$here/update-inf" && zip -q -X -P "$update_inf_password" "$dest/update.inf" ./*.ini)
+inf="$(mktemp -d)"
+trap 'rm -rf "$inf"' EXIT
+cp "$here/update-inf/"*.ini "$inf/"
+if [[ -n "${SOLTALOR_GAME_VERSION:-}" ]]; then
+  sed -i "s/^Current_Version=.*/Current_Version=$SOLTALOR_GAME_VERSION/" "$inf/version.ini" "$inf/update.ini"
+fi
+(cd "$inf" && zip -q -X -P "$update_inf_password" "$dest/update.inf" ./*.ini)
 
 if [[ "${2:-}" != "--no-launcher" ]]; then
   dotnet publish "$root/002_SoltaLorDesktop/src/SoltaLor.Desktop.csproj" -c Debug -o "$dest" -nologo -v q
