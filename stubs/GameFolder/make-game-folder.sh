@@ -5,6 +5,9 @@
 # since the launcher takes its own folder as the game folder.
 # SOLTALOR_GAME_VERSION=<version> puts that Current_Version in version.ini and update.ini instead
 # of update-inf's (e.g. 11.1.1.5002.en, the patch mirror's latest, for a game that needs no update).
+# Also makes the game's settings folder where the launcher looks by default (Documents, the folder
+# BackupService.GetInterfaceSavePath names) from settings-template/, as a played game leaves it,
+# only when it does not exist yet: an existing one is never touched.
 # Usage: stubs/GameFolder/make-game-folder.sh <game folder> [--no-launcher]
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -25,6 +28,12 @@ if [[ -n "${SOLTALOR_GAME_VERSION:-}" ]]; then
   sed -i "s/^Current_Version=.*/Current_Version=$SOLTALOR_GAME_VERSION/" "$inf/version.ini" "$inf/update.ini"
 fi
 (cd "$inf" && zip -q -X -P "$update_inf_password" "$dest/update.inf" ./*.ini)
+
+settings="$HOME/Documents/Chronicles of Arcadia"
+if [[ ! -e "$settings" ]]; then
+  mkdir -p "$settings"
+  cp -a "$here/settings-template/." "$settings/"
+fi
 
 if [[ "${2:-}" != "--no-launcher" ]]; then
   dotnet publish "$root/002_SoltaLorDesktop/src/SoltaLor.Desktop.csproj" -c Debug -o "$dest" -nologo -v q
