@@ -23,6 +23,7 @@ namespace SoltaLor.Converters
         // State
         private static double _lastResult = DEFAULT_HEIGHT;
         private static DateTime _lastCalculation = DateTime.MinValue;
+        private static string? _lastInputs;
 
         public object Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
         {
@@ -35,8 +36,10 @@ namespace SoltaLor.Converters
                 return _lastResult;
 
             // Throttle calculations to prevent excessive updates
-            if ((DateTime.Now - _lastCalculation).TotalMilliseconds < THROTTLE_MS)
+            var inputs = string.Join("|", values);
+            if (inputs == _lastInputs && (DateTime.Now - _lastCalculation).TotalMilliseconds < THROTTLE_MS)
                 return _lastResult;
+            _lastInputs = inputs;
 
             try
             {
