@@ -545,7 +545,7 @@ namespace SoltaLor.Services
 
             try
             {
-                todayDate = _now().ToString("yyyyMMdd");
+                todayDate = _now().ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 return EnumerateBackupFiles("*.zip").Any(file =>
                 {
                     string name = Path.GetFileNameWithoutExtension(file);
@@ -1175,7 +1175,7 @@ namespace SoltaLor.Services
                 DeleteStaleTemporaryArchives();
                 // Ten-thousandths of a second make two backups within the same second sort apart.
                 // ParseBackupTimestamp tries this format first.
-                string timestamp = _now().ToString("yyyyMMddHHmmssffff");
+                string timestamp = _now().ToString("yyyyMMddHHmmssffff", CultureInfo.InvariantCulture);
                 string newZipFilePath = Path.Combine(backupFolderPath, fileNameForTimestamp(timestamp));
                 // Write to a collision-resistant .tmp path first so startup cleanup cannot mistake it for a finished backup.
                 temporaryZipPath = newZipFilePath + $".{Guid.NewGuid():N}.tmp";
