@@ -226,7 +226,7 @@ namespace SoltaLor.Services
             // polling that is about 8 to 9 s.
             if (_samples.Count < MinimumSampleCount
                 || elapsed < MinimumWarmupSeconds
-                || bytes <= 0)
+                || (bytes <= 0 && _smoothedBytesPerSecond <= 0d))
             {
                 return;
             }
@@ -236,7 +236,8 @@ namespace SoltaLor.Services
             double crossElapsed = ElapsedSeconds(cross.Timestamp, now);
             long crossBytes = Math.Max(0, _totalBytes - cross.TotalBytes);
             double crossRate = crossElapsed > 0 ? crossBytes / crossElapsed : 0d;
-            if (!IsUsableRate(windowedRate) || !IsUsableRate(crossRate))
+            if (_smoothedBytesPerSecond <= 0d
+                && (!IsUsableRate(windowedRate) || !IsUsableRate(crossRate)))
                 return;
 
             // The first usable value seeds the EMA directly, avoiding a slow climb up from zero.
