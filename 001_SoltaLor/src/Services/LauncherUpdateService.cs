@@ -843,7 +843,7 @@ namespace SoltaLor.Services
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                bool success = await TryDownloadReleaseAsync(candidate, destinationPath, release.Md5, onProgress);
+                bool success = await TryDownloadReleaseAsync(candidate, destinationPath, release.Md5, onProgress, cancellationToken);
 
                 // When the proxy served an outdated body under this name, the retry asks that proxy
                 // past its cache and then verifies the file exactly like every other mirror.
@@ -854,7 +854,8 @@ namespace SoltaLor.Services
                         DownloadMirrorCatalog.BuildUncachedCandidate(candidate.Mirror, release.FileName),
                         destinationPath,
                         release.Md5,
-                        onProgress);
+                        onProgress,
+                        cancellationToken);
                 }
 
                 if (success)
@@ -877,19 +878,21 @@ namespace SoltaLor.Services
             DownloadRequestCandidate candidate,
             string destinationPath,
             string expectedMd5,
-            Action<long, long?>? onProgress)
+            Action<long, long?>? onProgress,
+            CancellationToken cancellationToken = default)
         {
             try { File.Delete(destinationPath); }
             catch { }
 
             LogMessage($"Downloading launcher release from {candidate.ProviderName}: {candidate.Uri}");
-            if (!await DownloadFileSimpleAsync(candidate, destinationPath, onProgress))
+            if (!await DownloadFileSimpleAsync(candidate, destinationPath, onProgress, cancellationToken))
             {
                 try { File.Delete(destinationPath); }
                 catch { }
                 return false;
             }
 
+            cancellationToken.ThrowIfCancellationRequested();
             string actualHash = SetupSelfUpdateService.ComputeMd5(destinationPath);
             if (string.Equals(actualHash, expectedMd5, StringComparison.OrdinalIgnoreCase))
             {
@@ -907,7 +910,8 @@ namespace SoltaLor.Services
         private async Task<bool> DownloadFileSimpleAsync(
             DownloadRequestCandidate candidate,
             string destinationPath,
-            Action<long, long?>? onProgress = null)
+            Action<long, long?>? onProgress = null,
+            CancellationToken cancellationToken = default)
         {
             long? expectedLength = null;
 
@@ -919,9 +923,10 @@ namespace SoltaLor.Services
                 // path while using inactivity, not wall-clock time, as the stall limit.
                 httpClient.Timeout = Timeout.InfiniteTimeSpan;
 
-                // The header wait is limited to 30 s and is linked to the service token, so
-                // disposing the service also cancels it.
-                using var headersCts = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token);
+                // The header wait is limited to 30 s and is linked to the service token and the
+                // caller's token, so disposing the service or cancelling the caller also cancels it.
+                using var downloadCts = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token, cancellationToken);
+                using var headersCts = CancellationTokenSource.CreateLinkedTokenSource(downloadCts.Token);
                 headersCts.CancelAfter(ResponseHeadersTimeout);
                 using var request = new HttpRequestMessage(HttpMethod.Get, candidate.Uri);
                 // Asks for an uncompressed body, so Content-Length matches the bytes written and
@@ -946,17 +951,17 @@ namespace SoltaLor.Services
                 }
 
                 await using Stream contentStream =
-                    await response.Content.ReadAsStreamAsync(_cancellationTokenSource.Token);
+                    await response.Content.ReadAsStreamAsync(downloadCts.Token);
                 await WriteDownloadToFileAsync(
                     contentStream,
                     destinationPath,
                     expectedLength,
                     DownloadInactivityTimeout,
-                    _cancellationTokenSource.Token,
+                    downloadCts.Token,
                     onProgress == null ? null : written => onProgress(written, expectedLength));
                 return true;
             }
-            catch (OperationCanceledException) when (_cancellationTokenSource.IsCancellationRequested)
+            catch (OperationCanceledException) when (_cancellationTokenSource.IsCancellationRequested || cancellationToken.IsCancellationRequested)
             {
                 throw;
             }
