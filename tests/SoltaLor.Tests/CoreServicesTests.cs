@@ -165,8 +165,9 @@ public sealed class CoreServicesTests : IDisposable
         Directory.CreateDirectory(Path.Combine(settings, "Char"));
         File.WriteAllText(Path.Combine(settings, "SaveVariables.lua"), "Settings = { volume = 3 }\n");
         File.WriteAllText(Path.Combine(settings, "Char", "SaveVariables.lua"), "Bags = { 1 }\n");
+        var now = new DateTime(2024, 5, 6, 7, 8, 9);
         var service = new BackupService(
-            () => settings, () => new[] { backups }, null, () => new DateTime(2024, 5, 6, 7, 8, 9), null,
+            () => settings, () => new[] { backups }, null, () => now, null,
             (_, _) => Task.CompletedTask);
 
         Assert.True(await service.CreateBackupAsync());
@@ -180,5 +181,11 @@ public sealed class CoreServicesTests : IDisposable
 
         Assert.Equal("Settings = { volume = 3 }\n", File.ReadAllText(Path.Combine(settings, "SaveVariables.lua")));
         Assert.Equal("Bags = { 1 }\n", File.ReadAllText(Path.Combine(settings, "Char", "SaveVariables.lua")));
+
+        // A value on the line after its "=" is a whole statement, so the next day's backup is not damaged.
+        File.WriteAllText(Path.Combine(settings, "SaveVariables.lua"), "Volume =\n3\n");
+        now = now.AddDays(1);
+        Assert.True(await service.CreateBackupAsync());
+        Assert.Null(service.LastBackupDamage);
     }
 }

@@ -73,7 +73,7 @@ internal static class SaveVariablesFileCheck
                     // A top-level line end closes the pending assignment, but only once the next
                     // token is seen. That lets "a =" followed by a newline and then a value still
                     // read as one statement.
-                    if (depth == 0)
+                    if (depth == 0 && last != (byte)'=')
                     {
                         sawValueAfterAssignment = true;
                     }
