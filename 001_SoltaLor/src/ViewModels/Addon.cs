@@ -351,6 +351,7 @@ namespace SoltaLor.ViewModels
                 bool anyFailures = false;
                 var lockedFolders = new List<string>();
                 var removalErrors = new List<Exception>();
+                var failedFolders = new List<string>();
 
                 // Delete all the addon folders
                 var addonNames = new HashSet<string>();
@@ -393,11 +394,11 @@ namespace SoltaLor.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            // Errors from the retry policy count as failures, but the folder is
-                            // not added to lockedFolders, so its saved variables are still
-                            // cleaned.
+                            // Errors from the retry policy count as failures; the folder is
+                            // not added to lockedFolders, but its saved variables are kept.
                             anyFailures = true;
                             removalErrors.Add(ex);
+                            failedFolders.Add(normalizedName);
                             Console.WriteLine($"Failed to delete addon directory: {ex.Message}");
                         }
                     }
@@ -412,7 +413,7 @@ namespace SoltaLor.ViewModels
                     foreach (var addonName in addonNames)
                     {
                         // Only cleanup if this addon's folder was actually removed
-                        if (!lockedFolders.Contains(addonName))
+                        if (!lockedFolders.Contains(addonName) && !failedFolders.Contains(addonName))
                         {
                             var removedCount = backupService.CleanupAddonSaveVariables(addonName);
                             if (removedCount > 0)
