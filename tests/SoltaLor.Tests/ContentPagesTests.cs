@@ -87,11 +87,12 @@ public sealed class ContentPagesTests : IDisposable
         await Until(() => !vm.IsLoading);
 
         Assert.False(vm.IsError);
-        // The missing image may still sit in the launcher's image cache from an earlier run, so only
-        // the present one is checked; the feed must list both either way.
+        // The second post's image URL is relative, so that post shows without an image; the feed
+        // must list both either way.
         Assert.Equal(new[] { ("201", "Winter festival begins"), ("202", "Server merge completed") },
             vm.AnnouncementsList.Select(item => (item.ID, item.Title)));
         Assert.NotNull(vm.AnnouncementsList[0].ImageBitmap);
+        Assert.Null(vm.AnnouncementsList[1].ImageBitmap);
     }
 
     [Fact]

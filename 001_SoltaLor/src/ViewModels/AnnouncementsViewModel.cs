@@ -220,11 +220,10 @@ namespace SoltaLor.ViewModels
             // Load image from URL or cache
             public async Task LoadImageAsync(string cacheDirectory)
             {
-                // A missing URL or a failed load keeps the current bitmap; an invalid absolute URL
-                // makes the Uri constructor throw.
-                if (!string.IsNullOrEmpty(ImageUrl))
+                // A missing, relative or malformed URL or a failed load keeps the current bitmap.
+                if (!string.IsNullOrEmpty(ImageUrl) && Uri.TryCreate(ImageUrl, UriKind.Absolute, out var imageUri))
                 {
-                    var bitmap = await ImageHelper.LoadFromWebOrCache(new Uri(ImageUrl), cacheDirectory);
+                    var bitmap = await ImageHelper.LoadFromWebOrCache(imageUri, cacheDirectory);
                     if (bitmap != null)
                     {
                         ImageBitmap = bitmap;
