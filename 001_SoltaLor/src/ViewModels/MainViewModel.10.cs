@@ -497,8 +497,7 @@ namespace SoltaLor.ViewModels
                                 return result;
                             }
 
-                            if (!forceFreshMetadata &&
-                                PatchManifestIntegrity.HasVersionedContractMarker(content))
+                            if (PatchManifestIntegrity.HasVersionedContractMarker(content))
                             {
                                 NetworkDiagnosticsLogger.Log($"MainViewModel.GetAvailableUpdatesAsync: version source {provider} rejected by strict versioned-content contract: {contractError}; preserving the install for a later complete manifest");
                                 if (updateUI)
