@@ -546,6 +546,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 catch (IOException ex)
                 {
                     Console.WriteLine($"IO error while creating zip: {ex.Message}");
+                    DeletePartialZip(zipFilePath);
                     // Blocks on the report upload before rethrowing, so the caller still sees the
                     // original exception.
                     App.LogErrorAndUpload(ex, "CreateZipFromDmp_IOException").Wait();
@@ -554,12 +555,28 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 catch (Exception ex)
                 {
                     Console.WriteLine($"General error while creating zip: {ex.Message}");
+                    DeletePartialZip(zipFilePath);
                     App.LogErrorAndUpload(ex, "CreateZipFromDmp_GeneralException").Wait();
                     throw;
                 }
             }
 
             return zipFilePath;
+        }
+
+        private static void DeletePartialZip(string zipFilePath)
+        {
+            try
+            {
+                if (File.Exists(zipFilePath))
+                {
+                    File.Delete(zipFilePath);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Error deleting incomplete zip {zipFilePath}: {ex.Message}");
+            }
         }
 
         public static async Task<string> GetIpv4()
