@@ -561,7 +561,14 @@ namespace SoltaLor.ViewModels
                 {
                     // Otherwise, navigate back using history.
                     Type previousViewType = viewHistory.Pop();
-                    CurrentView = CreateViewInstance(previousViewType);
+                    if (isReleaseChannelInstallInProgress)
+                    {
+                        SetCurrentViewWithoutDispose(CreateViewInstance(previousViewType));
+                    }
+                    else
+                    {
+                        CurrentView = CreateViewInstance(previousViewType);
+                    }
                 }
             }
             else
@@ -808,14 +815,13 @@ namespace SoltaLor.ViewModels
                         if (!progressWindow.IsClosed)
                         {
                             await progressWindow.SetIndeterminateAsync(Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_CheckingFileConsistency", Assets.Resources.Resources.Culture));
-                            _cachedCrc32 = await CalculateFileCrc32Async(filePath);
                         }
+                        _cachedCrc32 = await CalculateFileCrc32Async(filePath);
                     }
-
-                    File.WriteAllText(_verificationFilePath, DateTime.Now.ToString("o"));
 
                     if (_cachedCrc32 == expectedCrc32)
                     {
+                        File.WriteAllText(_verificationFilePath, DateTime.Now.ToString("o"));
                         await progressWindow.UpdateProgressAsync(100, Assets.Resources.Resources.ResourceManager.GetString("TextureUpdate_VerificationCompleted", Assets.Resources.Resources.Culture)!);
                     }
                     else
