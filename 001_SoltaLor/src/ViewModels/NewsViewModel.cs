@@ -224,13 +224,13 @@ namespace SoltaLor.ViewModels
         {
             try
             {
-                // The continuation runs on a pool thread. LoadNews and the property setters can
-                // therefore be reached off the UI thread from this path.
+                // The continuation runs on a pool thread, so the reload is marshalled to the UI
+                // thread before LoadNews or any property setter runs.
                 await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
                 // This is checked again after the delay because Dispose or a newer load may have
                 // cancelled the token just as the delay finished.
                 if (!_disposed && !cancellationToken.IsCancellationRequested)
-                    await LoadNews(isAutoRetry: true).ConfigureAwait(false);
+                    await Dispatcher.UIThread.InvokeAsync(() => LoadNews(isAutoRetry: true));
             }
             catch (OperationCanceledException)
             {
