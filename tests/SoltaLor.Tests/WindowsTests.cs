@@ -102,6 +102,11 @@ public class WindowsTests
         Assert.Equal(Text("TextureFileUpdateTitle"), window.Title);
         Assert.True(Shows(window, Text("CloseGameAndUpdate")));
         Assert.True(Shows(window, "Checking files"));
+        // The final 100% gets through even right after another update.
+        window.UpdateProgressAsync(50, "Downloading").GetAwaiter();
+        window.UpdateProgressAsync(100, "Done").GetAwaiter();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Shows(window, "Done"));
         // The title-bar close is refused until the owner allows it.
         ((Window)window).Close();
         Assert.True(window.IsVisible);

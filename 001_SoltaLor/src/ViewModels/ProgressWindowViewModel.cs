@@ -110,9 +110,9 @@ namespace SoltaLor.ViewModels
 		public async Task UpdateProgressAsync(double percentage, string status = null, long bytesDownloaded = 0, long? totalBytes = null, long bytesPerSecond = 0)
 		{
 			var now = DateTime.UtcNow;
-			// At most one update per second gets through; the rest are dropped, not queued, so a
-			// final 100% call within a second of the previous one is lost.
-			if ((now - _lastUpdateTime).TotalMilliseconds < UpdateInterval)
+			// At most one update per second gets through; the rest are dropped, not queued. A
+			// final 100% call always gets through.
+			if (percentage < 100 && (now - _lastUpdateTime).TotalMilliseconds < UpdateInterval)
 				return;
 
 			_lastUpdateTime = now;
