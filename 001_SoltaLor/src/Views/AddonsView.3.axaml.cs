@@ -234,7 +234,7 @@ public partial class AddonsView : UserControl
         release.Children.Add(CreateIcon("fa-solid fa-calendar-check"));
         // "d" is the short date pattern of the current culture, so the text changes with the
         // user's locale.
-        release.Children.Add(CreateMetaText(new Binding("LatestReleaseDate") { StringFormat = "d" }));
+        release.Children.Add(CreateMetaText(new Binding("LatestReleaseDate") { StringFormat = "{0:d}" }));
         meta.Children.Add(release);
 
         meta.Children.Add(CreateMetaItem("DataContext.FileSizeText", "fa-solid fa-database", new Binding("FileSize")));

@@ -320,7 +320,7 @@ public partial class AddonsView : UserControl
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("LatestReleaseDate") { StringFormat = "d" },
+                                                    [!TextBlock.TextProperty] = new Binding("LatestReleaseDate") { StringFormat = "{0:d}" },
                                                     VerticalAlignment = VerticalAlignment.Center
                                                 }
                                             }
