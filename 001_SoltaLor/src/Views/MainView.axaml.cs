@@ -542,6 +542,7 @@ namespace SoltaLor.Views
                         }
                         else
                         {
+                            if (_trayIcon == null) Show();
                             WindowState = WindowState.Minimized;
                         }
                     }
@@ -550,6 +551,7 @@ namespace SoltaLor.Views
                         Console.WriteLine("Tray icon error: " + trayEx.Message);
                         try
                         {
+                            Show();
                             WindowState = WindowState.Minimized;
                         }
                         catch
@@ -839,12 +841,14 @@ namespace SoltaLor.Views
                 }
                 else
                 {
+                    Show();
                     WindowState = WindowState.Minimized;
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Error in MinimizeToTray: {ex.Message}");
+                Show();
                 WindowState = WindowState.Minimized;
             }
         }
