@@ -39,6 +39,8 @@ namespace SoltaLor.Views
             {
                 // Only a slow or still scroll arms the delayed expand; a fast scroll cancels any
                 // pending one.
+                if ((DateTime.Now - lastScrollTime).TotalMilliseconds >= 100)
+                    scrollVelocity = 0;
                 if (scrollVelocity <= ExpandScrollThreshold)
                     StartDeferredScrollTimer();
                 else
