@@ -109,6 +109,7 @@ public sealed class ContentPagesTests : IDisposable
     [Fact]
     public async Task PatchNotes_ListsTheFeedsNotes()
     {
+        // The older note's image URL is relative; the note is listed all the same.
         using var vm = new PatchNotesViewModel();
         await Until(() => !vm.IsLoading);
 

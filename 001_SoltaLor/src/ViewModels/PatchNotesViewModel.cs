@@ -383,9 +383,10 @@ namespace SoltaLor.ViewModels
 
 		public async Task LoadImageAsync(string cacheDirectory)
 		{
-			if (!string.IsNullOrEmpty(ImageUrl))
+			// A relative or malformed URL keeps the current bitmap, like a missing one.
+			if (!string.IsNullOrEmpty(ImageUrl) && Uri.TryCreate(ImageUrl, UriKind.Absolute, out var imageUri))
 			{
-				var bitmap = await ImageHelper.LoadFromWebOrCache(new Uri(ImageUrl), cacheDirectory);
+				var bitmap = await ImageHelper.LoadFromWebOrCache(imageUri, cacheDirectory);
 				// A null result leaves any existing image in place instead of clearing it.
 				if (bitmap != null)
 				{
