@@ -13,7 +13,7 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 root="$(cd "$here/../.." && pwd)"
 dest="${1:?usage: make-game-folder.sh <game folder> [--no-launcher]}"
-# The password literal the launcher's code uses for update.inf (ViewModels/MainViewModel.8.cs).
+# The password literal the launcher's code uses for update.inf (ViewModels/MainViewModel.ServerStatus.cs).
 update_inf_password='<update-inf-password>'
 
 command -v zip >/dev/null || { echo "make-game-folder: 'zip' is missing (apt-get install zip)" >&2; exit 1; }
