@@ -39,19 +39,19 @@ public class SettingsTests : IDisposable
     /// The settings screen of a game folder: a runtime folder (not install mode) whose files are
     /// read from and written to _gameFolder.
     /// </summary>
-    private UserControl1ViewModel NewSettings()
+    private SettingsViewModel NewSettings()
     {
         var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
         typeof(MainViewModel).GetField("<IntegrityReport>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
             .SetValue(main, new IntegrityReportSession());
-        var settings = new UserControl1ViewModel(main);
-        typeof(UserControl1ViewModel).GetField("<IsInstallModeSettings>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+        var settings = new SettingsViewModel(main);
+        typeof(SettingsViewModel).GetField("<IsInstallModeSettings>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
             .SetValue(settings, false);
         settings.SettingsFileDirectory = _gameFolder;
         return settings;
     }
 
-    private UserControl1ViewModel OpenSettings()
+    private SettingsViewModel OpenSettings()
     {
         var settings = NewSettings();
         settings.LoadSettings();
@@ -63,7 +63,7 @@ public class SettingsTests : IDisposable
     public async Task SettingsScreen_OpensWithTheGameFolderValues()
     {
         var settings = NewSettings();
-        var view = new UserControl1 { DataContext = settings };
+        var view = new SettingsView { DataContext = settings };
         new Window { Content = view }.Show();
 
         for (var wait = 0; wait < 500 && settings.IsLoading; wait++)
@@ -95,7 +95,7 @@ public class SettingsTests : IDisposable
         var reopened = OpenSettings();
         Assert.Equal(9, reopened.ViewDistanceStep);
         Assert.Equal(40, reopened.MasterVolume, 3);
-        Assert.Equal(UserControl1ViewModel.Dx11AaMethodSsaa, reopened.Dx11AntiAliasingMethod);
+        Assert.Equal(SettingsViewModel.Dx11AaMethodSsaa, reopened.Dx11AntiAliasingMethod);
         Assert.Equal("1280x720", reopened.Resolution);
         Assert.True(reopened.MinimizeToTray);
         Assert.False(reopened.MergeExtendEffects);
@@ -106,9 +106,9 @@ public class SettingsTests : IDisposable
     public void RestoreList_TakesTheDailyBackupsBackupServiceWrites()
     {
         const string stamp = "202401021530451234";
-        Assert.True(UserControl1.IsRestorableBackupName(stamp + BackupService.DailyBackupSuffix));
-        Assert.True(UserControl1.IsRestorableBackupName(stamp + BackupService.DamagedDailyBackupSuffix));
-        Assert.True(UserControl1.IsRestorableBackupName("ChroniclesOfArcadiaBackup_20240102153045"));
+        Assert.True(SettingsView.IsRestorableBackupName(stamp + BackupService.DailyBackupSuffix));
+        Assert.True(SettingsView.IsRestorableBackupName(stamp + BackupService.DamagedDailyBackupSuffix));
+        Assert.True(SettingsView.IsRestorableBackupName("ChroniclesOfArcadiaBackup_20240102153045"));
     }
 
     [AvaloniaFact]

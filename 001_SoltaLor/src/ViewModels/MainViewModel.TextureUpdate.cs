@@ -1030,9 +1030,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 try
                 {
-                    using (var userControl = new UserControl1ViewModel(this, null))
+                    using (var settingsViewModel = new SettingsViewModel(this, null))
                     {
-                        userControl.SyncAddonsFolderWithConfig();
+                        settingsViewModel.SyncAddonsFolderWithConfig();
                         Console.WriteLine("[STARTUP] Addon folders synchronized successfully");
                     }
                 }

@@ -63,7 +63,7 @@ namespace SoltaLor.ViewModels
         private object? _wbpUpdateOperation;
         private int _wbpUpdateRunning;
         private readonly Stack<Type> viewHistory = new();
-        private Views.UserControl1 _cachedSettingsView;
+        private Views.SettingsView _cachedSettingsView;
         private RelayCommand _openSettingsCommand;
         private RelayCommand _openLanguageCommand;
         private MenuItem _promoMenuItem;
@@ -352,7 +352,7 @@ namespace SoltaLor.ViewModels
             }
         }
        
-        public bool IsSettingsViewActive => _currentView is Views.UserControl1 || _currentView is Views.SettingsLoadingView;
+        public bool IsSettingsViewActive => _currentView is Views.SettingsView || _currentView is Views.SettingsLoadingView;
         public bool IsLanguageViewActive => _currentView is Views.LanguageView;
 
         private void PublishCurrentViewState()
@@ -529,9 +529,9 @@ namespace SoltaLor.ViewModels
         private async Task OpenSettingsAsync()
         {
             // Check if current view is already settings.
-            if (CurrentView is UserControl1 existingSettingsView)
+            if (CurrentView is SettingsView existingSettingsView)
             {
-                UserControl1ViewModel settingsViewModel = existingSettingsView.DataContext as UserControl1ViewModel;
+                SettingsViewModel settingsViewModel = existingSettingsView.DataContext as SettingsViewModel;
                 if (settingsViewModel != null && !await settingsViewModel.TryConfirmCloseAsync())
                 {
                     return;
@@ -606,7 +606,7 @@ namespace SoltaLor.ViewModels
 
                     try
                     {
-                        await UserControl1ViewModel.EnsureGameTranslationsLoadedAsync();
+                        await SettingsViewModel.EnsureGameTranslationsLoadedAsync();
                         if (!ReferenceEquals(CurrentView, loadingView))
                         {
                             return;
@@ -615,7 +615,7 @@ namespace SoltaLor.ViewModels
                         Console.WriteLine("[SETTINGS] Creating full settings view after loader render.");
                         CurrentView = ShouldReuseSettingsView()
                             ? _cachedSettingsView!
-                            : new Views.UserControl1(this, previousViewType);
+                            : new Views.SettingsView(this, previousViewType);
                     }
                     catch (Exception ex)
                     {
@@ -629,8 +629,8 @@ namespace SoltaLor.ViewModels
 
         internal async Task<bool> TryConfirmSettingsNavigationAsync()
         {
-            if (CurrentView is Views.UserControl1 settingsView &&
-                settingsView.DataContext is UserControl1ViewModel settingsViewModel)
+            if (CurrentView is Views.SettingsView settingsView &&
+                settingsView.DataContext is SettingsViewModel settingsViewModel)
             {
                 return await settingsViewModel.TryConfirmCloseAsync();
             }
@@ -682,7 +682,7 @@ namespace SoltaLor.ViewModels
             {
                 object temp = _previousViewForModal;
                 _previousViewForModal = null;
-                if (CurrentView is Views.UserControl1 settingsView &&
+                if (CurrentView is Views.SettingsView settingsView &&
                     (IntegrityReport.IsBusy || IntegrityReport.ShowSuccess))
                 {
                     _cachedSettingsView = settingsView;
@@ -745,7 +745,7 @@ namespace SoltaLor.ViewModels
                 StopGameLanguageNudge();
                 // Push current view to stack, except for SettingsPage (which is reused)
                 _previousViewForModal = CurrentView;
-                if (CurrentView != null && !(CurrentView is Views.UserControl1))
+                if (CurrentView != null && !(CurrentView is Views.SettingsView))
                 {
                     PushToViewHistory(CurrentView.GetType());
                 }

@@ -666,7 +666,7 @@ namespace SoltaLor.Views
                     // hold the navigation. Items with only a link never trigger the check.
                     bool navigatingAwayFromSettings =
                         menuItem.ViewType != null &&
-                        viewModel.CurrentView is UserControl1 &&
+                        viewModel.CurrentView is SettingsView &&
                         viewModel.CurrentView.GetType() != menuItem.ViewType;
 
                     if (navigatingAwayFromSettings &&

@@ -259,7 +259,7 @@ namespace SoltaLor.Views
             {
                 ShowNotification(
                     AppResources.SettingsBackup,
-                    UserControl1.FormatSettingsDamageMessage(damage.KeptBackupTime));
+                    SettingsView.FormatSettingsDamageMessage(damage.KeptBackupTime));
             });
         }
 

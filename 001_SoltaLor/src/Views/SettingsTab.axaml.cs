@@ -15,7 +15,7 @@ using SoltaLor.ViewModels;
 
 namespace SoltaLor.Views;
 
-public partial class UserControl1 : UserControl
+public partial class SettingsView : UserControl
 {
     /// <summary>
     /// Horizontal space each action button adds around its label, used when working out how many

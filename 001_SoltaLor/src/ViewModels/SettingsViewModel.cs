@@ -33,7 +33,7 @@ using Polly;
 
 namespace SoltaLor.ViewModels;
 
-public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
 {
     /// <summary>
     /// Percent sliders are bounded to 0..100, but render resolution scale starts at

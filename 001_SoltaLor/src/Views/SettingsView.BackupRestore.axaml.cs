@@ -34,7 +34,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 
 namespace SoltaLor.Views
 {
-    public partial class UserControl1 : UserControl
+    public partial class SettingsView : UserControl
     {
 
         private async void RestoreBackup_Click(object sender, RoutedEventArgs e)

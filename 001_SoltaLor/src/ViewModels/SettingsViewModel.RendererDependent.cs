@@ -15,7 +15,7 @@ using IniParser.Model;
 
 namespace SoltaLor.ViewModels
 {
-    public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+    public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     {
         public bool AdvancedLighting
         {

@@ -16,7 +16,7 @@ using SoltaLor.Services;
 
 namespace SoltaLor.ViewModels
 {
-    public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+    public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     {
         private void LoadSettingsCore()
         {

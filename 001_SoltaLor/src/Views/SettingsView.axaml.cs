@@ -18,14 +18,14 @@ using System.Threading.Tasks;
 
 namespace SoltaLor.Views
 {
-    public partial class UserControl1 : UserControl
+    public partial class SettingsView : UserControl
     {
         private DateTime _lastBackupSuccess = DateTime.MinValue;
         private bool _isInitialToggleSetup = true;
 
         private readonly Dictionary<StackPanel, Thickness> _stickyColumnBaseMargins = new();
 
-        public UserControl1()
+        public SettingsView()
         {
             InitializeComponent();
             ApplyLocalizationDefaults();
@@ -33,8 +33,8 @@ namespace SoltaLor.Views
             AttachEventHandlers();
 
             // Bind DataContext when view is loaded
-            DataContextChanged += UserControl1_DataContextChanged;
-            Loaded += UserControl1_Loaded;
+            DataContextChanged += SettingsView_DataContextChanged;
+            Loaded += SettingsView_Loaded;
             CollectNetworkInfoButton.Click += CollectNetworkInfoButton_Click;
             // Showing or hiding the reset button changes the buttons' desired width. The layout is
             // recomputed once the visibility change has been laid out, at Loaded priority.
@@ -177,9 +177,9 @@ namespace SoltaLor.Views
             return widest;
         }
 
-        private void UserControl1_DataContextChanged(object sender, EventArgs e)
+        private void SettingsView_DataContextChanged(object sender, EventArgs e)
         {
-            if (DataContext is UserControl1ViewModel settingsViewModel)
+            if (DataContext is SettingsViewModel settingsViewModel)
             {
                 // Lets the view model cancel the integrity report belonging to the view model now
                 // in DataContext.
@@ -187,13 +187,13 @@ namespace SoltaLor.Views
             }
         }
 
-        private void UserControl1_Loaded(object sender, RoutedEventArgs e)
+        private void SettingsView_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshSettingsActionsLayout();
 
             // Loaded can fire again when the view is re-attached. The layout is refreshed every
             // time, but the deferred initialisation runs only once per control.
-            if (_initialLoadStarted || DataContext is not UserControl1ViewModel viewModel)
+            if (_initialLoadStarted || DataContext is not SettingsViewModel viewModel)
                 return;
 
             _initialLoadStarted = true;
@@ -203,10 +203,10 @@ namespace SoltaLor.Views
             Dispatcher.UIThread.Post(() => InitializeSettingsAsync(viewModel), DispatcherPriority.Background);
         }
 
-        private async Task InitializeSettingsAsync(UserControl1ViewModel viewModel)
+        private async Task InitializeSettingsAsync(SettingsViewModel viewModel)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            Console.WriteLine("[SETTINGS] UserControl1 loaded; deferred initialization started.");
+            Console.WriteLine("[SETTINGS] SettingsView loaded; deferred initialization started.");
             try
             {
                 // The view model is initialised before the backup list is filled. The archive scan
@@ -220,7 +220,7 @@ namespace SoltaLor.Views
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"[UserControl1] Failed to finish settings initialization: {ex.Message}");
+                Console.WriteLine($"[SettingsView] Failed to finish settings initialization: {ex.Message}");
             }
             finally
             {
@@ -233,7 +233,7 @@ namespace SoltaLor.Views
 
         private void CancelReportGeneration()
         {
-            if (DataContext is UserControl1ViewModel viewModel)
+            if (DataContext is SettingsViewModel viewModel)
             {
                 viewModel.IntegrityReport.Cancel();
             }
@@ -248,13 +248,13 @@ namespace SoltaLor.Views
         /// </summary>
         /// <param name="mainViewModel">Reference to the main ViewModel for navigation</param>
         /// <param name="previousView">Previous view for navigation return</param>
-        public UserControl1(MainViewModel mainViewModel, object previousView) : this()
+        public SettingsView(MainViewModel mainViewModel, object previousView) : this()
         {
             _mainViewModel = mainViewModel;
             _previousView = previousView;
 
             // Create ViewModel and set it as DataContext
-            var viewModel = new UserControl1ViewModel(mainViewModel, previousView);
+            var viewModel = new SettingsViewModel(mainViewModel, previousView);
 
             // Connect notification handling
             viewModel.InitializeNotificationHandler(ShowNotification);
@@ -264,7 +264,7 @@ namespace SoltaLor.Views
 
         private async void GenerateReportButton_Click(object sender, RoutedEventArgs e)
         {
-            if (DataContext is UserControl1ViewModel viewModel)
+            if (DataContext is SettingsViewModel viewModel)
             {
                 await viewModel.StartIntegrityReportAsync();
             }
@@ -340,7 +340,7 @@ namespace SoltaLor.Views
 
         private async Task<IStorageFolder?> GetSettingsFolderPickerStartAsync(IStorageProvider storageProvider)
         {
-            var currentFolder = (DataContext as UserControl1ViewModel)?.InterfaceSaveFolderFullPath;
+            var currentFolder = (DataContext as SettingsViewModel)?.InterfaceSaveFolderFullPath;
             var startPath = GetSettingsFolderPickerStartPath(
                 currentFolder,
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
@@ -393,7 +393,7 @@ namespace SoltaLor.Views
                         return;
                     }
 
-                    if (DataContext is UserControl1ViewModel viewModel)
+                    if (DataContext is SettingsViewModel viewModel)
                     {
                         viewModel.InterfaceSavePath = path;
                     }
@@ -531,8 +531,8 @@ namespace SoltaLor.Views
             _ = CreateShortcutAsync(
                 sender as Button,
                 true,
-                UserControl1ViewModel.GetLauncherString("SettingsDesktopShortcutCreatedMessage", "The shortcut was created on the Desktop."),
-                UserControl1ViewModel.GetLauncherString("SettingsDesktopShortcutFailedMessage", "The Desktop shortcut could not be created. Make sure the Desktop folder is writable, then try again."));
+                SettingsViewModel.GetLauncherString("SettingsDesktopShortcutCreatedMessage", "The shortcut was created on the Desktop."),
+                SettingsViewModel.GetLauncherString("SettingsDesktopShortcutFailedMessage", "The Desktop shortcut could not be created. Make sure the Desktop folder is writable, then try again."));
         }
 
         private void CreateStartMenuShortcut_Click(object sender, RoutedEventArgs e)
@@ -540,8 +540,8 @@ namespace SoltaLor.Views
             _ = CreateShortcutAsync(
                 sender as Button,
                 false,
-                UserControl1ViewModel.GetLauncherString("SettingsStartMenuShortcutCreatedMessage", "The shortcut was added to the Start menu."),
-                UserControl1ViewModel.GetLauncherString("SettingsStartMenuShortcutFailedMessage", "The Start menu shortcut could not be created. Make sure the Start menu folder is writable, then try again."));
+                SettingsViewModel.GetLauncherString("SettingsStartMenuShortcutCreatedMessage", "The shortcut was added to the Start menu."),
+                SettingsViewModel.GetLauncherString("SettingsStartMenuShortcutFailedMessage", "The Start menu shortcut could not be created. Make sure the Start menu folder is writable, then try again."));
         }
 
         private void LoadBackupList()

@@ -21,7 +21,7 @@ using SoltaLor.Assets;
 
 namespace SoltaLor.ViewModels;
 
-public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
 {
     public string GpuText => SoltaLor.Assets.Resources.Resources.GpuSection;
 

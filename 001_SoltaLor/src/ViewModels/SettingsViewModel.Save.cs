@@ -19,7 +19,7 @@ using Avalonia.Threading;
 
 namespace SoltaLor.ViewModels
 {
-    public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+    public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     {
         public bool MergeExtendEffects
         {

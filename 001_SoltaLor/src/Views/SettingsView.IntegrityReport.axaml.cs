@@ -6,7 +6,7 @@ using Resources = SoltaLor.Assets.Resources.Resources;
 
 namespace SoltaLor.Views;
 
-public partial class UserControl1 : UserControl
+public partial class SettingsView : UserControl
 {
     private static readonly TimeSpan DamagedBackupPreselectionWindow = TimeSpan.FromDays(14);
     private void ResetReportGenerationUI()

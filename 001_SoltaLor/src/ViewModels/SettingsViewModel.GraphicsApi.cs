@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 
 namespace SoltaLor.ViewModels
 {
-    public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+    public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     {
         public ScaleTransform ScaleTransform { get; set; } = new ScaleTransform(0.8, 0.8);
         private bool _isInitializing = true;
@@ -124,7 +124,7 @@ namespace SoltaLor.ViewModels
         /// and the current resolution) so bindings have values before InitializeAsync replaces them
         /// with detected data.
         /// </summary>
-        public UserControl1ViewModel(MainViewModel mainViewModel, object previousView = null)
+        public SettingsViewModel(MainViewModel mainViewModel, object previousView = null)
         {
             _mainViewModel = mainViewModel;
             _previousView = previousView;
@@ -219,7 +219,7 @@ namespace SoltaLor.ViewModels
             }
             catch (Exception ex)
             {
-                Console.WriteLine("[UserControl1ViewModel] Settings initialization failed: " + ex.Message);
+                Console.WriteLine("[SettingsViewModel] Settings initialization failed: " + ex.Message);
             }
         }
 

@@ -14,7 +14,7 @@ using SoltaLor.ViewModels;
 
 namespace SoltaLor.Views;
 
-public partial class UserControl1 : UserControl
+public partial class SettingsView : UserControl
 {
 
     private static readonly InverseBoolConverter InverseBoolConverterResource = new();

@@ -18,7 +18,7 @@ using System.Management; // Added for WMI queries
 
 namespace SoltaLor.ViewModels;
 
-public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
+public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
 {
     private void PublishResolutions(List<string> available)
     {
@@ -822,7 +822,7 @@ public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
                     languageSource = "MelroTra.ini found but Locale.Language missing/empty, falling back to eneu";
                 }
             }
-            Console.WriteLine($"[UserControl1ViewModel] Loading game translations (languageCode='{launcherLanguageCode}', source={languageSource})");
+            Console.WriteLine($"[SettingsViewModel] Loading game translations (languageCode='{launcherLanguageCode}', source={languageSource})");
             var loadedTranslations = TranslationService.LoadGameTranslations(launcherLanguageCode);
             // Lookups use the loaded tables only when the client supplied them. An empty
             // dictionary from a failed load leaves every key on its fallback.
@@ -833,11 +833,11 @@ public partial class UserControl1ViewModel : INotifyPropertyChanged, IDisposable
             _gameTranslationsEnglish = launcherLanguageCode == "eneu"
                 ? _gameTranslations
                 : TranslationService.LoadGameTranslations("eneu") ?? new Dictionary<string, string>();
-            Console.WriteLine($"[UserControl1ViewModel] Loaded {_gameTranslations.Count} game translations for language: {launcherLanguageCode} (loadedFromClient={_gameTranslationsLoadedFromClient})");
+            Console.WriteLine($"[SettingsViewModel] Loaded {_gameTranslations.Count} game translations for language: {launcherLanguageCode} (loadedFromClient={_gameTranslationsLoadedFromClient})");
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"[UserControl1ViewModel] Error loading game translations: {ex.Message}");
+            Console.WriteLine($"[SettingsViewModel] Error loading game translations: {ex.Message}");
             _gameTranslations = new Dictionary<string, string>();
             _gameTranslationsEnglish = new Dictionary<string, string>();
             _gameTranslationsLoadedFromClient = false;

@@ -37,7 +37,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace SoltaLor.Views;
 
-public partial class UserControl1 : UserControl
+public partial class SettingsView : UserControl
 {
     private async void CollectNetworkInfoButton_Click(object sender, RoutedEventArgs e)
     {
@@ -280,7 +280,7 @@ public partial class UserControl1 : UserControl
 
     private void ClearPathButton_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is UserControl1ViewModel vm)
+        if (DataContext is SettingsViewModel vm)
         {
             // An empty path clears the custom interface save location.
             vm.InterfaceSavePath = string.Empty;
@@ -292,7 +292,7 @@ public partial class UserControl1 : UserControl
     private void ShowWindowOnStartupCheckbox_Click(object sender, RoutedEventArgs e)
     {
         // Access the DataContext of the parent control
-        var parentControl = ((UserControl1ViewModel)this.DataContext);
+        var parentControl = ((SettingsViewModel)this.DataContext);
 
         // Update the ShowWindowOnStartup property
         parentControl.ShowWindowOnStartup = ShowWindowOnStartupCheckbox.IsChecked ?? false;
@@ -305,7 +305,7 @@ public partial class UserControl1 : UserControl
 
     private void ApplyButton_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is UserControl1ViewModel vm)
+        if (DataContext is SettingsViewModel vm)
         {
             var appDirectory = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ??
                                AppDomain.CurrentDomain.BaseDirectory;
@@ -380,7 +380,7 @@ public partial class UserControl1 : UserControl
             if (toggleSwitch == null)
                 return;
 
-            var viewModel = this.DataContext as UserControl1ViewModel;
+            var viewModel = this.DataContext as SettingsViewModel;
             // While the settings load, IsChecked only follows the detected addons state.
             if (viewModel != null && !viewModel.IsLoading)
             {
@@ -562,7 +562,7 @@ public partial class UserControl1 : UserControl
         }
     }
 
-    private async Task SetAddonsToggleStateAsync(ToggleSwitch toggleSwitch, UserControl1ViewModel viewModel, bool enabled)
+    private async Task SetAddonsToggleStateAsync(ToggleSwitch toggleSwitch, SettingsViewModel viewModel, bool enabled)
     {
         // PropertyChanged can arrive off the UI thread; Avalonia controls must be updated on it.
         await Dispatcher.UIThread.InvokeAsync(() =>

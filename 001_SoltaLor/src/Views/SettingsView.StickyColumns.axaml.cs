@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace SoltaLor.Views;
 
-public partial class UserControl1 : UserControl
+public partial class SettingsView : UserControl
 {
     // Cleanup settings archive after import
     private async Task CleanupSettingsArchive()
