@@ -33,7 +33,7 @@ namespace SoltaLor.Converters
             => throw new NotImplementedException();
     }
 
-    public class HeightConverter2 : IMultiValueConverter
+    public class ExpandedHeightConverter : IMultiValueConverter
     {
         public object Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
         {
