@@ -36,6 +36,6 @@ if [[ ! -e "$settings" ]]; then
 fi
 
 if [[ "${2:-}" != "--no-launcher" ]]; then
-  dotnet publish "$root/002_SoltaLorDesktop/src/SoltaLor.Desktop.csproj" -c Debug -o "$dest" -nologo -v q
+  dotnet publish "$root/SoltaLor.Desktop/SoltaLor.Desktop.csproj" -c Debug -o "$dest" -nologo -v q
 fi
 echo "Game folder ready: $dest"
