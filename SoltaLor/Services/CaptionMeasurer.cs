@@ -69,20 +69,20 @@ public static class CaptionMeasurer
         double maxWidth, double maxHeight)
     {
         // Starts at 1 so the search never cuts at the very start of the text.
-        var lowWord = 1;
-        var highWord = text.Length - 1;
+        var lowPosition = 1;
+        var highPosition = text.Length - 1;
         string? longest = null;
 
-        while (lowWord <= highWord)
+        while (lowPosition <= highPosition)
         {
-            var word = (lowWord + highWord) / 2;
+            var probePosition = (lowPosition + highPosition) / 2;
             // Cuts at the last space at or before the probe position, so a word is never split.
-            var boundary = text.LastIndexOf(' ', word);
+            var boundary = text.LastIndexOf(' ', probePosition);
             // No space before this position: move right, because a later position may reach a
             // space.
             if (boundary <= 0)
             {
-                lowWord = word + 1;
+                lowPosition = probePosition + 1;
                 continue;
             }
 
@@ -90,13 +90,13 @@ public static class CaptionMeasurer
             if (candidate.Length > 0 && MeasureHeight(candidate, typeface, fontSize, maxWidth) <= maxHeight)
             {
                 longest = candidate;
-                lowWord = word + 1;
+                lowPosition = probePosition + 1;
             }
             else
             {
                 // Lowers the bound to before the space, not before the probe position, because
                 // every position between them cuts at the same space and would fail the same way.
-                highWord = boundary - 1;
+                highPosition = boundary - 1;
             }
         }
 

@@ -177,8 +177,8 @@ namespace SoltaLor.Services
                 if (current == null || exception == null || current.Result != null) return;
                 current.Result = ClassifyFailure(exception);
                 current.Error = Truncate(exception.GetType().Name + ": " + exception.Message, MaxErrorLength);
-                if (current.HttpStatus == null && exception is HttpRequestException request && request.StatusCode.HasValue)
-                    current.HttpStatus = (int)request.StatusCode.Value;
+                if (current.HttpStatus == null && exception is HttpRequestException httpException && httpException.StatusCode.HasValue)
+                    current.HttpStatus = (int)httpException.StatusCode.Value;
                 // Keeps an end time that RecordBytes already set, so time spent on cleanup after
                 // the last byte is not counted.
                 current.EndTimestamp = current.EndTimestamp ?? Stopwatch.GetTimestamp();
@@ -217,7 +217,7 @@ namespace SoltaLor.Services
             // checks, so a cancelled download is not reported as a connection loss.
             if (exception is OperationCanceledException) return "Cancelled";
             if (exception is TimeoutException) return "Timeout";
-            if (exception is HttpRequestException request) return request.StatusCode.HasValue ? "HttpError" : "ConnectionFailed";
+            if (exception is HttpRequestException httpException) return httpException.StatusCode.HasValue ? "HttpError" : "ConnectionFailed";
             if (exception is EndOfStreamException) return "Incomplete";
             if (exception is InvalidDataException) return "InvalidResponse";
             string name = exception.GetType().Name;

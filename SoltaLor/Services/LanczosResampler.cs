@@ -84,7 +84,7 @@ namespace SoltaLor.Services
 
                     for (int rowIndex = first; rowIndex <= last; rowIndex++)
                     {
-                        Tap vertical_ = vertical[rowIndex];
+                        Tap verticalTap = vertical[rowIndex];
                         int targetRow = rowIndex * targetWidth * 4;
                         for (int x = 0; x < targetWidth; x++)
                         {
@@ -92,12 +92,12 @@ namespace SoltaLor.Services
                             float green = 0f;
                             float red = 0f;
                             float alpha = 0f;
-                            for (int i = 0; i < vertical_.Weights.Length; i++)
+                            for (int i = 0; i < verticalTap.Weights.Length; i++)
                             {
-                                float weight = vertical_.Weights[i];
+                                float weight = verticalTap.Weights[i];
                                 // The row offset is relative to neededFirst, matching the layout
                                 // of the cached rows filled above.
-                                int samplePixel = ((vertical_.First - neededFirst + i) * targetWidth + x) * 4;
+                                int samplePixel = ((verticalTap.First - neededFirst + i) * targetWidth + x) * 4;
                                 blue += weight * scratch[samplePixel];
                                 green += weight * scratch[samplePixel + 1];
                                 red += weight * scratch[samplePixel + 2];

@@ -266,9 +266,9 @@ namespace SoltaLor.Services
                 string? processPath = Process.GetCurrentProcess().MainModule?.FileName;
                 if (!string.IsNullOrEmpty(processPath))
                 {
-                    FileVersionInfo v = FileVersionInfo.GetVersionInfo(processPath);
-                    string fileVer = v.FileVersion ?? "0.0.0.0";
-                    string prodVer = v.ProductVersion ?? "";
+                    FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(processPath);
+                    string fileVer = versionInfo.FileVersion ?? "0.0.0.0";
+                    string prodVer = versionInfo.ProductVersion ?? "";
 
                     long localBuild = 0;
                     // The build number comes from a "+buildN" suffix in the product version, e.g.

@@ -106,13 +106,13 @@ namespace SoltaLor.Services
                         if (index == 0 && line.Length > 0 && line[0] == '\uFEFF')
                             line = line.Substring(1);
 
-                        var t = line.TrimStart();
-                        if (t.StartsWith("#"))
+                        var trimmedLine = line.TrimStart();
+                        if (trimmedLine.StartsWith("#"))
                         {
-                            var leading = line.Length - t.Length;
+                            var leading = line.Length - trimmedLine.Length;
                             // The indentation is kept and only the "#" is swapped for ";", the one
                             // comment marker configured above.
-                            return new string(line.Take(leading).ToArray()) + ";" + t.Substring(1);
+                            return new string(line.Take(leading).ToArray()) + ";" + trimmedLine.Substring(1);
                         }
                         return line;
                     })

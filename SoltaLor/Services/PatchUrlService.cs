@@ -93,16 +93,16 @@ public class PatchUrlService
 		}
 		IReadOnlyList<DownloadRequestCandidate> versionCandidates = GetVersionCandidates(_versionRequestVersion);
 		// The index is clamped to the last candidate, so a stale index still yields a URL.
-		string text = versionCandidates[Math.Min(_versionCandidateIndex, versionCandidates.Count - 1)].Uri.AbsoluteUri;
+		string versionUrl = versionCandidates[Math.Min(_versionCandidateIndex, versionCandidates.Count - 1)].Uri.AbsoluteUri;
 		if (!forceFresh)
 		{
-			return text;
+			return versionUrl;
 		}
 		// forceFresh appends a millisecond timestamp parameter so caches along the way cannot
 		// return an older copy, e.g. "...version.txt?launcher_check=<ms>" or
 		// "&launcher_check=<ms>" if a query already exists.
-		string value = ((text.Contains("?", StringComparison.Ordinal) ? "&" : "?"));
-		return $"{text}{value}launcher_check={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
+		string querySeparator = ((versionUrl.Contains("?", StringComparison.Ordinal) ? "&" : "?"));
+		return $"{versionUrl}{querySeparator}launcher_check={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
 	}
 
 	internal bool TryMoveToNextVersionCandidate()
@@ -759,9 +759,9 @@ public class PatchUrlService
 
 	private void LogFinalConfiguration()
 	{
-		string text = "MelroTra.ini or default configuration";
-		string text2 = (_downloadUrlExplicitlySet ? "version.txt" : ((!(_downloadUrl == _versionUrl)) ? "default configuration" : "copied from VersionURL"));
-		Console.WriteLine($"Final URL configuration: VersionURL={_versionUrl} (from {text}), DownloadURL={_downloadUrl} (from {text2})");
+		string versionUrlSource = "MelroTra.ini or default configuration";
+		string downloadUrlSource = (_downloadUrlExplicitlySet ? "version.txt" : ((!(_downloadUrl == _versionUrl)) ? "default configuration" : "copied from VersionURL"));
+		Console.WriteLine($"Final URL configuration: VersionURL={_versionUrl} (from {versionUrlSource}), DownloadURL={_downloadUrl} (from {downloadUrlSource})");
 	}
 
 	private void LoadFromMelroTraIni()
@@ -847,18 +847,18 @@ public class PatchUrlService
 				{
 					continue;
 				}
-				string text = content.Trim();
+				string configuredUrl = content.Trim();
 				// Accepts either a bare URL or a "DownloadURL=..." line; splitting into at most
 				// two parts keeps any '=' inside the URL.
 				if (content.Contains("="))
 				{
-					string[] array = content.Split(new char[1] { '=' }, 2);
-					if (array.Length == 2 && array[0].Trim().Equals("DownloadURL", StringComparison.OrdinalIgnoreCase))
+					string[] parts = content.Split(new char[1] { '=' }, 2);
+					if (parts.Length == 2 && parts[0].Trim().Equals("DownloadURL", StringComparison.OrdinalIgnoreCase))
 					{
-						text = array[1].Trim();
+						configuredUrl = parts[1].Trim();
 					}
 				}
-				if (!TryNormalizeSafeBaseUrl(text, out var normalizedUrl))
+				if (!TryNormalizeSafeBaseUrl(configuredUrl, out var normalizedUrl))
 				{
 					continue;
 				}
@@ -975,10 +975,10 @@ public class PatchUrlService
 	/// </summary>
 	private static bool LooksLikeHtml(string content)
 	{
-		string text = (content ?? string.Empty).TrimStart();
-		if (!text.StartsWith("<!doctype html", StringComparison.OrdinalIgnoreCase) && !text.StartsWith("<html", StringComparison.OrdinalIgnoreCase) && !text.StartsWith("<head", StringComparison.OrdinalIgnoreCase))
+		string trimmed = (content ?? string.Empty).TrimStart();
+		if (!trimmed.StartsWith("<!doctype html", StringComparison.OrdinalIgnoreCase) && !trimmed.StartsWith("<html", StringComparison.OrdinalIgnoreCase) && !trimmed.StartsWith("<head", StringComparison.OrdinalIgnoreCase))
 		{
-			return text.StartsWith("<body", StringComparison.OrdinalIgnoreCase);
+			return trimmed.StartsWith("<body", StringComparison.OrdinalIgnoreCase);
 		}
 		return true;
 	}

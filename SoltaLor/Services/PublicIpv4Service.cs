@@ -80,11 +80,11 @@ internal static class PublicIpv4Service
             return false;
         }
 
-        var b = address.GetAddressBytes();
-        return !(b[0] == 0 || b[0] == 10 || b[0] == 127 || b[0] >= 224 ||
-                 (b[0] == 100 && b[1] >= 64 && b[1] <= 127) ||
-                 (b[0] == 169 && b[1] == 254) ||
-                 (b[0] == 172 && b[1] >= 16 && b[1] <= 31) ||
-                 (b[0] == 192 && b[1] == 168));
+        var octets = address.GetAddressBytes();
+        return !(octets[0] == 0 || octets[0] == 10 || octets[0] == 127 || octets[0] >= 224 ||
+                 (octets[0] == 100 && octets[1] >= 64 && octets[1] <= 127) ||
+                 (octets[0] == 169 && octets[1] == 254) ||
+                 (octets[0] == 172 && octets[1] >= 16 && octets[1] <= 31) ||
+                 (octets[0] == 192 && octets[1] == 168));
     }
 }

@@ -817,8 +817,7 @@ public static class SetupSelfUpdateService
     {
         SetOutdatedStatus(current, release);
 
-        var kind = "outdated";
-        ReportFailure(kind,
+        ReportFailure("outdated",
             $"Could not get the newer setup {release.Identity.ToLogString()}; continuing with {current.ToLogString()}.");
 
         StartBackgroundRetries();
