@@ -161,7 +161,7 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     private static string FormatPercentAsDecimal(double value, double defaultValue, string format)
     {
-        return (NormalizePercent(value, 0, 100, defaultValue) / 100.0)
+        return (NormalizePercent(value, MinPercent, MaxPercent, defaultValue) / 100.0)
             .ToString(format, System.Globalization.CultureInfo.InvariantCulture);
     }
 

@@ -25,31 +25,31 @@ namespace SoltaLor.ViewModels
         private int _pendingGpuDeviceId = -1;
         private string _graphicsApi = "DX11";
         private bool _graphicsEngineArcadia = true;
-        private int _waterDetails = 1;
+        private int _waterDetails = DefaultWaterDetails;
         private bool _godrays = true;
         private bool _proceduralClouds = true;
         private int _animationQuality = 4;
-        private int _viewDistanceStep = 6;
-        private int _farTerrainQuality = 2;
-        private int _runtimeGrassType = 2;
-        private double _grassDensity = 100;
-        private double _flowerDensity = 3;
+        private int _viewDistanceStep = DefaultViewDistanceStep;
+        private int _farTerrainQuality = DefaultFarTerrainQuality;
+        private int _runtimeGrassType = DefaultRuntimeGrassType;
+        private double _grassDensity = DefaultGrassDensityPercent;
+        private double _flowerDensity = DefaultFlowerDensityPercent;
         private bool _terrainParallax = true;
-        private int _shadowDistanceStep = 3;
-        private int _shadowQualityLevel = 2;
-        private int _dx11AaMethod = 2;
+        private int _shadowDistanceStep = DefaultShadowDistanceStep;
+        private int _shadowQualityLevel = DefaultShadowQualityLevel;
+        private int _dx11AaMethod = Dx11AaMethodCmaa;
         private int _dx11AaMultiplier = 1;
         private int _dx9AaMultiplierWindowed = 1;
         private int _dx9AaMultiplierFullscreen = 1;
-        private int _anisotropicFiltering = 4;
+        private int _anisotropicFiltering = DefaultAnisotropicFiltering;
         private bool _crowdedAreaOverride = true;
         private bool _hitFeedback = true;
         private bool _capePhysics = true;
         private bool _deathRagdolls = true;
-        private double _colorGamma = 100;
-        private double _colorBrightness = 100;
-        private double _colorContrast = 100;
-        private double _colorSaturation = 100;
+        private double _colorGamma = DefaultColorGradePercent;
+        private double _colorBrightness = DefaultColorGradePercent;
+        private double _colorContrast = DefaultColorGradePercent;
+        private double _colorSaturation = DefaultColorGradePercent;
         private (bool, double, double, double, double, double) _loadedColorGrade = (false, 100, 100, 100, 100, 0);
         private string _resolution = "1920x1080";
         private string _displayMode = Resources.FullScreen;
@@ -58,10 +58,10 @@ namespace SoltaLor.ViewModels
         private string _selectedGraphicPreset = string.Empty;
         public List<string> GraphicPresetOptions { get; private set; } = new();
 
-        private int _effectDensity = 4;
+        private int _effectDensity = DefaultEffectDensity;
         public List<string> EffectDensityOptions { get; private set; } = new();
 
-        private int _terrainDetailClass = 3;
+        private int _terrainDetailClass = DefaultTerrainDetailClass;
         private double _masterVolume = 25;
         private double _musicVolume = 20;
         private double _effectsVolume = 50;
@@ -74,9 +74,9 @@ namespace SoltaLor.ViewModels
         private double _attackSoundsVolume = 25;
         private double _actionSoundsVolume = 50;
         private double _npcDialogueVolume = 50;
-        private double _pingVolume = 20;
+        private double _pingVolume = DefaultPingVolumePercent;
         private int _fpsLimit = 360;
-        private int _doodadDistance = 800;
+        private int _doodadDistance = DefaultDoodadDistance;
         private bool _bloom = true;
         private bool _waterObjectInteraction = true;
         private bool _waterRipples = true;
@@ -86,7 +86,7 @@ namespace SoltaLor.ViewModels
         private bool _weatherSystem = true;
         private bool _weatherEvents = true;
         private bool _skyObjects = true;
-        private int _skyObjectDetail = 1;
+        private int _skyObjectDetail = DefaultSkyObjectDetail;
         private bool _weatherSounds = true;
         private bool _lightningEffects = true;
         private bool _doodadWindAnimation = true;
@@ -99,15 +99,15 @@ namespace SoltaLor.ViewModels
         private bool _mergeExtendEffects = true;
         private double _shadowGamma = 100;
 
-        private int _skyQuality = 2;
+        private int _skyQuality = DefaultSkyQuality;
         private bool _hideSelfPlayerEffect = true;
         private bool _hideMobsEffect = true;
         private bool _hideTransformationEffect = true;
         private bool _hideWeaponGlow = true;
         private bool _hidePets = true;
-        private int _terrainShaderDetail = 1;
-        private int _splatDetail = 3;
-        private int _textureDetail = 4;
+        private int _terrainShaderDetail = TerrainShaderDetailEnabledValue;
+        private int _splatDetail = DefaultSplatDetail;
+        private int _textureDetail = DefaultTextureDetail;
         private int _skyDetail = 1;
         private bool _shadowEntityStatic = true;
         private bool _shadowEntityInteractable = true;
@@ -624,7 +624,7 @@ namespace SoltaLor.ViewModels
         /// Ocean swell (level 3) is offered only with modern visuals; legacy rendering caps water
         /// at 1.
         /// </summary>
-        public int WaterDetailsMaximum => IsModernVisuals ? 3 : 1;
+        public int WaterDetailsMaximum => IsModernVisuals ? MaxWaterDetailsDx11 : MaxWaterDetailsDx9;
         public bool IsWaterDetailsSwell => _waterDetails >= 3;
 
         public int WaterDetails
@@ -634,7 +634,7 @@ namespace SoltaLor.ViewModels
             {
                 // Out-of-range input is clamped, not rejected. For example, 5 becomes the maximum
                 // for the current visuals mode.
-                var normalized = Math.Clamp(value, 0, WaterDetailsMaximum);
+                var normalized = Math.Clamp(value, MinWaterDetails, WaterDetailsMaximum);
                 if (_waterDetails != normalized)
                 {
                     _waterDetails = normalized;
@@ -675,7 +675,7 @@ namespace SoltaLor.ViewModels
             get => _animationQuality;
             set
             {
-                var normalized = Math.Clamp(value, 1, 4);
+                var normalized = Math.Clamp(value, MinAnimationQuality, MaxAnimationQuality);
                 if (_animationQuality != normalized)
                 {
                     _animationQuality = normalized;
@@ -690,8 +690,8 @@ namespace SoltaLor.ViewModels
         /// </summary>
         public bool AnimationHighPollRate
         {
-            get => _animationQuality == 4;
-            set => AnimationQuality = value ? 4 : 1;
+            get => _animationQuality == MaxAnimationQuality;
+            set => AnimationQuality = value ? MaxAnimationQuality : MinAnimationQuality;
         }
 
         public int ViewDistanceStep
@@ -699,7 +699,7 @@ namespace SoltaLor.ViewModels
             get => _viewDistanceStep;
             set
             {
-                var normalized = Math.Clamp(value, 0, MaxViewDistanceStep);
+                var normalized = Math.Clamp(value, MinViewDistanceStep, MaxViewDistanceStep);
                 if (_viewDistanceStep != normalized)
                 {
                     _viewDistanceStep = normalized;
@@ -713,7 +713,7 @@ namespace SoltaLor.ViewModels
             get => _farTerrainQuality;
             set
             {
-                var normalized = Math.Clamp(value, 0, 2);
+                var normalized = Math.Clamp(value, MinFarTerrainQuality, MaxFarTerrainQuality);
                 if (_farTerrainQuality != normalized)
                 {
                     _farTerrainQuality = normalized;
@@ -741,7 +741,7 @@ namespace SoltaLor.ViewModels
             get => _runtimeGrassType;
             set
             {
-                var normalized = Math.Clamp(value, 0, 2);
+                var normalized = Math.Clamp(value, MinRuntimeGrassType, MaxRuntimeGrassType);
                 if (_runtimeGrassType != normalized)
                 {
                     _runtimeGrassType = normalized;
@@ -763,7 +763,7 @@ namespace SoltaLor.ViewModels
             {
                 // Rounded to whole percent after clamping to 0 to 100. For example, 42.6 is stored
                 // as 43.
-                var normalized = Math.Round(Math.Clamp(value, 0, 100));
+                var normalized = Math.Round(Math.Clamp(value, MinPercent, MaxPercent));
                 if (_grassDensity != normalized)
                 {
                     _grassDensity = normalized;
@@ -777,7 +777,7 @@ namespace SoltaLor.ViewModels
             get => _flowerDensity;
             set
             {
-                var normalized = Math.Round(Math.Clamp(value, 0, 100));
+                var normalized = Math.Round(Math.Clamp(value, MinPercent, MaxPercent));
                 if (_flowerDensity != normalized)
                 {
                     _flowerDensity = normalized;

@@ -147,7 +147,7 @@ namespace SoltaLor.ViewModels
                     && int.TryParse(data["shadows"]["shadow entity pass"], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var shadowEntityPassValue))
                 {
                     // Keep the bits that have no toggle here, so saving preserves them.
-                    _shadowEntityPassUnmappedBits = shadowEntityPassValue & ~((1 << 2) | (1 << 3) | (1 << 9) | (1 << 10) | (1 << 11) | (1 << 12) | (1 << 15) | (1 << 16));
+                    _shadowEntityPassUnmappedBits = shadowEntityPassValue & ~ShadowEntityPassMappedBits;
                     ShadowEntityStatic = (shadowEntityPassValue & (1 << 2)) != 0;
                     ShadowEntityInteractable = (shadowEntityPassValue & (1 << 3)) != 0;
                     ShadowEntityTrees = (shadowEntityPassValue & (1 << 9)) != 0;
@@ -205,7 +205,7 @@ namespace SoltaLor.ViewModels
                         out var terrainShaderDetailValue))
                 {
                     // Launcher toggle: 0 = effect off, 1 = effect on.
-                    TerrainShaderDetail = terrainShaderDetailValue > 0 ? 1 : 0;
+                    TerrainShaderDetail = terrainShaderDetailValue > 0 ? TerrainShaderDetailEnabledValue : TerrainShaderDetailDisabledValue;
                 }
 
                 if (data["character detail"].ContainsKey("paperdoll detail")
@@ -237,7 +237,7 @@ namespace SoltaLor.ViewModels
                 {
                     // A missing or unparsable effect density falls back to 4, the same value
                     // SetDefaultValues uses.
-                    EffectDensity = 4;
+                    EffectDensity = DefaultEffectDensity;
                 }
 
                 // These three hide options are not read from the file and are always reset to
@@ -570,7 +570,7 @@ namespace SoltaLor.ViewModels
         /// always available.
         /// </summary>
         private bool IsGraphicPresetTierAvailable(int tier)
-            => tier != 4 || IsModernVisuals;
+            => tier != StandardPresetTier || IsModernVisuals;
 
         /// <summary>
         /// The filter runs on the tier index, so when tier 4 is hidden the labels after it shift
@@ -603,7 +603,7 @@ namespace SoltaLor.ViewModels
             // When the saved tier is unavailable (tier 4 without modern visuals), the next tier
             // up, 5, is used, and _displayQuality is rewritten to its id.
             if (!IsGraphicPresetTierAvailable(tier))
-                tier = 5;
+                tier = HighPresetTier;
             _displayQuality = GraphicPresetQualityIds[tier];
             // Writes the backing field directly and then raises the notification itself, so the
             // setter's side effects do not run.
@@ -632,84 +632,84 @@ namespace SoltaLor.ViewModels
             // Preset tables start at the lowest preset, so the tier is clamped to the non-manual
             // range and shifted down by one. Example: tier 1 gives index 0, and tier 7 gives index
             // 6.
-            var safeTier = Math.Clamp(tier, 1, GraphicPresetQualityIds.Length - 1) - 1;
+            var presetIndex = Math.Clamp(tier, 1, GraphicPresetQualityIds.Length - 1) - 1;
             var modern = IsModernVisuals;
             // Index 3 is the standard preset, which only exists with modern visuals, so legacy
             // mode uses index 4 instead.
-            if (!modern && safeTier == 3) safeTier = 4;
+            if (!modern && presetIndex == StandardPresetIndex) presetIndex = HighPresetIndex;
             // Indices 5 and 6 (very high and ultra) turn on the post effects below, in modern mode
             // only.
-            var postEffects = safeTier >= 5;
+            var postEffects = presetIndex >= VeryHighPresetIndex;
             // The flag is held while the preset writes its values and is cleared in finally, even
             // if a setter throws.
             _isApplyingGraphicPreset = true;
             try
             {
 
-            Bloom = PresetBloom[safeTier];
-            TerrainDetailClass = PresetWorldDetail[safeTier];
-            TextureDetail = PresetTextureDetail[safeTier];
-            CharacterDetailSliderValue = PresetCharacterDetail[safeTier];
-            SplatDetail = PresetTerrainTextureDetail[safeTier];
-            TerrainMinLod = PresetTerrainMinLod[safeTier];
+            Bloom = PresetBloom[presetIndex];
+            TerrainDetailClass = PresetWorldDetail[presetIndex];
+            TextureDetail = PresetTextureDetail[presetIndex];
+            CharacterDetailSliderValue = PresetCharacterDetail[presetIndex];
+            SplatDetail = PresetTerrainTextureDetail[presetIndex];
+            TerrainMinLod = PresetTerrainMinLod[presetIndex];
             if (modern)
             {
-                TerrainShaderEnabled = PresetModernTerrainDetail[safeTier];
-                TerrainSmoothing = PresetModernTerrainDetail[safeTier];
-                TerrainParallax = PresetModernTerrainDetail[safeTier];
+                TerrainShaderEnabled = PresetModernTerrainDetail[presetIndex];
+                TerrainSmoothing = PresetModernTerrainDetail[presetIndex];
+                TerrainParallax = PresetModernTerrainDetail[presetIndex];
             }
             else
             {
-                TerrainShaderEnabled = safeTier != 0;
+                TerrainShaderEnabled = presetIndex != LowestPresetIndex;
                 TerrainSmoothing = false;
                 // In legacy mode, parallax is only forced off under the DX11 renderer and is left
                 // as it is otherwise.
                 if (IsDx11Renderer) TerrainParallax = false;
             }
-            WaterDetails = modern ? PresetWaterDetailsModern[safeTier] : PresetWaterDetailsLegacy[safeTier];
-            SkyQuality = PresetSkyQuality[safeTier];
-            WaterObjectInteraction = PresetWaterObjectInteraction[safeTier];
-            WaterRipples = PresetWaterRipples[safeTier];
-            PuddlesEnabled = modern && PresetPuddlesModern[safeTier];
-            PuddleDensity = PresetPuddleDensity[safeTier];
-            ViewDistanceStep = PresetViewDistanceStep[safeTier];
-            DoodadDistance = PresetDoodadDistance[safeTier];
-            EffectDensity = PresetEffectDensity[safeTier];
-            ShowLootEffects = PresetLootEffects[safeTier];
-            ShowWeaponGlow = PresetWeaponGlow[safeTier];
+            WaterDetails = modern ? PresetWaterDetailsModern[presetIndex] : PresetWaterDetailsLegacy[presetIndex];
+            SkyQuality = PresetSkyQuality[presetIndex];
+            WaterObjectInteraction = PresetWaterObjectInteraction[presetIndex];
+            WaterRipples = PresetWaterRipples[presetIndex];
+            PuddlesEnabled = modern && PresetPuddlesModern[presetIndex];
+            PuddleDensity = PresetPuddleDensity[presetIndex];
+            ViewDistanceStep = PresetViewDistanceStep[presetIndex];
+            DoodadDistance = PresetDoodadDistance[presetIndex];
+            EffectDensity = PresetEffectDensity[presetIndex];
+            ShowLootEffects = PresetLootEffects[presetIndex];
+            ShowWeaponGlow = PresetWeaponGlow[presetIndex];
             ShowFarObjects = true;
-            MotionBlur = modern && safeTier == 6;
-            AnimationQuality = safeTier == 0 ? 1 : 4;
-            CapePhysics = safeTier >= 2;
-            FarTerrainQuality = modern ? PresetFarTerrainModern[safeTier] : 0;
+            MotionBlur = modern && presetIndex == UltraPresetIndex;
+            AnimationQuality = presetIndex == LowestPresetIndex ? MinAnimationQuality : MaxAnimationQuality;
+            CapePhysics = presetIndex >= MediumPresetIndex;
+            FarTerrainQuality = modern ? PresetFarTerrainModern[presetIndex] : 0;
 
             // Cleared before the shadow values are assigned.
             ForgetFoundShadowValues();
-            ShadowQualityLevel = modern ? PresetShadowLevelModern[safeTier] : PresetShadowLevelLegacy[safeTier];
-            ShadowDistanceStep = modern ? PresetShadowStepModern[safeTier] : PresetShadowStepLegacy[safeTier];
+            ShadowQualityLevel = modern ? PresetShadowLevelModern[presetIndex] : PresetShadowLevelLegacy[presetIndex];
+            ShadowDistanceStep = modern ? PresetShadowStepModern[presetIndex] : PresetShadowStepLegacy[presetIndex];
             ShadowGamma = 100d;
-            ShadowDetailedQuality = PresetShadowType[safeTier];
+            ShadowDetailedQuality = PresetShadowType[presetIndex];
             // The preset turns every shadow entity on, unlike the defaults, which leave
             // ShadowEntityLarge off.
             SetAllShadowEntities(true);
-            RuntimeGrassType = modern ? PresetGrassTypeModern[safeTier] : 0;
-            if (modern) GrassDensity = PresetGrassDensityModern[safeTier];
+            RuntimeGrassType = modern ? PresetGrassTypeModern[presetIndex] : 0;
+            if (modern) GrassDensity = PresetGrassDensityModern[presetIndex];
             AdvancedLighting = modern && postEffects;
             AmbientOcclusion = modern && postEffects;
             if (IsDx11Renderer)
             {
-                AnisotropicFiltering = PresetAnisotropicFiltering[safeTier];
+                AnisotropicFiltering = PresetAnisotropicFiltering[presetIndex];
             }
             // Ultra uses 2 as the first argument and very high uses 4; below very high, or in
             // legacy mode, anti-aliasing is not changed.
-            if (modern && postEffects) SetDx11AntiAliasing(safeTier == 6 ? 2 : 4, 1);
-            SetPresetOnlyValue("visual effects", "hdr scene", modern && safeTier == 6);
-            SetPresetOnlyValue("visual effects", "snow quality", modern ? PresetSnowQualityModern[safeTier] : 0);
-            SetPresetOnlyValue("visual effects", "backdrop blur", PresetBackdropBlur[safeTier]);
-            SetPresetOnlyValue("ambient life", "quality", PresetAmbientLifeQuality[safeTier]);
+            if (modern && postEffects) SetDx11AntiAliasing(presetIndex == UltraPresetIndex ? Dx11AaMethodCmaa : Dx11AaMethodSsaa, 1);
+            SetPresetOnlyValue("visual effects", "hdr scene", modern && presetIndex == UltraPresetIndex);
+            SetPresetOnlyValue("visual effects", "snow quality", modern ? PresetSnowQualityModern[presetIndex] : 0);
+            SetPresetOnlyValue("visual effects", "backdrop blur", PresetBackdropBlur[presetIndex]);
+            SetPresetOnlyValue("ambient life", "quality", PresetAmbientLifeQuality[presetIndex]);
             // Object parallax is forced off in legacy mode and below the high preset; otherwise
             // the preset leaves it as it is.
-            if (!modern || safeTier < 4)
+            if (!modern || presetIndex < HighPresetIndex)
             {
                 SetPresetOnlyValue("visual effects", "object parallax", false);
             }
@@ -770,10 +770,10 @@ namespace SoltaLor.ViewModels
             // Large shadow entities are the only entity type off by default.
             ShadowEntityLarge = false;
             ShadowEntityOther = true;
-            TerrainDetailClass = 3;
-            TextureDetail = 4;
-            SplatDetail = 3;
-            TerrainShaderDetail = 1;
+            TerrainDetailClass = DefaultTerrainDetailClass;
+            TextureDetail = DefaultTextureDetail;
+            SplatDetail = DefaultSplatDetail;
+            TerrainShaderDetail = TerrainShaderDetailEnabledValue;
             SkyDetail = 1;
             MasterVolume = 25;
             MusicVolume = DefaultPingVolumePercent;
@@ -796,8 +796,8 @@ namespace SoltaLor.ViewModels
             WeatherSystem = true;
             WeatherEvents = true;
             SkyObjects = true;
-            SkyObjectDetail = 1;
-            SkyQuality = 2;
+            SkyObjectDetail = DefaultSkyObjectDetail;
+            SkyQuality = DefaultSkyQuality;
             WeatherSounds = true;
             LightningEffects = true;
             DoodadWindAnimation = true;
@@ -808,7 +808,7 @@ namespace SoltaLor.ViewModels
             PuddleDensity = MinResolutionScalePercent;
             ShowFarObjects = true;
             MergeExtendEffects = true;
-            EffectDensity = 4;
+            EffectDensity = DefaultEffectDensity;
             FpsLimit = 360;
             DoodadDistance = DefaultDoodadDistance;
             HideSelfPlayerEffect = false;

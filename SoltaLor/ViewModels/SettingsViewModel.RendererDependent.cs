@@ -59,7 +59,7 @@ namespace SoltaLor.ViewModels
             get => _shadowDistanceStep;
             set
             {
-                int clamped = Math.Clamp(value, 1, 4);
+                int clamped = Math.Clamp(value, MinShadowDistanceStep, MaxShadowDistanceStep);
                 if (_shadowDistanceStep != clamped)
                 {
                     _shadowDistanceStep = clamped;
@@ -68,14 +68,14 @@ namespace SoltaLor.ViewModels
             }
         }
 
-        public int ShadowQualityMaximum => IsModernVisuals ? 4 : 3;
+        public int ShadowQualityMaximum => IsModernVisuals ? MaxShadowQualityLevelDx11 : MaxShadowQualityLevel;
 
         public int ShadowQualityLevel
         {
             get => _shadowQualityLevel;
             set
             {
-                int clamped = Math.Clamp(value, 0, ShadowQualityMaximum);
+                int clamped = Math.Clamp(value, MinShadowQualityLevel, ShadowQualityMaximum);
                 if (_shadowQualityLevel != clamped)
                 {
                     _shadowQualityLevel = clamped;
@@ -89,10 +89,10 @@ namespace SoltaLor.ViewModels
             get => _dx11AaMethod;
             set
             {
-                int method = Math.Clamp(value, 0, 5);
+                int method = Math.Clamp(value, Dx11AaMethodOff, Dx11AaMethodMsaa);
                 // Method 3 is not offered and becomes 2. The loader instead maps a stored 3 to 0.
-                if (method == 3)
-                    method = 2;
+                if (method == Dx11AaMethodTaa)
+                    method = Dx11AaMethodCmaa;
 
                 if (_dx11AaMethod != method)
                 {
@@ -135,7 +135,7 @@ namespace SoltaLor.ViewModels
                 {
                     // When switching to method 4 or 5 with a multiplier of 1, the multiplier is
                     // raised to 2 first. This ensures the new method never starts at 1x.
-                    if ((method == 4 || method == 5) && Dx11AntiAliasingMultiplier == 1)
+                    if ((method == Dx11AaMethodSsaa || method == Dx11AaMethodMsaa) && Dx11AntiAliasingMultiplier == 1)
                         Dx11AntiAliasingMultiplier = 2;
                 }
 
@@ -154,7 +154,7 @@ namespace SoltaLor.ViewModels
         }
 
         public bool IsDx11AntiAliasingMultiplierEnabled =>
-            IsModernVisuals && _dx11AaMethod != 0;
+            IsModernVisuals && _dx11AaMethod != Dx11AaMethodOff;
 
         private bool IsFullscreenAntiAliasingPair => DisplayMode == DisplayModeFullScreen;
 
@@ -682,7 +682,7 @@ namespace SoltaLor.ViewModels
             }
             else
             {
-                ViewDistanceStep = 6;
+                ViewDistanceStep = DefaultViewDistanceStep;
             }
             if (TryParseKeyInt(visualEffects, "water details", out int waterDetails))
             {
@@ -696,20 +696,20 @@ namespace SoltaLor.ViewModels
             {
                 WaterDetails = 0;
             }
-            FarTerrainQuality = TryParseKeyInt(visualDetail, "far terrain quality", out int terrainQuality) ? terrainQuality : 2;
+            FarTerrainQuality = TryParseKeyInt(visualDetail, "far terrain quality", out int terrainQuality) ? terrainQuality : DefaultFarTerrainQuality;
             Godrays = !visualEffects.ContainsKey("godrays") || visualEffects["godrays"] == "1";
             ProceduralClouds = !TryParseKeyInt(data["sky"], "procedural clouds enabled", out int cloudsEnabled) || cloudsEnabled != 0;
             AnimationQuality = TryParseKeyInt(visualEffects, "animation quality", out int animationQuality) ? animationQuality : 4;
             if (TryParseKeyInt(visualEffects, "runtime grass type", out int runtimeGrassType))
             {
-                RuntimeGrassType = runtimeGrassType >= 0 && runtimeGrassType <= 2 ? runtimeGrassType : 2;
+                RuntimeGrassType = runtimeGrassType >= MinRuntimeGrassType && runtimeGrassType <= MaxRuntimeGrassType ? runtimeGrassType : DefaultRuntimeGrassType;
             }
             else
             {
                 RuntimeGrassType = !TryParseKeyInt(visualEffects, "runtime grass enabled", out int legacyGrassEnabled) || legacyGrassEnabled != 0 ? 2 : 0;
             }
-            GrassDensity = TryParseKeyDouble(visualEffects, "runtime grass density", out double grassDensity) ? grassDensity * 100 : 100;
-            FlowerDensity = TryParseKeyDouble(visualEffects, "runtime flower density", out double flowerDensity) ? flowerDensity * 100 : 3;
+            GrassDensity = TryParseKeyDouble(visualEffects, "runtime grass density", out double grassDensity) ? grassDensity * 100 : DefaultGrassDensityPercent;
+            FlowerDensity = TryParseKeyDouble(visualEffects, "runtime flower density", out double flowerDensity) ? flowerDensity * 100 : DefaultFlowerDensityPercent;
             TerrainParallax = !visualEffects.ContainsKey("terrain parallax") || visualEffects["terrain parallax"] == "1";
             AdvancedLighting = visualEffects["sprite lights enabled"] == "1" && visualEffects["per-pixel lighting"] == "1" && visualEffects["sky reflections"] == "1";
             AmbientOcclusion = visualEffects["ambient occlusion"] == "1";
@@ -732,14 +732,14 @@ namespace SoltaLor.ViewModels
                 // Metres are rounded to the nearest step and clamped to 1–4; negative metres give
                 // step 1. The raw text and the resulting step are kept in _foundShadowDistance.
                 ShadowDistanceStep = shadowMeters < 0
-                    ? 1
+                    ? MinShadowDistanceStep
                     : ClampShadowStep(Math.Floor(shadowMeters
                         / (modernShadows ? ShadowStepMetersModern : ShadowStepMetersLegacy) + 0.5));
                 _foundShadowDistance = (shadows["shadow distance"], ShadowDistanceStep);
             }
             else
             {
-                ShadowDistanceStep = 3;
+                ShadowDistanceStep = DefaultShadowDistanceStep;
             }
             if (TryParseKeyDouble(shadows, "shadow quality level", out double qualityLevel))
             {
@@ -758,9 +758,9 @@ namespace SoltaLor.ViewModels
             }
             else
             {
-                ShadowQualityLevel = 2;
+                ShadowQualityLevel = DefaultShadowQualityLevel;
             }
-            AnisotropicFiltering = TryParseKeyInt(visualEffects, "anisotropic filtering", out int filtering) ? filtering : 4;
+            AnisotropicFiltering = TryParseKeyInt(visualEffects, "anisotropic filtering", out int filtering) ? filtering : DefaultAnisotropicFiltering;
             CrowdedAreaOverride = !TryParseKeyInt(visualEffects, "crowded area override", out int crowdedOverride) || crowdedOverride != 0;
             HitFeedback = !data.Sections.ContainsSection("combat") || !TryParseKeyInt(data["combat"], "hit feedback enabled", out int hitFeedback) || hitFeedback != 0;
             CapePhysics = !TryParseKeyInt(visualEffects, "cape physics enabled", out int capePhysics) || capePhysics != 0;
@@ -801,7 +801,7 @@ namespace SoltaLor.ViewModels
         /// Below 1 gives 1 and 4 or more gives 4; values in between round half up. For example, 2.5
         /// gives 3.
         /// </summary>
-        private static int ClampShadowStep(double step) => step >= 1 ? step >= 4 ? 4 : (int)Math.Floor(step + 0.5) : 1;
+        private static int ClampShadowStep(double step) => step >= MinShadowDistanceStep ? step >= MaxShadowDistanceStep ? MaxShadowDistanceStep : (int)Math.Floor(step + 0.5) : MinShadowDistanceStep;
 
         /// <summary>
         /// Stored DX11 methods in the order of Dx11AntiAliasingOptions (Off, FXAA, CMAA, SSAA, MSAA);

@@ -396,12 +396,12 @@ namespace SoltaLor.ViewModels
 
         public bool TerrainShaderEnabled
         {
-            get => _terrainShaderDetail != 0;
+            get => _terrainShaderDetail != TerrainShaderDetailDisabledValue;
             set
             {
                 // Turning the shader on always stores detail 1, so a previously higher detail
                 // level is not restored. Any nonzero detail reads as enabled.
-                var detail = value ? 1 : 0;
+                var detail = value ? TerrainShaderDetailEnabledValue : TerrainShaderDetailDisabledValue;
                 if (_terrainShaderDetail != detail)
                 {
                     _terrainShaderDetail = detail;

@@ -202,7 +202,7 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
         set
         {
             // Density runs from 1 to 5, one step per label; 0 becomes 1 and 9 becomes 5.
-            var normalized = Math.Clamp(value, 1, 5);
+            var normalized = Math.Clamp(value, MinEffectDensity, MaxEffectDensity);
             if (_effectDensity == normalized)
                 return;
 
@@ -218,7 +218,7 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     {
         // The clamp keeps the index inside the five labels even if the field holds a value that
         // was never set through EffectDensity.
-        get => EffectDensityLabels[Math.Clamp(_effectDensity, 1, 5) - 1];
+        get => EffectDensityLabels[Math.Clamp(_effectDensity, MinEffectDensity, MaxEffectDensity) - 1];
         set
         {
             if (string.IsNullOrWhiteSpace(value))
@@ -563,37 +563,37 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
         get => _masterVolume;
         // The volume setters raise a notification on every assignment, even when the value does
         // not change. Invalid input keeps the previous volume.
-        set { _masterVolume = NormalizePercent(value, 0d, 100d, _masterVolume); OnPropertyChanged(); }
+        set { _masterVolume = NormalizePercent(value, MinPercent, MaxPercent, _masterVolume); OnPropertyChanged(); }
     }
 
     public double MusicVolume
     {
         get => _musicVolume;
-        set { _musicVolume = NormalizePercent(value, 0d, 100d, _musicVolume); OnPropertyChanged(); }
+        set { _musicVolume = NormalizePercent(value, MinPercent, MaxPercent, _musicVolume); OnPropertyChanged(); }
     }
 
     public double EffectsVolume
     {
         get => _effectsVolume;
-        set { _effectsVolume = NormalizePercent(value, 0d, 100d, _effectsVolume); OnPropertyChanged(); }
+        set { _effectsVolume = NormalizePercent(value, MinPercent, MaxPercent, _effectsVolume); OnPropertyChanged(); }
     }
 
     public double VoiceVolume
     {
         get => _voiceVolume;
-        set { _voiceVolume = NormalizePercent(value, 0d, 100d, _voiceVolume); OnPropertyChanged(); }
+        set { _voiceVolume = NormalizePercent(value, MinPercent, MaxPercent, _voiceVolume); OnPropertyChanged(); }
     }
 
     public double WeatherVolume
     {
         get => _weatherVolume;
-        set { _weatherVolume = NormalizePercent(value, 0d, 100d, _weatherVolume); OnPropertyChanged(); }
+        set { _weatherVolume = NormalizePercent(value, MinPercent, MaxPercent, _weatherVolume); OnPropertyChanged(); }
     }
 
     public double InterfaceSFXVolume
     {
         get => _interfaceSFXVolume;
-        set { _interfaceSFXVolume = NormalizePercent(value, 0d, 100d, _interfaceSFXVolume); OnPropertyChanged(); }
+        set { _interfaceSFXVolume = NormalizePercent(value, MinPercent, MaxPercent, _interfaceSFXVolume); OnPropertyChanged(); }
     }
 
     public int MusicFrequency
@@ -605,25 +605,25 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
     public double SpecialEffectsVolume
     {
         get => _specialEffectsVolume;
-        set { _specialEffectsVolume = NormalizePercent(value, 0d, 100d, _specialEffectsVolume); OnPropertyChanged(); }
+        set { _specialEffectsVolume = NormalizePercent(value, MinPercent, MaxPercent, _specialEffectsVolume); OnPropertyChanged(); }
     }
 
     public double AttackSoundsVolume
     {
         get => _attackSoundsVolume;
-        set { _attackSoundsVolume = NormalizePercent(value, 0d, 100d, _attackSoundsVolume); OnPropertyChanged(); }
+        set { _attackSoundsVolume = NormalizePercent(value, MinPercent, MaxPercent, _attackSoundsVolume); OnPropertyChanged(); }
     }
 
     public double ActionSoundsVolume
     {
         get => _actionSoundsVolume;
-        set { _actionSoundsVolume = NormalizePercent(value, 0d, 100d, _actionSoundsVolume); OnPropertyChanged(); }
+        set { _actionSoundsVolume = NormalizePercent(value, MinPercent, MaxPercent, _actionSoundsVolume); OnPropertyChanged(); }
     }
 
     public double NpcDialogueVolume
     {
         get => _npcDialogueVolume;
-        set { _npcDialogueVolume = NormalizePercent(value, 0d, 100d, _npcDialogueVolume); OnPropertyChanged(); }
+        set { _npcDialogueVolume = NormalizePercent(value, MinPercent, MaxPercent, _npcDialogueVolume); OnPropertyChanged(); }
     }
 
     public double PingVolume
@@ -631,7 +631,7 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
         get => _pingVolume;
         // Unlike the other volumes, invalid input falls back to the default ping volume rather
         // than to the current value.
-        set { _pingVolume = NormalizePercent(value, 0d, 100d, DefaultPingVolumePercent); OnPropertyChanged(); }
+        set { _pingVolume = NormalizePercent(value, MinPercent, MaxPercent, DefaultPingVolumePercent); OnPropertyChanged(); }
     }
 
     public bool BackgroundAudio
@@ -830,7 +830,7 @@ public partial class SettingsViewModel : INotifyPropertyChanged, IDisposable
         {
             // Clamping happens before the comparison, so an out-of-range value that maps onto the
             // current detail stays silent.
-            var normalized = Math.Clamp(value, 0, 3);
+            var normalized = Math.Clamp(value, MinSkyObjectDetail, MaxSkyObjectDetail);
             if (_skyObjectDetail != normalized)
             {
                 _skyObjectDetail = normalized;
