@@ -359,8 +359,7 @@ namespace SoltaLor.ViewModels
 
                     string json = await response.Content.ReadAsStringAsync();
                     // A JSON "null" body becomes an empty list.
-                    var announcements = JsonConvert.DeserializeObject<List<AnnouncementsItem>>(json) ?? new();
-                    return announcements;
+                    return JsonConvert.DeserializeObject<List<AnnouncementsItem>>(json) ?? new();
                 }
             }
             catch (HttpRequestException ex)

@@ -674,14 +674,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        string message2 = GetLocalizedString(
+        string recoveryRequiredMessage = GetLocalizedString(
             "Addons_RecoveryRequiredMessage",
             "The launcher could not restore an interrupted addon update automatically. Your previous addon files were preserved. Restart the launcher and try again. If the problem continues, contact support.");
         await UserFacingErrorService.Default.ShowDialogAsync(
             new UserFacingErrorRequest(
                 "AddonTransactionRecoveryFailed",
                 GetLocalizedString("Addons_UpdateFailedTitle", "Addon update failed"),
-                message2,
+                recoveryRequiredMessage,
                 exception,
                 "addon_updates",
                 sanitizedDiagnostics,

@@ -941,7 +941,7 @@ namespace SoltaLor.ViewModels
 
                         var exDetails = GetExceptionMessageChain(ex);
 
-                        var aex = new Exception(
+                        var cleanupException = new Exception(
                             $"[DevFilesCleanup] Auto cleanup failed.\n" +
                             $"GameDir: {directory}\n" +
                             $"Details:\n{exDetails}",
@@ -957,7 +957,7 @@ namespace SoltaLor.ViewModels
                                 Category: "DevFilesCleanup_AutoFailed",
                                 Title: Resources.ErrorText,
                                 Message: failTitle,
-                                Exception: aex,
+                                Exception: cleanupException,
                                 DiagnosticEntryPrefix: "dev_files_cleanup",
                                 DiagnosticText: $"game_directory={directory}{Environment.NewLine}{exDetails}",
                                 RetryAction: null,

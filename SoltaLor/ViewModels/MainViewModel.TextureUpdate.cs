@@ -107,7 +107,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                     FileShare.None,
                     8192,
                     true))
-                using (BufferedStream bufferedStream = new BufferedStream(fileStream, 81920))
+                using (BufferedStream bufferedStream = new BufferedStream(fileStream, BufferSize))
                 {
                     if (progressWindow != null)
                     {

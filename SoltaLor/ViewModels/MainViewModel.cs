@@ -546,15 +546,15 @@ namespace SoltaLor.ViewModels
                 // If we have a stored previous view for modal navigation, use it.
                 if (_previousViewForModal != null)
                 {
-                    object temp = _previousViewForModal;
+                    object previousView = _previousViewForModal;
                     _previousViewForModal = null;
                     if (isReleaseChannelInstallInProgress)
                     {
-                        SetCurrentViewWithoutDispose(temp);
+                        SetCurrentViewWithoutDispose(previousView);
                     }
                     else
                     {
-                        CurrentView = temp;
+                        CurrentView = previousView;
                     }
                 }
                 else if (viewHistory.Any())
@@ -680,17 +680,17 @@ namespace SoltaLor.ViewModels
         {
             if (_previousViewForModal != null)
             {
-                object temp = _previousViewForModal;
+                object previousView = _previousViewForModal;
                 _previousViewForModal = null;
                 if (CurrentView is Views.SettingsView settingsView &&
                     (IntegrityReport.IsBusy || IntegrityReport.ShowSuccess))
                 {
                     _cachedSettingsView = settingsView;
-                    SetCurrentViewWithoutDispose(temp);
+                    SetCurrentViewWithoutDispose(previousView);
                     return;
                 }
 
-                CurrentView = temp;
+                CurrentView = previousView;
             }
             else if (viewHistory.Any())
             {

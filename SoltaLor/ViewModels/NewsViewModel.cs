@@ -801,7 +801,7 @@ namespace SoltaLor.ViewModels
 
         // ===================== LAYOUT HELPERS =====================
         private int _columnCount = 2;
-        private double _itemWidth = 300;
+        private double _itemWidth = OPTIMAL_ITEM_WIDTH;
         private const double MIN_ITEM_WIDTH = 250;
         private const double OPTIMAL_ITEM_WIDTH = 300;
         private const double MAX_ITEM_WIDTH = 350;

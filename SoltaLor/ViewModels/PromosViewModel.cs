@@ -298,7 +298,7 @@ namespace SoltaLor.ViewModels
 					{
 						foreach (var item in _promoList)
 						{
-							((IDisposable)item)?.Dispose();
+							item?.Dispose();
 						}
 						_promoList.Clear();
 						_promoList = null;
