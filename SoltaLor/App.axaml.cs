@@ -545,8 +545,8 @@ namespace SoltaLor
 
                 // A setup file may pass a recent "no update" result; if the service accepts it as
                 // fresh at this UTC time, the network check is skipped.
-                if (handoff?.LauncherUpdateCheck is { } resetLauncherUpdateCheck &&
-                    updateService.CanReuseCheck(resetLauncherUpdateCheck, DateTime.UtcNow))
+                if (handoff?.LauncherUpdateCheck is { } launcherUpdateCheck &&
+                    updateService.CanReuseCheck(launcherUpdateCheck, DateTime.UtcNow))
                 {
                     Console.WriteLine("[LAUNCHER_UPDATE] Reusing the setup file's update check: no launcher update available");
                     return false;

@@ -328,7 +328,7 @@ public partial class AddonsView : UserControl
                                         new StackPanel
                                         {
                                             Orientation = Orientation.Horizontal,
-                                            Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+                                            Background = TransparentBackground,
                                             [!ToolTip.TipProperty] = ViewBinding("DataContext.FileSizeText"),
                                             Margin = new Thickness(0, 0, 12, 4),
                                             Children =
@@ -354,7 +354,7 @@ public partial class AddonsView : UserControl
                                         new StackPanel
                                         {
                                             Orientation = Orientation.Horizontal,
-                                            Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+                                            Background = TransparentBackground,
                                             [!ToolTip.TipProperty] = ViewBinding("DataContext.TotalDownloadsText"),
                                             Margin = new Thickness(0, 0, 12, 4),
                                             Children =

@@ -275,11 +275,8 @@ namespace SoltaLor.Views
 
                 if (hasKnownSize && totalBytes.HasValue)
                 {
-                    var download = FormatBytes(bytesPerSecond) + "/s";
-                    var progress = FormatBytes(totalBytesDownloaded) + " / " + FormatBytes(totalBytes.Value);
-
-                    SpeedText.Text = download;
-                    ProgressText.Text = progress;
+                    SpeedText.Text = FormatBytes(bytesPerSecond) + "/s";
+                    ProgressText.Text = FormatBytes(totalBytesDownloaded) + " / " + FormatBytes(totalBytes.Value);
                     SpeedText.IsVisible = true;
                     ProgressText.IsVisible = true;
                 }
@@ -295,18 +292,18 @@ namespace SoltaLor.Views
         {
             string[] suffix = { "B", "KB", "MB", "GB", "TB" };
             int i = 0;
-            decimal dblBytes = bytes;
+            decimal size = bytes;
 
             // Dividing into units while the rounded quotient is at least 1 means 700 bytes stay
             // "700.0 B", while 600,000 gives "585.9 KB". Because of the rounding, 1023 bytes
             // already shows as "1.0 KB". The loop has no upper bound of its own, so only the size
             // of a long stops the index from passing "TB".
-            while (Math.Round(dblBytes / 1024) >= 1)
+            while (Math.Round(size / 1024) >= 1)
             {
-                dblBytes /= 1024;
+                size /= 1024;
                 i++;
             }
-            return string.Format("{0:n1} {1}", dblBytes, suffix[i]);
+            return string.Format("{0:n1} {1}", size, suffix[i]);
         }
 
         // Public method to allow closing of window

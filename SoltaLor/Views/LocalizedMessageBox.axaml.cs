@@ -72,8 +72,7 @@ namespace SoltaLor.Views
             {
                 return false;
             }
-            var res = await dlg._tcs.Task;
-            return res;
+            return await dlg._tcs.Task;
         }
 
         public static async Task<bool> ShowYesNoAsync(Window owner, string title, string message)
@@ -99,8 +98,7 @@ namespace SoltaLor.Views
             {
                 return false;
             }
-            var res = await dlg._tcs.Task;
-            return res;
+            return await dlg._tcs.Task;
         }
 
         public static async Task<(bool result, bool optionChecked)> ShowYesNoWithOptionAsync(
@@ -172,8 +170,7 @@ namespace SoltaLor.Views
             {
                 return DialogResult.Closed;
             }
-            var res = await dlg._dialogResultTcs.Task;
-            return res;
+            return await dlg._dialogResultTcs.Task;
         }
 
         /// <summary>

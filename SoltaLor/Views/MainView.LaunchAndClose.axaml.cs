@@ -177,7 +177,7 @@ namespace SoltaLor.Views
                 var (disableMinimizeTray, closeLauncherOnGameLaunch) = LoadLauncherSettings();
                 // The path names a file, not a folder. While this temporary texture file exists, a
                 // download is treated as still running, so the launcher must stay alive.
-                string cacheFolder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LauncherCoA", "Cache"), "downloading_texture0.tmp");
+                string cacheFile = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LauncherCoA", "Cache"), "downloading_texture0.tmp");
                 var launcherFolder = Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory;
                 var clientExePath = Path.Combine(launcherFolder, "client.exe");
 
@@ -352,7 +352,7 @@ namespace SoltaLor.Views
                         {
                             // A pending texture download overrides the "close on launch" setting.
                             // The launcher only minimises so the download can finish.
-                            if (File.Exists(cacheFolder))
+                            if (File.Exists(cacheFile))
                             {
                                 ShowNotification(Assets.Resources.Resources.DownloadInProgress, Assets.Resources.Resources.TextureFileIsStillDownloading);
                                 await SafeMinimizeWindow(disableMinimizeTray);
@@ -670,7 +670,7 @@ namespace SoltaLor.Views
             // cancelled.
             _isClosingForDialogs = true; // Устанавливаем флаг перед любым потенциальным диалогом
 
-            bool close = LoadMinimizeTraySetting();
+            bool disableMinimizeTray = LoadMinimizeTraySetting();
             string cacheFile = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LauncherCoA", "Cache"), "downloading_texture0.tmp");
             if (DataContext is MainViewModel vm)
             {
@@ -686,7 +686,7 @@ namespace SoltaLor.Views
                     ShowNotification(Assets.Resources.Resources.ProcessContinues, kind + " " + Assets.Resources.Resources.LauncherWillMinimize);
 
                     // hide instead of close
-                    if (close)
+                    if (disableMinimizeTray)
                     {
                         WindowState = WindowState.Minimized;
                     }

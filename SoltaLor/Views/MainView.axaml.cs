@@ -461,18 +461,18 @@ namespace SoltaLor.Views
             string[] files = Directory.GetFiles(path);
             foreach (string filePath in files)
             {
-                FileInfo fi = new FileInfo(filePath);
+                FileInfo fileInfo = new FileInfo(filePath);
                 ZipEntry entry = new ZipEntry(ZipEntry.CleanName(filePath.Substring(folderOffset)))
                 {
-                    DateTime = fi.LastWriteTime,
-                    Size = fi.Length
+                    DateTime = fileInfo.LastWriteTime,
+                    Size = fileInfo.Length
                 };
                 zipStream.PutNextEntry(entry);
 
                 byte[] buffer = new byte[4096];
-                using (FileStream fs = File.OpenRead(filePath))
+                using (FileStream fileStream = File.OpenRead(filePath))
                 {
-                    StreamUtils.Copy(fs, zipStream, buffer);
+                    StreamUtils.Copy(fileStream, zipStream, buffer);
                 }
                 zipStream.CloseEntry();
             }
@@ -494,7 +494,7 @@ namespace SoltaLor.Views
         {
             try
             {
-                bool minimizeToTray = LoadMinimizeTraySetting();
+                bool disableMinimizeTray = LoadMinimizeTraySetting();
 
                 try
                 {
@@ -508,7 +508,7 @@ namespace SoltaLor.Views
                     Console.WriteLine("Error checking installation status: " + ex.Message);
                 }
 
-                if (minimizeToTray)
+                if (disableMinimizeTray)
                 {
                     try
                     {
@@ -864,11 +864,9 @@ namespace SoltaLor.Views
             {
                 if (_trayIcon == null)
                 {
-                    var icon = Icon;
-                    
                     _trayIcon = new TrayIcon
                     {
-                        Icon = icon,
+                        Icon = Icon,
                         ToolTipText = Assets.Resources.Resources.ResourceManager.GetString("Tray_ToolTip", Assets.Resources.Resources.Culture)
                     };
 
@@ -914,10 +912,8 @@ namespace SoltaLor.Views
             {
                 if (_trayIcon == null)
                 {
-                    var icon = Icon;
-                    
                     _trayIcon = new TrayIcon();
-                    _trayIcon.Icon = icon;
+                    _trayIcon.Icon = Icon;
                     _trayIcon.ToolTipText = Assets.Resources.Resources.ResourceManager.GetString("Tray_ToolTip", Assets.Resources.Resources.Culture);
                     _trayIcon.Clicked += OnTrayClicked;
 

@@ -90,7 +90,7 @@ namespace SoltaLor.Views
             {
                 // Items may not be realized yet after data arrives; retry at ContextIdle up to
                 // five times, then give up until the next call resets the counter.
-                if (_carouselSelectionSyncAttempts++ < 5)
+                if (_carouselSelectionSyncAttempts++ < MaxCarouselSelectionSyncAttempts)
                 {
                     Dispatcher.UIThread.Post(SynchronizeCarouselSelection, DispatcherPriority.ContextIdle);
                 }

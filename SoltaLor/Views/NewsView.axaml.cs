@@ -381,12 +381,12 @@ namespace SoltaLor.Views
             var carousel = this.FindControl<Avalonia.Controls.Carousel>("ImageSlider");
             var carouselNarrow = this.FindControl<Avalonia.Controls.Carousel>("ImageSliderNarrow");
             var sidePanel = this.FindControl<Avalonia.Controls.Border>("SideInfoPanel");
-            (carousel as Avalonia.Layout.Layoutable)?.InvalidateMeasure();
+            carousel?.InvalidateMeasure();
             carousel?.InvalidateArrange();
-            (carouselNarrow as Avalonia.Layout.Layoutable)?.InvalidateMeasure();
-            (carouselNarrow as Avalonia.Layout.Layoutable)?.InvalidateArrange();
-            (sidePanel as Avalonia.Layout.Layoutable)?.InvalidateMeasure();
-            (sidePanel as Avalonia.Layout.Layoutable)?.InvalidateArrange();
+            carouselNarrow?.InvalidateMeasure();
+            carouselNarrow?.InvalidateArrange();
+            sidePanel?.InvalidateMeasure();
+            sidePanel?.InvalidateArrange();
         }
 
         private void UpdatePostColumnsFromCurrentBounds()

@@ -200,7 +200,7 @@ public partial class SettingsView : UserControl
                         FormatSettingsDamageMessage(settingsDamage.KeptBackupTime));
                     _lastBackupSuccess = DateTime.Now;
                 }
-                else if (timeSinceLastBackup.TotalSeconds >= 3)
+                else if (timeSinceLastBackup.TotalSeconds >= BACKUP_SUCCESS_COOLDOWN_SECONDS)
                 {
                     ShowNotification(Assets.Resources.Resources.BackupSuccess, Assets.Resources.Resources.BackupCreatedSuccessfully);
                     _lastBackupSuccess = DateTime.Now;

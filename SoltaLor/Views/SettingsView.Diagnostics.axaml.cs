@@ -292,10 +292,10 @@ public partial class SettingsView : UserControl
     private void ShowWindowOnStartupCheckbox_Click(object sender, RoutedEventArgs e)
     {
         // Access the DataContext of the parent control
-        var parentControl = ((SettingsViewModel)this.DataContext);
+        var viewModel = ((SettingsViewModel)this.DataContext);
 
         // Update the ShowWindowOnStartup property
-        parentControl.ShowWindowOnStartup = ShowWindowOnStartupCheckbox.IsChecked ?? false;
+        viewModel.ShowWindowOnStartup = ShowWindowOnStartupCheckbox.IsChecked ?? false;
     }
 
     private void OpenSettingsDirectory_Click(object sender, RoutedEventArgs e)
@@ -330,13 +330,13 @@ public partial class SettingsView : UserControl
                     DiagnosticEntryPrefix: "settings_folder",
                     DiagnosticText: $"file={vm.GameSettingsSavePath}"));
             }
-            else if (vm.MelroTraSettingsSaveError is { } runeSettingsSaveError)
+            else if (vm.MelroTraSettingsSaveError is { } melroTraSettingsSaveError)
             {
                 Services.UserFacingErrorService.Default.ShowNotification(new Services.UserFacingErrorRequest(
                     Category: "MelroTraSettingsSaveFailed",
                     Title: Assets.Resources.Resources.Error,
                     Message: GetLauncherResourceString("MelroTraSettingsSaveFailedUserMessage"),
-                    Exception: runeSettingsSaveError,
+                    Exception: melroTraSettingsSaveError,
                     DiagnosticEntryPrefix: "settings_file",
                     DiagnosticText: "file=MelroTra.ini"));
             }
@@ -667,14 +667,14 @@ public partial class SettingsView : UserControl
                     settingsFolderPath = Path.GetFullPath(settingsFolderPath);
                     if (Directory.Exists(settingsFolderPath))
                     {
-                        var di = new DirectoryInfo(settingsFolderPath);
+                        var settingsFolder = new DirectoryInfo(settingsFolderPath);
 
                         // Items that could not be removed are collected and reported.
                         List<string> undeletableItems = new();
                         // Files and subdirectories are deleted one at a time, and each failure is
                         // recorded rather than thrown. That way one locked item does not stop the
                         // rest from being removed, and the user is told how many were left.
-                        foreach (FileInfo file in di.GetFiles())
+                        foreach (FileInfo file in settingsFolder.GetFiles())
                         {
                             try
                             {
@@ -692,7 +692,7 @@ public partial class SettingsView : UserControl
                                 undeletableItems.Add($"{file.Name}: {fileDeleteError.Message}");
                             }
                         }
-                        foreach (DirectoryInfo directory in di.GetDirectories())
+                        foreach (DirectoryInfo directory in settingsFolder.GetDirectories())
                         {
                             try
                             {

@@ -360,9 +360,9 @@ public partial class UninstallWindow : Window
 
         // The settings folder is left out because keeping it is expected when user data was not
         // deleted, so only other kept entries trigger the manual-delete hint and path.
-        bool keptEntries = result.KeptEntries.Any(entry =>
+        bool hasKeptEntries = result.KeptEntries.Any(entry =>
             !IsSamePath(entry, _plan.InterfaceSavePath));
-        if (keptEntries)
+        if (hasKeptEntries)
         {
             message += Environment.NewLine + Environment.NewLine +
                 GetText(
@@ -371,7 +371,7 @@ public partial class UninstallWindow : Window
         }
 
         // The path is shown only when files remain that the player may want to delete by hand.
-        ShowFinished(message, keptEntries);
+        ShowFinished(message, hasKeptEntries);
     }
 
     private void ShowFinished(string message, bool showPath)
