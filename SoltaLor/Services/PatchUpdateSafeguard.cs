@@ -902,8 +902,8 @@ namespace SoltaLor.Services
                     out var logSourceVersion,
                     out var logTargetVersion,
                     out _,
-                    out var hasSuccessfulExit,
                     out _,
+                    out var hasSuccessfulExit,
                     out var lastPhase))
             {
                 return false;

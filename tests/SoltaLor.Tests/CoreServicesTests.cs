@@ -68,6 +68,17 @@ public sealed class CoreServicesTests : IDisposable
     }
 
     [Fact]
+    public void PatchLog_SessionWithSuccessButNoExitCode_CountsAsInterrupted()
+    {
+        const string patch = "patch_1.0.0.1.en_1.0.0.2.en.exe";
+        File.WriteAllText(
+            Path.Combine(_root, "patchlog.txt"),
+            $"Log Intital\nPatchFile=[C:\\Game\\{patch}]\nUpgrade update.inf\nPatch Success(1.0.0.2.en)\n");
+
+        Assert.True(PatchUpdateSafeguard.WasPatchSessionInterrupted(_root, patch));
+    }
+
+    [Fact]
     public void LauncherUpdate_Md5Check_AcceptsOnlyTheMatchingFile()
     {
         string file = Path.Combine(_root, "LauncherUpdater.exe.tmp");
